@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace RoleplayNPCs
+{
+    internal struct NpcSkaldListenerObservation
+    {
+        internal NpcSkaldListenerId Id;
+        internal bool Eligible;
+    }
+}
