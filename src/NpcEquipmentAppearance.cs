@@ -4,7 +4,7 @@ using UnityEngine;
 namespace RoleplayNPCs
 {
     /// <summary>Maintain appearance after framework-authored equipment changes.</summary>
-    [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.SetupVisEquipment))]
+    [HarmonyPatch(typeof(Humanoid), "SetupVisEquipment")]
     internal static class NpcEquipmentAppearance
     {
         private static void Postfix(Humanoid __instance, VisEquipment __0)

@@ -22,7 +22,7 @@ namespace RoleplayNPCs
             NpcRelationship relationship = player == null ? null : NpcRelationships.Find(NpcRelationships.Read(npc), NpcRelationships.PlayerId(player));
             if (relationship != null)
                 NpcRelationshipPolicy.Advance(relationship, NpcRelationships.Day);
-            string bond = relationship == null || relationship.kind == NpcRelationshipKind.Ordinary
+            string bond = relationship == null || relationship.kind == NpcRelationKind.Acquaintance
                 ? "ordinary" : relationship.kind.ToString().ToLowerInvariant();
             return new NpcEmotionalVoice(npc.Personality.ToString().ToLowerInvariant(), bond, mood);
         }

@@ -19,7 +19,7 @@ namespace RoleplayNPCs {
 		private static void Remember(Memory memory,RoleplayNpc other,Pair pair){ if(Find(memory,other)!=null)return; if(memory.Contacts.Count>=16){ memory.Contacts.Sort((a,b)=>a.Pair.Seen.CompareTo(b.Pair.Seen)); memory.Contacts.RemoveAt(0); } memory.Contacts.Add(new Contact{Other=new WeakReference(other),Pair=pair}); }
 		private static Pair GetPair(RoleplayNpc a,RoleplayNpc b){
 			if(a==null||b==null)return new Pair();
-			var left=Get(a),right=Get(b);
+			var left=Get(a);var right=Get(b);
 			var pair=Find(left,b)??Find(right,a)??new Pair();
 			Remember(left,b,pair); Remember(right,a,pair);
 			return pair;

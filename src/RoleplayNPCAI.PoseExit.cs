@@ -26,7 +26,7 @@ namespace RoleplayNPCs
                 return _poseExitSourceFixture == fixture &&
                     Vector3.Distance(_npc.View.GetZDO().GetVec3(PoseAttachPoint, transform.position), origin) <= 0.1f;
             Chair chair = _seatTarget == null ? null : _seatTarget.Chair;
-            return _isSeated && _state == ResidentState.Sitting && chair != null && CanContinueSeat() &&
+            return _isSeated && _state == ResidentState.Sitting && chair != null && CanContinueSeat(true) &&
                 Vector3.Distance(NpcSeatingProtocol.GetAttachPosition(chair), origin) <= 0.1f &&
                 NpcPoseFixtureResolver.Resolve(NpcSeatingProtocol.GetAttachPosition(chair)) == fixture;
         }
@@ -192,7 +192,7 @@ namespace RoleplayNPCs
                 return false;
             BeginPoseExitHold();
             if (!_poseExitHolding) return false;
-            if (_state != ResidentState.Waiting) EnterIdle();
+            if (_state != ResidentState.Idle) EnterIdle();
             ClearWorkRoutePlanning(); HoldPoseExitPhysics();
             StopWalking(); _locomotionMode = "Waiting for a safe seat/bed exit";
             if (Time.time < _nextPoseExitRetry) return true;
@@ -365,7 +365,7 @@ namespace RoleplayNPCs
                     _refuelTask = lightTask;
                     _refuelStoreWaitUntil = 0f;
                     _refuelLastResult = "lighting " + fire.name;
-                    EnterMovementState(ResidentState.MovingToFireplace, fireApproach);
+                    EnterMovementState(ResidentState.MovingToFireplace, fireApproach, lightTask.Expires - Time.time);
                     return true;
                 }
                 foreach (Container store in stores)
@@ -382,7 +382,7 @@ namespace RoleplayNPCs
                     if (!NpcFuelSupply.Reserve(task)) break;
                     _refuelTask = task; _refuelStoreWaitUntil = 0f;
                     _refuelLastResult = "supplying " + prefab + " to " + fire.name;
-                    EnterMovementState(ResidentState.MovingToFuelStore, storeApproach);
+                    EnterMovementState(ResidentState.MovingToFuelStore, storeApproach, task.Expires - Time.time);
                     return true;
                 }
             }
@@ -406,9 +406,9 @@ namespace RoleplayNPCs
             {
                 if (_stateTimer <= 0f) { EnterIdle(); return; }
                 bool toStore = _state == ResidentState.MovingToFuelStore;
-                if (!MoveWalking(dt, toStore ? task.StoreApproach : task.FireApproach)) return;
+                if (!MoveWalking(dt, toStore ? task.StoreApproach : task.FireApproach, ArrivalDistance)) return;
                 if (!ReferenceEquals(_refuelTask, task)) return;
-                _state = toStore ? ResidentState.CollectingFuel : ResidentState.ReplenishingFire;
+                _state = toStore ? ResidentState.CollectingFuel : ResidentState.Refuelling;
                 _stateTimer = 1.5f; LookAt((toStore ? task.Store.transform.position : task.Fire.transform.position) + Vector3.up);
                 TriggerKitchenInteraction(); return;
             }
@@ -424,7 +424,7 @@ namespace RoleplayNPCs
                     out fireApproach, out fireProximity, out fireFailure))
                 { EnterIdle(); return; }
                 task.FireApproach = fireApproach;
-                EnterMovementState(ResidentState.MovingToFireplace, fireApproach);
+                EnterMovementState(ResidentState.MovingToFireplace, fireApproach, task.Expires - Time.time);
             }
             else
             {

@@ -428,10 +428,10 @@ namespace RoleplayNPCs
             string item;
             if (ServingMenuItem(out item, true) == null)
                 return "no available placeable solid meal in today's menu";
-            TavernServing candidate = new TavernServing { Seat = chair, Player = player, Guest = id, Day = NpcRelationships.Day };
+            TavernServing serving = new TavernServing { Seat = chair, Player = player, Guest = id, Day = NpcRelationships.Day };
             string unavailable;
-            if (!FindServingSurface(candidate, out unavailable)) return unavailable;
-            if (ServingFoodPresent(candidate)) return "food or a feast already occupies this table";
+            if (!FindServingSurface(serving, out unavailable)) return unavailable;
+            if (ServingFoodPresent(serving)) return "food or a feast already occupies this table";
             return "eligible seated guest; waiting for keeper availability and route admission";
         }
 
@@ -442,6 +442,305 @@ namespace RoleplayNPCs
             return _tavernServings.TryGetValue(activity, out serving)
                 ? new TavernServingHost(this, baseHost, serving)
                 : baseHost;
+        }
+
+        private bool CanReadServingFixture(Component fixture)
+        {
+            return CanReadServingFixture(fixture, false);
+        }
+
+        private static bool ServingEdible(ItemDrop item)
+        {
+            return item != null && item.m_itemData != null && NpcEatingProtocol.IsGenuineFood(item.m_itemData.m_shared);
+        }
+
+        // Today's menu is the keeper's day-versioned shop stock. Returns its
+        // revision and the first stocked, placeable solid meal that a work-area
+        // station can prepare, or null. Inspection reads the stock unchanged.
+        private string ServingMenuItem(out string item, bool inspectOnly)
+        {
+            item = null;
+            string stock = inspectOnly
+                ? _npc.View.GetZDO().GetString(NpcPersistence.TraderStock, "")
+                : NpcTraderStock.EnsureRestocked(_npc);
+            Predicate<string> prepared = NpcTavernMenu.AvailableFoods(_npc);
+            foreach (KeyValuePair<string, int> entry in NpcTraderStock.Parse(stock))
+            {
+                GameObject prefab = ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab(entry.Key);
+                if (entry.Value <= 0 || !prepared(entry.Key) || prefab == null
+                    || prefab.GetComponent<Piece>() == null || prefab.GetComponent<WearNTear>() == null
+                    || !ServingEdible(prefab.GetComponent<ItemDrop>()))
+                    continue;
+                item = entry.Key;
+                return NpcTraderStock.Revision(stock);
+            }
+            return null;
+        }
+
+        // A player counts as seated only while the chair's own pose is active
+        // on the synchronised animator, at the attach point and facing its way.
+        private bool PlayerAtServingSeat(Player player, Chair chair)
+        {
+            ZSyncAnimation zanim = player.GetZAnim();
+            Animator animator = player.GetComponentInChildren<Animator>();
+            return chair != null && chair.m_attachPoint != null && !player.IsDead()
+                && zanim != null && animator != null && !string.IsNullOrEmpty(chair.m_attachAnimation)
+                && zanim.HasParameter(chair.m_attachAnimation, AnimatorControllerParameterType.Bool)
+                && animator.GetBool(chair.m_attachAnimation)
+                && Vector3.Distance(player.transform.position, chair.m_attachPoint.position) <= 0.35f
+                && Vector3.Angle(player.transform.forward, chair.m_attachPoint.forward) <= 45f;
+        }
+
+        private bool FindServingGuest(TavernServing meal)
+        {
+            foreach (Player player in Player.GetAllPlayers())
+            {
+                if (player == null || player.GetPlayerID() == 0 || !PlayerAtServingSeat(player, meal.Seat))
+                    continue;
+                meal.Player = player;
+                meal.Guest = NpcRelationships.PlayerId(player);
+                return true;
+            }
+            foreach (RoleplayNpc resident in RoleplayNpc.GetLoadedSnapshot())
+            {
+                RoleplayNpcAI ai = resident == null || resident == _npc ? null : resident.GetComponent<RoleplayNpcAI>();
+                if (ai == null || !ai.ServingNpcSeatCurrent(meal.Seat)) continue;
+                meal.Resident = resident;
+                meal.Guest = NpcRelationships.NpcId(resident);
+                return true;
+            }
+            return false;
+        }
+
+        private bool ServingGuestStillSeated(TavernServing serving)
+        {
+            if (serving.Seat == null) return false;
+            if (serving.Player != null)
+                return PlayerAtServingSeat(serving.Player, serving.Seat);
+            RoleplayNpcAI resident = serving.Resident == null ? null : serving.Resident.GetComponent<RoleplayNpcAI>();
+            return resident != null && resident.ServingNpcSeatCurrent(serving.Seat);
+        }
+
+        private bool FindServingSurface(TavernServing serving)
+        {
+            string unavailable;
+            return FindServingSurface(serving, out unavailable);
+        }
+
+        // The meal goes on the first raised desktop straight ahead of the seat.
+        private bool FindServingSurface(TavernServing serving, out string unavailable)
+        {
+            unavailable = "no table surface in front of the seat";
+            Transform seat = serving.Seat.m_attachPoint;
+            Vector3 forward = seat.forward;
+            forward.y = 0f;
+            if (forward.sqrMagnitude < 0.01f) return false;
+            Piece chairPiece = serving.Seat.GetComponentInParent<Piece>();
+            for (int step = 0; step < 3; step++)
+            {
+                RaycastHit top;
+                Vector3 probe = seat.position + forward.normalized * (0.5f + step * 0.3f) + Vector3.up;
+                if (!Physics.Raycast(probe, Vector3.down, out top, 1.6f, LayerMask.GetMask("piece"),
+                        QueryTriggerInteraction.Ignore))
+                    continue;
+                Piece surface = top.collider.GetComponentInParent<Piece>();
+                if (surface == null || surface == chairPiece) continue;
+                string reason;
+                if (!NpcDiningSurface.RaisedDesktop(surface, top, serving.Seat, out reason))
+                {
+                    unavailable = reason;
+                    continue;
+                }
+                if (!ServingInArea(top.point, serving.Home) || !CanReadServingFixture(surface, serving.Home))
+                {
+                    unavailable = "table is outside the serving area or its access is unavailable";
+                    continue;
+                }
+                serving.Surface = surface;
+                serving.Point = top.point;
+                return true;
+            }
+            return false;
+        }
+
+        private bool TryBeginTavernServing()
+        {
+            if (_npc.Profession != NpcProfession.Tavernkeeper) return false;
+            if (_pendingTavernServing == null)
+            {
+                if (Time.time < _nextServingScan) return false;
+                if (!NpcBackgroundScans.TryAcquire())
+                {
+                    _nextServingScan = Time.time + 1f;
+                    return false;
+                }
+                _nextServingScan = Time.time + 10f;
+                if (!NpcTavernServingLedger.Ready)
+                {
+                    _tavernServingStatus = "world serving ledger is not ready";
+                    return false;
+                }
+                string prefab;
+                string revision = ServingMenuItem(out prefab, false);
+                if (revision == null)
+                {
+                    _tavernServingStatus = "no available placeable solid meal in today's menu";
+                    return false;
+                }
+                GameObject meal = ObjectDB.instance.GetItemPrefab(prefab);
+                foreach (Chair chair in ServingSeatPage())
+                {
+                    if (!InWorkRadius(chair.transform.position) || !CanReadServingFixture(chair)) continue;
+                    TavernServing candidate = new TavernServing
+                    {
+                        Seat = chair, Prefab = prefab, Revision = revision,
+                        Day = NpcRelationships.Day, World = ZoneSystem.instance
+                    };
+                    // A player guest needs a free food slot for this meal.
+                    if (!FindServingGuest(candidate) || ServingGuests.ContainsKey(candidate.Guest)
+                        || ServingAlreadyServed(candidate) || !ServingGuestNeedsMeal(candidate)
+                        || (candidate.Player != null && !NpcServingPlayerFood.CanUseMeal(candidate.Player, meal))
+                        || !FindServingSurface(candidate) || !ServingGuestNeedsMeal(candidate)
+                        || ServingFoodPresent(candidate))
+                        continue;
+                    _pendingTavernServing = candidate;
+                    _pendingServingUntil = Time.time + 20f;
+                    break;
+                }
+                if (_pendingTavernServing == null)
+                {
+                    _tavernServingStatus = "no seated guest in this scan is eligible for a free daily meal";
+                    return false;
+                }
+            }
+            TavernServing serving = _pendingTavernServing;
+            if (Time.time >= _pendingServingUntil || !ReferenceEquals(serving.World, ZoneSystem.instance)
+                || serving.Day != NpcRelationships.Day || ServingGuests.ContainsKey(serving.Guest)
+                || ServingAlreadyServed(serving) || !ServingGuestStillSeated(serving)
+                || !ServingGuestNeedsMeal(serving) || !CanReadServingFixture(serving.Surface))
+            {
+                _pendingTavernServing = null;
+                ReportTavernServingResult("serving route abandoned: guest, table, day or route deadline changed");
+                return false;
+            }
+            Vector3 approach;
+            float length;
+            string reason;
+            if (!TryWorkFixtureApproach(serving.Seat.transform, out approach, out length, out reason))
+            {
+                if (_workRouteDeferred) return false;
+                _pendingTavernServing = null;
+                ReportTavernServingResult("serving route failed: " + reason);
+                return false;
+            }
+            _pendingTavernServing = null;
+            if (Vector3.Distance(approach, serving.Point) > 2.75f)
+            {
+                ReportTavernServingResult(
+                    "serving stopped: chair approach is too far from the meal placement point");
+                return false;
+            }
+            NpcWorkActivity activity = new NpcWorkActivity
+            {
+                Worker = this, Target = serving.Seat, Prefab = serving.Prefab
+            };
+            _tavernServings.Add(activity, serving);
+            if (!StartWorkActivity(activity))
+            {
+                _tavernServings.Remove(activity);
+                ReportTavernServingResult("serving could not start: " + _workLastResult);
+                return false;
+            }
+            ServingGuests.Add(serving.Guest, activity);
+            ReportTavernServingResult(
+                "approaching seated guest " + serving.Guest + " with one free " + serving.Prefab);
+            return true;
+        }
+
+        // Keeps the ovens of the tavern kitchen fuelled before cosmetic
+        // fixture visits, as TryBathMaintenance does for baths.
+        private bool TryTavernMaintenance(List<Piece> pieces, List<Container> stores)
+        {
+            if (_npc.Profession != NpcProfession.Tavernkeeper || RoleplayNPCPlugin.Settings == null
+                || !RoleplayNPCPlugin.Settings.HouseholdRefuelling.Value)
+                return false;
+            int inspected = 0;
+            foreach (Piece piece in pieces)
+            {
+                if (inspected >= 2 || _workPathProbeBudget <= 0) break;
+                CookingStation oven = piece == null ? null : piece.GetComponentInChildren<CookingStation>();
+                if (oven == null || !InWorkRadius(piece.transform.position) || FixtureCoolingDown(piece)
+                    || !CanObserveWorkFixture(piece) || !NpcOvenFuel.NeedsFuel(oven))
+                    continue;
+                inspected++;
+                if (TryBeginWorkSupply(oven, oven.m_fuelItem.gameObject.name, false, stores)) return true;
+                if (_workRouteDeferred) return false;
+                DeferFailedFixture(piece);
+            }
+            return false;
+        }
+
+        // The keeper stays at the counter and speaks across the room: a
+        // resident within conversation range, or a player within call range.
+        private bool TryTavernRoomContact()
+        {
+            if (Time.time < _nextTavernContact || _conversationCooldownTimer > 0f || !TavernContactAvailable())
+                return false;
+            _nextTavernContact = Time.time + UnityEngine.Random.Range(30f, 50f);
+            List<Transform> expired = new List<Transform>();
+            foreach (KeyValuePair<Transform, float> entry in _tavernContactUntil)
+                if (entry.Key == null || Time.time >= entry.Value) expired.Add(entry.Key);
+            foreach (Transform key in expired) _tavernContactUntil.Remove(key);
+            Transform target = null;
+            RoleplayNpcAI partner = null;
+            float nearest = float.MaxValue;
+            foreach (RoleplayNpc other in RoleplayNpc.GetLoadedSnapshot())
+            {
+                RoleplayNpcAI ai = other == null || other == _npc ? null : other.GetComponent<RoleplayNpcAI>();
+                float distance = ai == null ? float.MaxValue
+                    : Vector3.Distance(transform.position, other.transform.position);
+                if (distance > TavernConversationRange || distance >= nearest
+                    || _tavernContactUntil.ContainsKey(other.transform) || ai.HasCommittedInteraction
+                    || !ai.WorkSocialAvailable() || ai.HasWorkSocial || ai.ConversationInviter != null
+                    || ai._conversationCooldownTimer > 0f || !InsideSocialWork(other.transform.position)
+                    || !HasClearConversationLine(other.transform))
+                    continue;
+                target = other.transform;
+                partner = ai;
+                nearest = distance;
+            }
+            foreach (Player player in Player.GetAllPlayers())
+            {
+                float distance = player == null ? float.MaxValue
+                    : Vector3.Distance(transform.position, player.transform.position);
+                if (distance > TavernCallRange || distance >= nearest || player.IsDead() || player.IsTeleporting()
+                    || player.GetVelocity().sqrMagnitude > 0.16f || _tavernContactUntil.ContainsKey(player.transform)
+                    || !InsideSocialWork(player.transform.position) || !HasClearConversationLine(player.transform))
+                    continue;
+                target = player.transform;
+                partner = null;
+                nearest = distance;
+            }
+            if (target == null) return false;
+            string name = partner != null ? partner._npc.DisplayName : target.GetComponent<Player>().GetPlayerName();
+            if (!Social.Begin(target, name, partner == null ? null : partner.Social, true, Time.time + 65f))
+                return false;
+            _tavernRoomConversation = true;
+            _tavernRoomAnchor = transform.position;
+            _tavernContactUntil[target] = Time.time + 180f;
+            _conversationCooldownTimer = 30f;
+            if (partner != null) partner._conversationCooldownTimer = 30f;
+            BeginConversationSpeech();
+            return true;
+        }
+
+        // A keeper at work keeps a tavern-room exchange friendly: the ordinary
+        // exchange lines, never a tension exchange.
+        private NpcConversationPlan TavernRoomExchange(RoleplayNpc listener)
+        {
+            return new NpcConversationPlan(NpcDialogue.CreateExchange(_npc, listener),
+                NpcConversationIntent.Supportive(NpcRelationships.Day,
+                    "tavern room exchange with the keeper at work"));
         }
 
         private bool FollowTrafficDetour()

@@ -251,7 +251,6 @@ namespace RoleplayNPCs
             }
             NpcProfession profession = npc.Profession;
             if (profession == NpcProfession.Skald) { NpcSkaldProtocol.Request(npc); return true; }
-            if (profession == NpcProfession.Dandy) return NpcWardrobeRpc.RequestOpen(npc);
             ActionKind action = profession == NpcProfession.Harlot ? ActionKind.Harlot :
                 (NpcProfessionUtility.IsMerchant(profession) ? ActionKind.OpenTrader : ActionKind.Gamble);
             int gold = action == ActionKind.Gamble || action == ActionKind.Harlot ? GetLocalCoinCount() : 0;

@@ -571,7 +571,7 @@ namespace RoleplayNPCs
         }
         private void QueueCounterReturn()
         {
-            if (_npc == null || _npc.Profession != NpcProfession.Tavernkeeper || !WorkAuthority() || _state != BehaviorState.Idle ||
+            if (_npc == null || _npc.Profession != NpcProfession.Tavernkeeper || !WorkAuthority() || _state != ResidentState.Idle ||
                 _hasDestination || HasWorkActivity || HasWorkSocial || HasHomeServing || ConversationInviter != null || Social.Target != null ||
                 HasCommittedInteraction || WorkCustomerNearby()) return;
             _counterReturnPending = true;
@@ -585,13 +585,13 @@ namespace RoleplayNPCs
             if (!_counterReturnPending) return;
             // Once any duty becomes busy or unsafe the request resolves instead of rechecking forever.
             if (_npc == null || !WorkAuthority() || _npc.Profession != NpcProfession.Tavernkeeper || Time.time >= _counterReturnUntil ||
-                Vector3.Distance(_counterReturnAnchor, _npc.WorkPosition) > TerritoryPathEpsilon || _state != BehaviorState.Idle ||
+                Vector3.Distance(_counterReturnAnchor, _npc.WorkPosition) > TerritoryPathEpsilon || _state != ResidentState.Idle ||
                 _hasDestination || HasWorkActivity || HasWorkSocial || HasHomeServing || ConversationInviter != null || Social.Target != null ||
                 HasCommittedInteraction || WorkCustomerNearby() || _harlotService || _isSeated || IsRestingInBed)
             { _counterReturnPending = false; return; }
             if (Time.time < _nextCounterReturnTry) return;
             _nextCounterReturnTry = Time.time + 1f;
-            if (EnsureProfessionWork(out _counterReturnReason) || _state != BehaviorState.Idle) _counterReturnPending = false;
+            if (EnsureProfessionWork(out _counterReturnReason) || _state != ResidentState.Idle) _counterReturnPending = false;
         }
 
         private void SetCraftingPose(int pose)

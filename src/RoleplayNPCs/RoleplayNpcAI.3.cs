@@ -205,14 +205,12 @@ namespace RoleplayNPCs
 
         private bool CanReadServingFixture(Component fixture, bool home)
         {
-            if (!home)
-                return CanReadServingFixture(fixture);
             ZNetView view = fixture == null ? null : fixture.GetComponentInParent<ZNetView>();
-            return HomeServingAuthority() && fixture != null && fixture.gameObject.activeInHierarchy
+            return ServingAuthority(home) && fixture != null && fixture.gameObject.activeInHierarchy
                 && view != null && view.IsValid()
                 && fixture.GetComponentInParent<Ship>() == null
                 && fixture.GetComponentInParent<Rigidbody>() == null
-                && ServingInArea(fixture.transform.position, true)
+                && ServingInArea(fixture.transform.position, home)
                 && !NpcFuelSupply.IsProtected(fixture.transform.position);
         }
 

@@ -191,7 +191,7 @@ namespace RoleplayNPCs
         bool TryOpenDoorForFailedWorkRoute(string reason)
         {
             if (reason != "pathfinding found no complete route" || _navigationPreparationPending
-                || Time.time < _nextWorkDoorCheck || _state != ResidentState.None || !WorkAuthority()
+                || Time.time < _nextWorkDoorCheck || _state != ResidentState.Idle || !WorkAuthority()
                 || HasWorkActivity || HasWorkSocial || HasHomeServing || HasCommittedInteraction
                 || ConversationInviter != null || Social.Target != null || _worldReactionActive
                 || _harlotService || _isSeated || IsRestingInBed)
@@ -287,7 +287,7 @@ namespace RoleplayNPCs
                 _workFallbackRequested = false;
                 return false;
             }
-            if (_state != ResidentState.None || HasWorkActivity || HasWorkSocial) return false;
+            if (_state != ResidentState.Idle || HasWorkActivity || HasWorkSocial) return false;
             if (Time.time < _nextWorkFallbackScan) return false;
             _nextWorkFallbackScan = Time.time + 0.3f;
             _nextWorkActivity = Time.time;
@@ -350,7 +350,7 @@ namespace RoleplayNPCs
         bool TryResumeNearbyCounter()
         {
             if (!WorkHomeFallbackActive || (_npc.Profession != NpcProfession.Tavernkeeper
-                && _npc.Profession != NpcProfession.Trader) || !_npc.AutonomousEnabled || _state != ResidentState.None
+                && _npc.Profession != NpcProfession.Trader) || !_npc.AutonomousEnabled || _state != ResidentState.Idle
                 || _hasDestination || HasWorkActivity || HasWorkSocial || HasHomeServing || HasCommittedInteraction
                 || ConversationInviter != null || Social.Target != null || _isSeated || IsRestingInBed
                 || _worldReactionActive || _rainShelter || _routineRest || Vector3.Distance(
@@ -549,7 +549,7 @@ namespace RoleplayNPCs
                 && !NpcProfessionProtocol.HasActiveTradeCustomer(_npc)
                 && (!ShouldWaitForScheduledSleep()
                     || NpcProfessionProtocol.ShouldRemainAtWork(_npc))
-                && (_state == ResidentState.None
+                && (_state == ResidentState.Idle
                     || _state == ResidentState.Sitting
                         && CanContinueSeat(true, true)
                     || _state == ResidentState.AtPointOfInterest

@@ -1458,7 +1458,7 @@ namespace RoleplayNPCs
             int nameStart = 3;
             if (args.Length > 3 && (string.Equals(args[3], "auto", StringComparison.OrdinalIgnoreCase) || string.Equals(args[3], "fixed", StringComparison.OrdinalIgnoreCase)))
             {
-                mode = string.Equals(args[3], "auto", StringComparison.OrdinalIgnoreCase) ? NpcRelationMode.Automatic : NpcRelationMode.Fixed;
+                mode = string.Equals(args[3], "auto", StringComparison.OrdinalIgnoreCase) ? NpcRelationMode.Auto : NpcRelationMode.Fixed;
                 nameStart = 4;
             }
             RoleplayNpc subject = RequireTarget(args, nameStart);

@@ -170,7 +170,7 @@ namespace RoleplayNPCs
                 !stand.m_canBeRemoved || !stand.HaveAttachment() || ObjectDB.instance == null)
                 return false;
 
-            itemHash = stand.GetAttachedItem();
+            itemHash = stand.GetAttachedItem().GetStableHashCode();
             if (itemHash == 0)
                 return false;
             GameObject prefab = ObjectDB.instance.GetItemPrefab(itemHash);
@@ -547,7 +547,7 @@ namespace RoleplayNPCs
             }
         }
 
-        private static bool IsGenuineFood(ItemDrop.ItemData.SharedData shared)
+        internal static bool IsGenuineFood(ItemDrop.ItemData.SharedData shared)
         {
             return shared != null && shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable &&
                    !shared.m_isDrink && shared.m_foodBurnTime > 0f &&

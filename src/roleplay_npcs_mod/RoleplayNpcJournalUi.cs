@@ -22,7 +22,7 @@ internal static class NpcJournalSkin {
         if (_skin) return _skin;
         _skin = UnityEngine.Object.Instantiate(original);
         var ink = new Color(.88f, .82f, .7f);
-        var page = Paper(new Color(.18f, .16f, .13f)), leather = Paper(new Color(.26f, .23f, .18f)), gold = Paper(new Color(.35f, .3f, .22f));
+        Texture2D page = Paper(new Color(.18f, .16f, .13f)), leather = Paper(new Color(.26f, .23f, .18f)), gold = Paper(new Color(.35f, .3f, .22f));
         _skin.window.normal.background = page;
         _skin.window.onNormal.background = page;
         _skin.window.padding = new RectOffset(24, 24, 22, 20);

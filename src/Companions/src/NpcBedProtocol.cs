@@ -288,7 +288,7 @@ namespace RoleplayNPCs
             }
             zdo.Set(AssignedNpc, npcId);
             zdo.Set(AssignedName, string.Empty);
-            List<RoleplayNpc> npcs = RoleplayNpc.GetLoadedSnapshot();
+            List<RoleplayNpc> npcs = new List<RoleplayNpc>(RoleplayNpc.GetLoadedSnapshot());
             for (int i = 0; i < npcs.Count; i++) {
                 RoleplayNpc npc = npcs[i];
                 if (npc != null && npc.UniqueId == npcId) {
@@ -332,7 +332,7 @@ namespace RoleplayNPCs
             }
 
             string name = zdo.GetString(AssignedName, string.Empty);
-            List<RoleplayNpc> npcs = RoleplayNpc.GetLoadedSnapshot();
+            List<RoleplayNpc> npcs = new List<RoleplayNpc>(RoleplayNpc.GetLoadedSnapshot());
             for (int i = 0; i < npcs.Count; i++) {
                 RoleplayNpc npc = npcs[i];
                 if (npc != null && npc.UniqueId == npcId) {
@@ -624,7 +624,7 @@ namespace RoleplayNPCs
 
         private static bool ValidateNpc(Bed bed, ZDOID bedId, long sender, string npcId, bool allowDaytime)
         {
-            List<RoleplayNpc> loaded = RoleplayNpc.GetLoadedSnapshot();
+            List<RoleplayNpc> loaded = new List<RoleplayNpc>(RoleplayNpc.GetLoadedSnapshot());
             for (int i = 0; i < loaded.Count; i++) {
                 RoleplayNpc npc = loaded[i];
                 if (npc == null || npc.UniqueId != npcId || npc.View == null || !npc.View.IsValid()

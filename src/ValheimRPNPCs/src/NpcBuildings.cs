@@ -8,12 +8,6 @@ namespace RoleplayNPCs
         WaterRecovery = 4, PoseExitRecovery = 5, BathExitRecovery = 6
     }
 
-    internal interface INpcExitTraversalWorld
-    {
-        bool TryFloor(Vector3 requested, bool destination, out Vector3 floor, out string reason);
-        bool HasBodyClearance(Vector3 start, Vector3 exit, out string reason);
-    }
-
     internal interface INpcLocalWalkWorld
     {
         bool TryPoint(Vector3 requested, out Vector3 point, out string reason);

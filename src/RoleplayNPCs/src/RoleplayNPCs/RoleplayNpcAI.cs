@@ -9,11 +9,10 @@ using Newtonsoft.Json;
 
 namespace RoleplayNPCs {
     public sealed partial class RoleplayNpcAI : BaseAI {
-        private bool _rainShelter;
 
         internal bool BeginDeparture(long requester, out string reason) {
             reason = "a departure is already in progress"; if (_departing || !CanDepart(out reason)) return false;
-            EnterIdle(); StopSocialGesture(); _departing = true; NpcSummoningRitual.DepartureEffect(transform.position); StartCoroutine(Depart(ZNetScene.instance, requester)); return true;
+            EnterIdle(); StopSocialGesture(); _departing = true; NpcSummoningRitual.DepartureEffect(transform.position); StartCoroutine(WaitThenDepart(ZNetScene.instance, requester)); return true;
         }
         private void AppendDryRouteGeometry(List<string> lines) {
             if (_hasDryRouteSample) NpcDryRouteInspection.Append(lines,_lastDryRoutePoint,base.transform.position,m_character); }
