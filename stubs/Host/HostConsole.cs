@@ -65,7 +65,7 @@ namespace ValheimStandIn
             if (words.Length == 0) return new List<string>();
             try
             {
-                if (!RunHostCommand(words, line.Trim())) Console.instance.TryRunCommand(line.Trim());
+                if (!RunHostCommand(words, line.Trim())) Console.instance.TryRunCommand(line);
                 Frames.Step();
             }
             catch (Exception e)

@@ -190,6 +190,7 @@ namespace ValheimStandIn
         private static void Player()
         {
             GameObject go = NetworkedPrefab("Player", "character");
+            go.GetComponent<ZNetView>().m_persistent = false;
             go.GetComponent<ZNetView>().m_type = ZDO.ObjectType.Prioritized;
             go.AddComponent<ZSyncTransform>();
             ZSyncAnimation sync = go.AddComponent<ZSyncAnimation>();

@@ -370,9 +370,12 @@ public class ZDOMan
 
     internal void Save(ZPackage pkg)
     {
+        List<ZDO> persistent = new List<ZDO>();
+        foreach (ZDO zdo in m_objectsByID.Values)
+            if (zdo.Persistent) persistent.Add(zdo);
         pkg.Write(m_nextUid);
-        pkg.Write(m_objectsByID.Count);
-        foreach (ZDO zdo in m_objectsByID.Values) zdo.Save(pkg);
+        pkg.Write(persistent.Count);
+        foreach (ZDO zdo in persistent) zdo.Save(pkg);
     }
 
     internal void Load(ZPackage pkg)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using RoleplayNPCs;
 using ValheimStandIn;
 using Xunit;
@@ -23,6 +24,11 @@ namespace RoleplayNPCs.Tests
         }
 
         internal string Run(string line) => string.Join("\n", Console.Run(line));
+
+        // The server records of the residents, loaded or not.
+        internal List<ZDO> Residents() => ZDOMan.instance.All.Where(zdo => zdo.GetPrefab() == "RP_HumanNPC".GetStableHashCode()).ToList();
+
+        internal ZDO Resident(string name) => Residents().Single(zdo => zdo.GetString("RPNPC_Name") == name);
 
         public void Dispose()
         {
