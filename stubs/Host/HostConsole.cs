@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -238,8 +239,11 @@ namespace ValheimStandIn
             GameObject go = LookedAt();
             if (go == null) return "nothing";
             Hoverable hover = go.GetComponentInParent<Hoverable>();
-            return Utils.GetPrefabName(go.transform.root.gameObject) + (hover == null ? "" : " - " + Localization.instance.Localize(hover.GetHoverText()).Replace("\n", " / "));
+            return Utils.GetPrefabName(go.transform.root.gameObject) + (hover == null ? "" : " - " + Plain(hover.GetHoverText()));
         }
+
+        // Shown text as the screen reads: localized, without rich-text tags.
+        private static string Plain(string text) => Regex.Replace(Localization.instance.Localize(text), "<[^>]*>", "").Replace("\n", " / ");
 
         private static string NameOf(GameObject go)
         {

@@ -107,6 +107,7 @@ namespace ValheimStandIn
             GameObject ward = Piece("guard_stone", new Vector3(0.5f, 1.5f, 0.5f), "piece");
             ward.AddComponent<PrivateArea>().m_radius = 32f;
 
+            Localization.s_baseWords["KEY_Use"] = "E";
             StatusEffect rested = ScriptableObject.CreateInstance<StatusEffect>();
             rested.name = "Rested";
             rested.m_name = "$se_rested";

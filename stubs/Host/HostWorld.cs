@@ -33,9 +33,9 @@ namespace ValheimStandIn
             Directory.CreateDirectory(world.Folder);
             HostLog.Lines.Clear();
             Paths.ConfigPath = Path.Combine(world.Folder, "BepInEx", "config");
+            HostContent.Build();
             world.LoadPlugins(plugins);
             Localization.instance.SetupLanguage(Localization.instance.GetSelectedLanguage());
-            HostContent.Build();
             world.GameMain = new GameObject("_GameMain");
             world.GameMain.SetActive(false);
             ObjectDB db = world.GameMain.AddComponent<ObjectDB>();

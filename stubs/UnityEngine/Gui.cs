@@ -4,12 +4,12 @@ using ValheimStandIn;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter }
+    public enum FontStyle { Normal, Bold }
     public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None }
 
     public static class Screen
     {
@@ -66,7 +66,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) => m_pixels[Index(x, y)] = color;
-        public Color GetPixel(int x, int y) => m_pixels[Index(x, y)];
 
         public void SetPixels(Color[] colors)
         {
@@ -183,7 +182,6 @@ namespace UnityEngine
 
     public class GUIContent
     {
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
 
         public string text { get; set; }

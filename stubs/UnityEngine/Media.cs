@@ -79,7 +79,6 @@ namespace UnityEngine
     public struct AnimatorClipInfo
     {
         private readonly AnimationClip m_clip;
-        internal AnimatorClipInfo(AnimationClip clip) { m_clip = clip; }
         public AnimationClip clip => m_clip;
     }
 
@@ -117,15 +116,12 @@ namespace UnityEngine
             if (!list.Exists(p => p.name == name)) list.Add(new AnimatorControllerParameter { name = name, type = type });
         }
 
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) => m_bools[id] = value;
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => m_bools.TryGetValue(id, out bool value) && value;
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
         public void SetInteger(int id, int value) => m_ints[id] = value;
         public int GetInteger(string name) => GetInteger(StringToHash(name));
         public int GetInteger(int id) => m_ints.TryGetValue(id, out int value) ? value : 0;
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public void SetFloat(int id, float value) => m_floats[id] = value;
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => m_floats.TryGetValue(id, out float value) ? value : 0f;
@@ -168,11 +164,6 @@ namespace UnityEngine
             if (lengthSamples <= 0 || channels <= 0 || frequency <= 0) throw new ArgumentException("Length, channels and frequency of a created clip must be larger than 0");
             return new AudioClip { name = name, m_samples = lengthSamples, m_channels = channels, m_frequency = frequency, m_stream = stream, m_data = new float[(long)lengthSamples * channels] };
         }
-
-        public int samples => m_samples;
-        public int channels => m_channels;
-        public int frequency => m_frequency;
-        public float length => (float)m_samples / m_frequency;
 
         // As Unity: the data are written from offsetSamples on and wrap around at the end of the clip.
         public bool SetData(float[] data, int offsetSamples)

@@ -8,10 +8,9 @@ using ValheimStandIn;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
@@ -24,7 +23,6 @@ namespace UnityEngine
         internal bool m_destroyed;
 
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => m_instanceId;
 
@@ -47,7 +45,6 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Lifecycle.Instantiate(original, null, false, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object =>
             (T)Lifecycle.Instantiate(original, parent, instantiateInWorldSpace, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
@@ -58,8 +55,6 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
             Lifecycle.FindAll<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
-        public static T[] FindObjectsOfType<T>() where T : Object => Lifecycle.FindAll<T>(false).ToArray();
-        public static T FindObjectOfType<T>() where T : Object { List<T> all = Lifecycle.FindAll<T>(false); return all.Count > 0 ? all[0] : null; }
 
         internal Object CloneShallow()
         {
@@ -75,8 +70,6 @@ namespace UnityEngine
         private readonly Transform m_transform;
         internal bool m_activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -88,12 +81,9 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => !m_destroyed && m_activeSelf && (m_transform.parent == null || m_transform.parent.gameObject.activeInHierarchy);
-        public bool CompareTag(string value) => tag == value;
 
         public void SetActive(bool value)
         {
@@ -118,12 +108,6 @@ namespace UnityEngine
         {
             foreach (Component c in m_components) if (c is T t && !c.m_destroyed) return t;
             return default;
-        }
-
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in m_components) if (type.IsInstanceOfType(c) && !c.m_destroyed) return c;
-            return null;
         }
 
         public T[] GetComponents<T>()
@@ -185,12 +169,6 @@ namespace UnityEngine
             }
             return go;
         }
-
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject go in Lifecycle.AllObjects()) if (go.name == name && go.activeInHierarchy) return go;
-            return null;
-        }
     }
 
     public class Component : Object
@@ -200,18 +178,14 @@ namespace UnityEngine
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.transform;
         public override string name { get => m_gameObject != null ? m_gameObject.name : base.name; set { if (m_gameObject != null) m_gameObject.name = value; else base.name = value; } }
-        public string tag => m_gameObject.tag;
-        public bool CompareTag(string value) => m_gameObject.tag == value;
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -265,9 +239,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { m_seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -283,13 +254,6 @@ namespace UnityEngine
         public override bool keepWaiting => Time.realtimeSinceStartup < m_until;
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_predicate;
-        public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => !m_predicate();
-    }
-
     // Game time, advanced by ValheimStandIn.Frames one frame at a time.
     public static class Time
     {
@@ -298,10 +262,7 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime { get; internal set; }
         public static float unscaledTime => time;
-        public static float unscaledDeltaTime => deltaTime;
         public static float realtimeSinceStartup => time;
-        public static double timeAsDouble => time;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
     }
 }

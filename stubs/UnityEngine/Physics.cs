@@ -18,8 +18,6 @@ namespace UnityEngine
 
         private int m_Mask;
 
-        public int value { get => m_Mask; set => m_Mask = value; }
-
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
@@ -227,8 +225,6 @@ namespace UnityEngine
             if (ignore) s_ignoredPairs.Add(pair);
             else s_ignoredPairs.Remove(pair);
         }
-
-        internal static bool GetIgnoreCollision(Collider collider1, Collider collider2) => s_ignoredPairs.Contains(Pair(collider1, collider2));
 
         public static void SyncTransforms() { }
 

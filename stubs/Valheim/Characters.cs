@@ -22,8 +22,8 @@ public class Attack
 
 public class Character : MonoBehaviour, Hoverable
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned }
-    public enum GroundTiltType { None, Pitch, Full, PitchRaycast, FullRaycast }
+    public enum Faction { Players }
+    public enum GroundTiltType { None }
 
     private static readonly List<Character> s_characters = new List<Character>();
     private static readonly int s_health = "health".GetStableHashCode();
@@ -87,8 +87,6 @@ public class Character : MonoBehaviour, Hoverable
     }
 
     protected virtual void OnDestroy() => s_characters.Remove(this);
-
-    internal static List<Character> GetAllCharacters() => s_characters;
 
     private void FixedUpdate() => StepFixed();
 

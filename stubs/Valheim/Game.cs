@@ -64,12 +64,6 @@ public class Localization
         }
     }
 
-    internal static void SetLanguage(string language)
-    {
-        s_selectedLanguage = language;
-        m_instance?.SetupLanguage(language);
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SetupLanguage(string language)
     {
@@ -158,8 +152,6 @@ public class EnvMan : MonoBehaviour
 
     internal void SetForceEnvironment(string name, bool wet) =>
         m_currentEnv = new EnvSetup { m_name = string.IsNullOrEmpty(name) ? "Clear" : name, m_isWet = wet };
-
-    internal void SetWindIntensity(float intensity) => m_windIntensity = Mathf.Clamp01(intensity);
 }
 
 [Serializable]
@@ -311,7 +303,7 @@ public class MusicMan : MonoBehaviour
 
 public static class Utils
 {
-    public enum IterativeSearchType { DepthFirst, BreadthFirst }
+    public enum IterativeSearchType { DepthFirst }
 
     public static float DistanceXZ(Vector3 v0, Vector3 v1)
     {

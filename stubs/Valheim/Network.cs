@@ -85,7 +85,6 @@ public struct ZDOID : IEquatable<ZDOID>
 
 public class ZDOConnection
 {
-    public ZDOID m_target = ZDOID.None;
 }
 
 public static class ZDOVars
@@ -100,23 +99,20 @@ public static class ZDOVars
     public static readonly int s_value = "value".GetStableHashCode();
     public static readonly int s_spawnTime = "spawntime".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
-    public static readonly int s_playerName = "playerName".GetStableHashCode();
     public static readonly int s_modelIndex = "ModelIndex".GetStableHashCode();
     public static readonly int s_chestItem = "ChestItem".GetStableHashCode();
     public static readonly int s_legItem = "LegItem".GetStableHashCode();
     public static readonly int s_helmetItem = "HelmetItem".GetStableHashCode();
-    public static readonly int s_shoulderItem = "ShoulderItem".GetStableHashCode();
     public static readonly int s_rightItem = "RightItem".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_quality = "quality".GetStableHashCode();
     public static readonly int s_worldLevel = "worldLevel".GetStableHashCode();
-    public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_item = "item".GetStableHashCode();
 }
 
 public class ZDO
 {
-    public enum ObjectType { Default, Prioritized, Solid, Terrain }
+    public enum ObjectType { Default, Prioritized }
 
     public ZDOID m_uid;
     private int m_prefab;
@@ -145,7 +141,6 @@ public class ZDO
     public void SetType(ObjectType type) => Type = type;
     public void SetDistant(bool distant) => m_distant = distant;
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -170,14 +165,7 @@ public class ZDO
     public void Set(int hash, long value) { m_longs[hash] = value; Changed(); }
     public void Set(int hash, string value) { m_strings[hash] = value; Changed(); }
     public void Set(int hash, byte[] value) { m_bytes[hash] = value; Changed(); }
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
 
     public void Set(string name, ZDOID id)
     {
@@ -187,20 +175,15 @@ public class ZDO
 
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vectors.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quaternions.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_bytes.TryGetValue(hash, out byte[] v) ? v : defaultValue;
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
-    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
 
     public ZDOID GetZDOID(string name) =>
         new ZDOID(GetLong((name + "_u").GetStableHashCode()), (uint)GetLong((name + "_i").GetStableHashCode()));
@@ -409,12 +392,7 @@ public class ZPackage
         m_stream.Position = 0;
     }
 
-    public ZPackage(string base64) : this(Convert.FromBase64String(base64)) { }
-
     public void Write(bool value) => m_writer.Write(value);
-    public void Write(byte value) => m_writer.Write(value);
-    public void Write(short value) => m_writer.Write(value);
-    public void Write(ushort value) => m_writer.Write(value);
     public void Write(int value) => m_writer.Write(value);
     public void Write(uint value) => m_writer.Write(value);
     public void Write(long value) => m_writer.Write(value);
@@ -434,9 +412,6 @@ public class ZPackage
     }
 
     public bool ReadBool() => m_reader.ReadBoolean();
-    public byte ReadByte() => m_reader.ReadByte();
-    public short ReadShort() => m_reader.ReadInt16();
-    public ushort ReadUShort() => m_reader.ReadUInt16();
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
@@ -456,9 +431,7 @@ public class ZPackage
         return m_stream.ToArray();
     }
 
-    public string GetBase64() => Convert.ToBase64String(GetArray());
     public int Size() => (int)m_stream.Length;
-    public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
 
     // The RPC argument types the game serialises, written and read by their declared type.
@@ -561,11 +534,9 @@ public class ZRoutedRpc
 
     internal void Shutdown() { if (s_instance == this) s_instance = null; }
 
-    public void Register(string name, Action<long> f) => Add(name, f);
     public void Register<T>(string name, Action<long, T> f) => Add(name, f);
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f);
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f);
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Add(name, f);
 
     private void Add(string name, Delegate f) => m_functions.Add(name.GetStableHashCode(), new RpcMethod(f));
 
@@ -596,7 +567,6 @@ public interface ISocket
 public class ZRpc
 {
     private readonly ISocket m_socket;
-    internal ZRpc(ISocket socket) { m_socket = socket; }
     public ISocket GetSocket() => m_socket;
 }
 
@@ -761,7 +731,6 @@ public class ZNetView : MonoBehaviour
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RpcMethod(f);
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void InvokeRPC(string method, params object[] parameters)

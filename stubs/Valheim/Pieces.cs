@@ -24,7 +24,7 @@ public class Ship : MonoBehaviour { }
 
 public class Piece : StaticTarget
 {
-    public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4 }
+    public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3 }
 
     [Serializable]
     public class Requirement
@@ -192,13 +192,6 @@ public class ItemStand : MonoBehaviour
     public void RPC_DestroyAttachment(long sender)
     {
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner() && HaveAttachment()) m_nview.GetZDO().Set(ZDOVars.s_item, "");
-    }
-
-    internal bool AttachItem(string prefabName)
-    {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || HaveAttachment()) return false;
-        m_nview.GetZDO().Set(ZDOVars.s_item, prefabName);
-        return true;
     }
 }
 

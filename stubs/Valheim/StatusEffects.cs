@@ -17,8 +17,6 @@ public class StatusEffect : ScriptableObject
 
     internal void ResetTime() => m_time = 0f;
 
-    internal float GetRemainingTime() => m_ttl - m_time;
-
     internal StatusEffect Clone()
     {
         StatusEffect copy = Instantiate(this);

@@ -54,12 +54,6 @@ public class ZoneSystem : MonoBehaviour
         return all;
     }
 
-    internal void UnloadZonesFar(Vector3 point, int radius)
-    {
-        Vector2i center = GetZone(point);
-        m_loadedZones.RemoveWhere(z => Mathf.Abs(z.x - center.x) > radius || Mathf.Abs(z.y - center.y) > radius);
-    }
-
     // Global keys are kept lower-case, as "name" or "name value"; a key of the same name is replaced.
     public bool GetGlobalKey(string name)
     {

@@ -130,14 +130,6 @@ public class StoreGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SellItem() { }
 
-    internal Trader Trader => m_trader;
-
-    internal void PressBuy() => BuySelectedItem();
-
-    internal void PressSell() => SellItem();
-
-    internal void ClickItem(int index) => SelectItem(index, true);
-
     // The open store as text: the trader, then each listed item with stack and price; the selected one is marked.
     internal List<string> Describe()
     {

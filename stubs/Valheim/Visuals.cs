@@ -59,15 +59,11 @@ public class VisEquipment : MonoBehaviour
         OwnedZdo()?.Set(s_hairColor, color);
     }
 
-    public void SetHairItem(string name) => SetHairItem(Hash(name));
-
     public void SetHairItem(int hash)
     {
         m_hairItem = hash;
         Publish(s_hairItem, hash);
     }
-
-    public void SetBeardItem(string name) => SetBeardItem(Hash(name));
 
     public void SetBeardItem(int hash)
     {
