@@ -102,6 +102,8 @@ namespace ValheimStandIn
             Smelter("charcoal_kiln", null, ("Wood", "Coal"));
             GameObject stand = Piece("itemstandh", new Vector3(0.6f, 0.3f, 0.6f), "piece");
             stand.AddComponent<ItemStand>().m_orientationType = ItemStand.Orientation.Horizontal;
+            GameObject feast = Piece("FeastMeadows", new Vector3(1.2f, 0.4f, 1.2f), "piece");
+            feast.AddComponent<Feast>().m_foodItem = ItemPrefab("DeerStew");
             GameObject door = Piece("wood_door", new Vector3(1.2f, 2f, 0.2f), "piece");
             door.AddComponent<Door>();
             GameObject ward = Piece("guard_stone", new Vector3(0.5f, 1.5f, 0.5f), "piece");

@@ -385,6 +385,14 @@ public class Player : Humanoid
         if (ReferenceEquals(m_localPlayer, this)) m_localPlayer = null;
     }
 
+    // As the game: the local player's hotbar keys use the items in the inventory's first row.
+    private void Update()
+    {
+        if (m_localPlayer != this || !TakeInput()) return;
+        for (int index = 1; index <= 8; index++)
+            if (ZInput.GetButtonDown("Hotbar" + index)) UseHotbarItem(index);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
