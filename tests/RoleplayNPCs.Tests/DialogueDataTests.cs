@@ -15,7 +15,7 @@ namespace RoleplayNPCs.Tests
         public void ReloadAppliesValidOverrideAndKeepsPreviousTextOnInvalidOne()
         {
             using Session session = new Session();
-            string folder = Path.Combine(session.World.Folder, "BepInEx", "config", "RoleplayNPCs");
+            string folder = Path.Combine(session.ConfigFolder, "RoleplayNPCs");
             string overrides = Path.Combine(folder, "dialogue.overrides.json");
             string key = Content<string>("Key", "line.828d47da1239b1f3");
             Assert.Equal("Mmm... let me sleep.", English(key));

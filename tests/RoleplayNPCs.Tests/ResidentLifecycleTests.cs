@@ -37,8 +37,7 @@ namespace RoleplayNPCs.Tests
         public void ListShowsLoadedResidentsAndServerRecordsOfUnloadedOnes()
         {
             using Session session = new Session();
-            session.Run("rpnpc_spawn female Astrid");
-            session.Run("wait 5");
+            session.Summon("female", "Astrid");
             Assert.Matches(@"Astrid id=\w{32} target=id:\w{8} pos=0\.0,0\.0,2\.0 homeRadius=10\.0", session.Run("rpnpc_list"));
             session.Run("goto 1000 0");
             string list = session.Run("rpnpc_list");
@@ -51,10 +50,8 @@ namespace RoleplayNPCs.Tests
         {
             using Session session = new Session();
             Assert.Contains("Look directly at a RoleplayNPC within 12m.", session.Run("rpnpc_remove"));
-            session.Run("rpnpc_spawn female Astrid");
-            session.Run("wait 5");
-            session.Run("rpnpc_spawn male Bjorn");
-            session.Run("wait 5");
+            session.Summon("female", "Astrid");
+            session.Summon("male", "Bjorn");
             ZDO bjorn = session.Resident("Bjorn");
             string bjornId = bjorn.GetString("RPNPC_UniqueId");
             ZDOID wardrobe = Wardrobe(bjorn).m_uid;
@@ -63,7 +60,7 @@ namespace RoleplayNPCs.Tests
             Assert.Null(ZDOMan.instance.GetZDO(bjorn.m_uid));
             Assert.Null(ZDOMan.instance.GetZDO(wardrobe));
             session.Run("save");
-            Assert.DoesNotContain(bjornId, File.ReadAllText(Path.Combine(session.World.Folder, "BepInEx", "config", "RoleplayNPCs", "archives", "424242.json")));
+            Assert.DoesNotContain(bjornId, File.ReadAllText(Path.Combine(session.ConfigFolder, "RoleplayNPCs", "archives", "424242.json")));
 
             string astridId = session.Resident("Astrid").GetString("RPNPC_UniqueId");
             session.Run("goto 1000 0");
@@ -77,8 +74,7 @@ namespace RoleplayNPCs.Tests
         public void RescueBringsAResidentBesideTheAdminOnlyFromWithin30Metres()
         {
             using Session session = new Session();
-            session.Run("rpnpc_spawn female Astrid");
-            session.Run("wait 5");
+            session.Summon("female", "Astrid");
             session.Run("rpnpc_autonomy off Astrid");
             session.Run("goto 20 0");
             Assert.Contains("Moved 'Astrid' to safe floor", session.Run("rpnpc_rescue Astrid"));
@@ -100,8 +96,7 @@ namespace RoleplayNPCs.Tests
             Assert.Equal("Astrid", session.Residents().Single().GetString("RPNPC_Name"));
             Assert.NotNull(Wardrobe(session.Resident("Astrid")));
 
-            string config = Path.Combine(session.World.Folder, "BepInEx", "config", "com.roleplaynpcs.valheim.cfg");
-            File.WriteAllText(config, File.ReadAllText(config).Replace("AutoRestoreMissingResidents = true", "AutoRestoreMissingResidents = false"));
+            File.WriteAllText(session.ConfigFile, File.ReadAllText(session.ConfigFile).Replace("AutoRestoreMissingResidents = true", "AutoRestoreMissingResidents = false"));
             session.Run("rpnpc_reload");
             Assert.Contains("restored 0 missing resident(s)", session.Run("load early"));
             Assert.Empty(session.Residents());

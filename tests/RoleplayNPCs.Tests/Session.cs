@@ -25,6 +25,13 @@ namespace RoleplayNPCs.Tests
 
         internal string Run(string line) => string.Join("\n", Console.Run(line));
 
+        internal string ConfigFolder => Path.Combine(World.Folder, "BepInEx", "config");
+
+        internal string ConfigFile => Path.Combine(ConfigFolder, "com.roleplaynpcs.valheim.cfg");
+
+        // Calls a resident through the veil and lets the arrival finish.
+        internal string Summon(string sex, string name) => Run("rpnpc_spawn " + sex + " " + name) + "\n" + Run("wait 5");
+
         // The server records of the residents, loaded or not.
         internal List<ZDO> Residents() => ZDOMan.instance.All.Where(zdo => zdo.GetPrefab() == "RP_HumanNPC".GetStableHashCode()).ToList();
 

@@ -13,7 +13,7 @@ namespace RoleplayNPCs.Tests
         public void PluginAwakeBindsConfigPatchesHostRegistersCommandsAndContent()
         {
             using Session session = new Session();
-            string config = File.ReadAllText(ConfigFile(session));
+            string config = File.ReadAllText(session.ConfigFile);
             Assert.Contains("[Movement]", config);
             Assert.Contains("WalkSpeed = 1.6", config);
             Assert.Contains("HarlotFee = 25", config);
@@ -50,18 +50,15 @@ namespace RoleplayNPCs.Tests
         public void ReloadRereadsTheConfigAndLogWritesIt()
         {
             using Session session = new Session();
-            session.Run("rpnpc_spawn female Astrid");
-            session.Run("wait 5");
-            File.WriteAllText(ConfigFile(session), File.ReadAllText(ConfigFile(session)).Replace("WalkSpeed = 1.6", "WalkSpeed = 9"));
+            session.Summon("female", "Astrid");
+            File.WriteAllText(session.ConfigFile, File.ReadAllText(session.ConfigFile).Replace("WalkSpeed = 1.6", "WalkSpeed = 9"));
             Assert.Contains("Reloaded RoleplayNPCs configuration", session.Run("rpnpc_reload"));
             Assert.Equal(4f, Object.FindObjectsByType<RoleplayNpcAI>(FindObjectsSortMode.None).Single().GetComponent<Humanoid>().m_walkSpeed);
 
             Assert.Contains("RoleplayNPCs detailed logging: ON", session.Run("rpnpc_log on"));
-            Assert.Contains("DebugLogging = true", File.ReadAllText(ConfigFile(session)));
+            Assert.Contains("DebugLogging = true", File.ReadAllText(session.ConfigFile));
             Assert.Contains("Usage: rpnpc_log [on|off]", session.Run("rpnpc_log maybe"));
         }
-
-        private static string ConfigFile(Session session) => Path.Combine(session.World.Folder, "BepInEx", "config", "com.roleplaynpcs.valheim.cfg");
 
         private static bool Patched(System.Type type, string method, params System.Type[] arguments)
         {
