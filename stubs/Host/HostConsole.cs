@@ -32,28 +32,26 @@ namespace ValheimStandIn
 
         private readonly HostWorld _world;
         private readonly List<string> _output = new List<string>();
-        private readonly Action<string> _onLog;
-        private readonly Action<string> _onConsole;
+        private readonly Action<string> _onLine;
         private readonly Action<MessageHud.MessageType, string> _onMessage;
         private readonly Action<Chat.NpcText> _onSpeech;
 
         internal HostConsole(HostWorld world)
         {
             _world = world;
-            _onLog = line => _output.Add(line);
-            _onConsole = line => _output.Add(line);
+            _onLine = line => _output.Add(line);
             _onMessage = (type, text) => _output.Add("[" + type + "] " + text);
             _onSpeech = bubble => _output.Add("[Speech] " + NameOf(bubble.m_go) + ": " + bubble.m_text);
-            HostLog.Written += _onLog;
-            Terminal.LineAdded += _onConsole;
+            HostLog.Written += _onLine;
+            Terminal.LineAdded += _onLine;
             MessageHud.MessageShown += _onMessage;
             Chat.NpcTextAdded += _onSpeech;
         }
 
         public void Dispose()
         {
-            HostLog.Written -= _onLog;
-            Terminal.LineAdded -= _onConsole;
+            HostLog.Written -= _onLine;
+            Terminal.LineAdded -= _onLine;
             MessageHud.MessageShown -= _onMessage;
             Chat.NpcTextAdded -= _onSpeech;
         }

@@ -8,7 +8,6 @@ using ValheimStandIn;
 public abstract class Terminal : MonoBehaviour
 {
     public delegate void ConsoleEvent(ConsoleEventArgs args);
-    public delegate object ConsoleEventFailable(ConsoleEventArgs args);
     public delegate List<string> ConsoleOptionsFetcher();
 
     public static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
@@ -47,52 +46,26 @@ public abstract class Terminal : MonoBehaviour
     public class ConsoleCommand
     {
         public string Command;
-        public string Description;
         public bool IsCheat;
-        public bool IsNetwork;
         public bool OnlyServer;
-        public bool IsSecret;
-        public bool AllowInDevBuild;
-        public bool RemoteCommand;
         public bool OnlyAdmin;
-        private ConsoleEvent m_action;
-        private ConsoleEventFailable m_actionFailable;
+        private readonly ConsoleEvent m_action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false, bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, ConsoleOptionsFetcher optionsFetcher = null, bool alwaysRefreshTabOptions = false, bool remoteCommand = false, bool onlyAdmin = false)
         {
             m_action = action;
-            Init(command, description, isCheat, isNetwork, onlyServer, isSecret, allowInDevBuild, remoteCommand, onlyAdmin);
+            Command = command.ToLowerInvariant();
+            IsCheat = isCheat;
+            OnlyServer = onlyServer;
+            OnlyAdmin = onlyAdmin;
+            commands[Command] = this;
         }
 
         // The thirteen-argument shape src/gameplay/NpcConsoleCommands.cs calls: one more bool before optionsFetcher.
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat, bool isNetwork, bool onlyServer, bool isSecret, bool allowInDevBuild, bool extra, ConsoleOptionsFetcher optionsFetcher, bool alwaysRefreshTabOptions, bool remoteCommand, bool onlyAdmin)
             : this(command, description, action, isCheat, isNetwork, onlyServer, isSecret, allowInDevBuild, optionsFetcher, alwaysRefreshTabOptions, remoteCommand, onlyAdmin) { }
 
-        private void Init(string command, string description, bool isCheat, bool isNetwork, bool onlyServer, bool isSecret, bool allowInDevBuild, bool remoteCommand, bool onlyAdmin)
-        {
-            Command = command.ToLowerInvariant();
-            Description = description;
-            IsCheat = isCheat;
-            IsNetwork = isNetwork;
-            OnlyServer = onlyServer;
-            IsSecret = isSecret;
-            AllowInDevBuild = allowInDevBuild;
-            RemoteCommand = remoteCommand;
-            OnlyAdmin = onlyAdmin;
-            commands[Command] = this;
-        }
-
-        public object RunAction(ConsoleEventArgs args)
-        {
-            if (m_action != null)
-            {
-                m_action(args);
-                return true;
-            }
-            object result = m_actionFailable?.Invoke(args);
-            if (result is string error) args.Context?.AddString(Command + ": " + error);
-            return result;
-        }
+        public void RunAction(ConsoleEventArgs args) => m_action(args);
 
         internal bool IsValid(bool skipAllowedCheck)
         {
