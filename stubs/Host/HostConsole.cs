@@ -15,6 +15,7 @@ namespace ValheimStandIn
         internal const string Help =
             "Host commands (anything else goes to the game console, as the F5 console does):\n" +
             "  spawn <prefab> [count]     place a vanilla piece or item 2 m in front of you\n" +
+            "  place <item> [count]       put an item down 2 m in front of you as a placed piece (build mode)\n" +
             "  give <item> [count]        put items into your inventory\n" +
             "  goto <x> <z> | pos         move to a point on the ground | print where you are\n" +
             "  look <name|prefab>         face a resident (by name) or the nearest object of a prefab\n" +
@@ -83,7 +84,8 @@ namespace ValheimStandIn
                     _output.AddRange(Help.Split('\n'));
                     return true;
                 case "spawn":
-                    if (words.Length < 2) return Say("Usage: spawn <prefab> [count]");
+                case "place":
+                    if (words.Length < 2) return Say("Usage: " + words[0] + " <prefab> [count]");
                     int count = words.Length > 2 ? int.Parse(words[2], CultureInfo.InvariantCulture) : 1;
                     Vector3 forward = player.transform.forward;
                     Vector3 side = Vector3.Cross(Vector3.up, forward);
@@ -92,6 +94,12 @@ namespace ValheimStandIn
                         Vector3 point = player.transform.position + forward * 2f + side * (1.5f * (i - (count - 1) / 2f));
                         GameObject spawned = _world.Spawn(words[1], point, Quaternion.LookRotation(-forward));
                         if (spawned == null) return Say("Unknown prefab '" + words[1] + "'.");
+                        if (words[0] == "place")
+                        {
+                            // Build mode puts an item down as a piece (Player.PlacePiece calls ItemDrop.MakePiece).
+                            if (spawned.GetComponent<ItemDrop>() == null) { Object.Destroy(spawned); return Say("'" + words[1] + "' is not an item."); }
+                            spawned.GetComponent<ItemDrop>().MakePiece(true);
+                        }
                         Say("Spawned " + words[1] + " at " + Describe(spawned.transform.position));
                     }
                     return true;
@@ -217,20 +225,7 @@ namespace ValheimStandIn
             return true;
         }
 
-        private GameObject LookedAt()
-        {
-            Transform eye = GameCamera.instance.transform;
-            foreach (RaycastHit hit in SortedHits(eye))
-                if (!hit.collider.transform.IsChildOf(_world.Player.transform)) return hit.collider.gameObject;
-            return null;
-        }
-
-        private static RaycastHit[] SortedHits(Transform eye)
-        {
-            RaycastHit[] hits = Physics.RaycastAll(eye.position, eye.forward, 50f, ~LayerMask.GetMask("terrain"), QueryTriggerInteraction.Ignore);
-            Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
-            return hits;
-        }
+        private GameObject LookedAt() => _world.Player.GetHoverObject();
 
         private string HoverText()
         {

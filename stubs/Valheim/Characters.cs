@@ -341,18 +341,24 @@ public class Humanoid : Character
         visEq.SetShoulderItem(PrefabName(m_shoulderItem), 0);
     }
 
-    // Vanilla: equipable items toggle their equipped state, consumables are eaten.
+    // Vanilla: an item used on the hovered object goes to it first (e.g. hung on an item stand); otherwise equipable
+    // items toggle their equipped state and consumables are eaten.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
         if (inventory == null) inventory = m_inventory;
         if (item == null || inventory == null || !inventory.ContainsItem(item)) return;
+        GameObject hover = fromInventoryGui ? null : GetHoverObject();
+        Interactable target = hover != null && hover.GetComponentInParent<Hoverable>() != null ? hover.GetComponentInParent<Interactable>() : null;
+        if (target != null && target.UseItem(this, item)) return;
         if (IsItemEquiped(item)) UnequipItem(item);
         else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) ConsumeItem(inventory, item);
         else EquipItem(item);
     }
 
     internal virtual bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item) => false;
+
+    public virtual GameObject GetHoverObject() => null;
 }
 
 public class Player : Humanoid
@@ -445,6 +451,18 @@ public class Player : Humanoid
     public Transform GetAttachPoint() => m_attachPoint;
 
     public List<Food> GetFoods() => m_foods;
+
+    // What the local player's view meets first along the camera ray, not counting the player's own body.
+    public override GameObject GetHoverObject()
+    {
+        if (this != m_localPlayer || GameCamera.instance == null) return null;
+        Transform eye = GameCamera.instance.transform;
+        RaycastHit[] hits = Physics.RaycastAll(eye.position, eye.forward, 50f, ~LayerMask.GetMask("terrain"), QueryTriggerInteraction.Ignore);
+        Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
+        foreach (RaycastHit hit in hits)
+            if (!hit.collider.transform.IsChildOf(transform)) return hit.collider.gameObject;
+        return null;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null) =>

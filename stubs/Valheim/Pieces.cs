@@ -166,7 +166,7 @@ public class Container : MonoBehaviour
     private void RPC_RequestTakeAll(long uid, long playerID) { }
 }
 
-public class ItemStand : MonoBehaviour
+public class ItemStand : MonoBehaviour, Hoverable, Interactable
 {
     public enum Orientation { Vertical, Horizontal }
 
@@ -188,6 +188,21 @@ public class ItemStand : MonoBehaviour
     public string GetAttachedItem() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_item, "") : "";
 
     public bool HaveAttachment() => GetAttachedItem() != "";
+
+    public string GetHoverText() => HaveAttachment() ? "Item stand (" + GetAttachedItem() + ")" : "Item stand\n[1-8] Hang";
+
+    public string GetHoverName() => "Item stand";
+
+    public bool Interact(Humanoid user, bool hold, bool alt) => false;
+
+    // Vanilla: an item used on an empty stand is hung on it, one taken from the user's inventory.
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (HaveAttachment() || item.m_dropPrefab == null || m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return false;
+        m_nview.GetZDO().Set(ZDOVars.s_item, item.m_dropPrefab.name);
+        user.GetInventory().RemoveItem(item, 1);
+        return true;
+    }
 
     public void RPC_DestroyAttachment(long sender)
     {
