@@ -39,14 +39,14 @@ namespace RoleplayNPCs.Tests
         private static float DistanceXZ(Vector3 a, float x, float z) => new Vector2(a.x - x, a.z - z).magnitude;
 
         // Lets time pass in steps of five seconds; each step records what the resident is doing and where.
-        private static List<(string state, string line, Vector3 at)> Watch(Session session, int steps)
+        private static List<(string state, string line, Vector3 at, bool undressed)> Watch(Session session, int steps)
         {
-            var seen = new List<(string, string, Vector3)>();
+            var seen = new List<(string, string, Vector3, bool)>();
             for (int i = 0; i < steps; i++)
             {
                 session.Run("wait 5");
                 string line = session.Run("rpnpc_state Astrid");
-                seen.Add((Regex.Match(line, @"state=(\w+)").Groups[1].Value, line, Position(session)));
+                seen.Add((Regex.Match(line, @"state=(\w+)").Groups[1].Value, line, Position(session), session.Resident("Astrid").GetBool("RPNPC_ActivityUndressed")));
             }
             return seen;
         }
@@ -58,8 +58,8 @@ namespace RoleplayNPCs.Tests
             Home(session, "0 -3 piece_chair", "3 -3 piece_cookingstation", "7 -3 piece_bathtub");
             session.Run("goto 3 -4");
             var seen = Watch(session, 90);
-            Assert.Contains(seen, s => s.state == "Sitting" && DistanceXZ(s.at, 0f, -1f) < 0.3f);
-            Assert.Contains(seen, s => s.state == "Sitting" && DistanceXZ(s.at, 7f, -1f) < 0.3f);
+            Assert.Contains(seen, s => s.state == "Sitting" && DistanceXZ(s.at, 0f, -1f) < 0.3f && !s.undressed);
+            Assert.Contains(seen, s => s.state == "Sitting" && DistanceXZ(s.at, 7f, -1f) < 0.3f && s.undressed);
             Assert.Contains(seen, s => s.state == "AtPointOfInterest" && s.line.Contains("poi=kitchen") && DistanceXZ(s.at, 3f, -1f) < 2.5f);
             Assert.Contains(seen, s => s.state == "Conversing");
         }
