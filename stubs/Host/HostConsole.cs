@@ -184,11 +184,10 @@ namespace ValheimStandIn
             foreach (string line in MessageHud.instance.m_topLeftMessages) _output.Add("[TopLeft] " + line);
             foreach (Chat.NpcText bubble in Chat.instance.GetNpcTexts(_world.Player.transform.position))
                 _output.Add("[Speech] " + NameOf(bubble.m_go) + ": " + bubble.m_text);
-            if (StoreGui.IsVisible())
-                foreach (string line in StoreGui.instance.Describe()) _output.Add("[Store] " + line);
             if (InventoryGui.instance.CurrentContainer != null)
                 foreach (ItemDrop.ItemData data in InventoryGui.instance.CurrentContainer.GetInventory().GetAllItems())
                     _output.Add("[Container] " + data.m_dropPrefab?.name + " x" + data.m_stack);
+            _output.Add("[Inventory] " + string.Join(", ", _world.Player.GetInventory().GetAllItems().ConvertAll(data => data.m_dropPrefab?.name + " x" + data.m_stack)));
             _output.Add("[Hover] " + HoverText());
         }
 

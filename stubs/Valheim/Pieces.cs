@@ -225,11 +225,22 @@ public class Feast : MonoBehaviour
     private void RPC_OnEat(long sender) => UpdateVisual();
 }
 
-public class Bed : MonoBehaviour, Hoverable
+public class Bed : MonoBehaviour, Hoverable, Interactable
 {
     public Transform m_spawnPoint;
 
     public Vector3 GetSpawnPoint() => m_spawnPoint.position;
+
+    // Using the bed lies the user down at its spawn point, as the game does for the bed's owner (claiming, spawn point and
+    // the can-sleep checks are left out).
+    public bool Interact(Humanoid human, bool repeat, bool alt)
+    {
+        if (repeat) return false;
+        human.AttachStart(m_spawnPoint, human.gameObject, true, true, false, "attach_bed", new Vector3(0f, 0.5f, 0f));
+        return false;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => "Bed";

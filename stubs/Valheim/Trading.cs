@@ -130,18 +130,19 @@ public class StoreGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SellItem() { }
 
-    // The open store as text: the trader, then each listed item with stack and price; the selected one is marked.
-    internal List<string> Describe()
+    // The store window as the screen shows it: the trader, each listed item with stack and price (click one to select it;
+    // the selected one is marked), and the Buy and Sell buttons, which run BuySelectedItem and SellItem as the game's do.
+    private void OnGUI()
     {
-        List<string> lines = new List<string>();
-        if (!m_visible || m_trader == null) return lines;
-        lines.Add("Store: " + m_trader.m_name);
+        if (!m_visible || m_trader == null) return;
+        GUILayout.Label("Store: " + m_trader.m_name);
         for (int i = 0; i < m_itemList.Count; i++)
         {
             Trader.TradeItem item = m_itemList[i];
             string prefab = item.m_prefab == null ? "?" : item.m_prefab.gameObject.name;
-            lines.Add((item == m_selectedItem ? "> " : "  ") + i + ": " + prefab + " x" + item.m_stack + " - " + item.m_price + " coins");
+            if (GUILayout.Button((item == m_selectedItem ? "> " : "") + prefab + " x" + item.m_stack + " - " + item.m_price + " coins")) SelectItem(i, false);
         }
-        return lines;
+        if (GUILayout.Button("Buy")) BuySelectedItem();
+        if (GUILayout.Button("Sell")) SellItem();
     }
 }
