@@ -132,7 +132,7 @@ namespace RoleplayNPCs.Tests
             Vector3 first = session.Resident("Bjorn").GetPosition();
             Run(session, "goto -3 10", "spawn piece_chair", "goto 0 9", "wait 3");
             Assert.Contains("I will see if another seat is free.", Choose(session, "Bjorn", "4"));
-            session.Run("wait 15");
+            session.Run("wait 10");
             Assert.True(Vector3.Distance(first, session.Resident("Bjorn").GetPosition()) > 2f);
             Assert.Contains("state=Sitting", session.Run("rpnpc_state Bjorn"));
         }
@@ -142,7 +142,7 @@ namespace RoleplayNPCs.Tests
         {
             using Session session = new Session();
             session.Summon("female", "Astrid");
-            Run(session, "goto 4 0", "spawn bed", "rpnpc_setnearestbed Astrid", "goto 0 -6", "rpnpc_sethours_sleep 22:00 06:00 Astrid", "tod 22:30", "wait 20");
+            Run(session, "goto 4 0", "spawn bed", "rpnpc_setnearestbed Astrid", "goto 0 -6", "rpnpc_sethours_sleep 22:00 06:00 Astrid", "tod 22:30", "wait 10");
             Assert.Contains("This bed is occupied by a resident.", session.Run("use bed"));
             Assert.False(session.World.Player.IsAttached());
         }
