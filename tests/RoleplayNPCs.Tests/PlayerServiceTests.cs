@@ -36,7 +36,7 @@ namespace RoleplayNPCs.Tests
         // A merchant at its counter whose store the player opened from the wheel; returns what the screen shows.
         private static string OpenShop(Session session, string profession, params string[] setup)
         {
-            AtWork(session, "female", "Astrid", profession, 10, setup);
+            AtWork(session, "female", "Astrid", profession, 20, setup);
             Choose(session, "Astrid", "3");
             session.Run("wait 0.5"); // a closed wheel holds the input for a moment
             return session.Run("screen");
