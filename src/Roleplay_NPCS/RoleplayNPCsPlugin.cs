@@ -199,7 +199,7 @@ internal static class NpcAdminProtocol
         Terminal.ConsoleEvent action;
         string name = line.Split(' ')[0];
         if (!Actions.TryGetValue(name, out action)) return;
-        var args = new Terminal.ConsoleEventArgs(line, null, null);
+        var args = new Terminal.ConsoleEventArgs(line, Console.instance, null);
         if (!ForwardToServer(args)) action(args);
     }
 

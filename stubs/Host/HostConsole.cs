@@ -28,6 +28,13 @@ namespace ValheimStandIn
             "  event <name> | stopevent   start a raid here | stop it\n" +
             "  save [name] | load [name]  save the world (and a named copy) | reload the world from a save\n" +
             "  screen                     print what the screen shows\n" +
+            "  inventory                  open the inventory: your items by name, and your status effects\n" +
+            "  damage [amount]            hit what you look at (10 damage by default) and print its health\n" +
+            "  enemy <a> [b]              print whether a and b (default: you) are enemies to the game's AI\n" +
+            "  skill <skill> [times]      practise a skill (Run, Jump, WoodCutting, ...) and print its level\n" +
+            "  input <key>                press a key and print what the game read on that frame\n" +
+            "  language [name]            choose the game's language (English, Russian) | print it\n" +
+            "  music                      print the music you hear\n" +
             "  help | quit";
 
         private readonly HostWorld _world;
@@ -165,6 +172,43 @@ namespace ValheimStandIn
                 case "screen":
                     Screen();
                     return true;
+                case "inventory":
+                    foreach (ItemDrop.ItemData data in player.GetInventory().GetAllItems())
+                        Say("[Item] " + Localization.instance.Localize(data.m_shared.m_name) + " x" + data.m_stack + (player.IsItemEquiped(data) ? " (equipped)" : ""));
+                    foreach (StatusEffect effect in player.GetSEMan().m_statusEffects)
+                        Say("[Effect] " + Localization.instance.Localize(effect.m_name) + ", " + Mathf.CeilToInt(effect.m_ttl - effect.m_time) + " s left");
+                    return true;
+                case "damage":
+                    Character victim = LookedAt()?.GetComponentInParent<Character>();
+                    if (victim == null) return Say("Nothing to hit there.");
+                    float health = victim.GetHealth();
+                    victim.Damage(new HitData { m_damage = words.Length > 1 ? Number(words[1]) : 10f });
+                    return Say("Hit " + NameOf(victim.gameObject) + ": health " + health.ToString("F1", CultureInfo.InvariantCulture) + " -> " + victim.GetHealth().ToString("F1", CultureInfo.InvariantCulture));
+                case "enemy":
+                    Character first = words.Length > 1 ? Find(words[1])?.GetComponent<Character>() : null;
+                    Character second = words.Length > 2 ? Find(words[2])?.GetComponent<Character>() : player;
+                    if (first == null || second == null) return Say("Usage: enemy <name|prefab> [name|prefab], both characters nearby");
+                    return Say(NameOf(first.gameObject) + " and " + NameOf(second.gameObject) + (BaseAI.IsEnemy(first, second) ? " are enemies." : " are not enemies."));
+                case "skill":
+                    if (words.Length < 2 || !Enum.TryParse(words[1], true, out Skills.SkillType skillType)) return Say("Usage: skill <skill> [times]");
+                    Skills skills = player.GetComponent<Skills>();
+                    for (int i = words.Length > 2 ? int.Parse(words[2], CultureInfo.InvariantCulture) : 1; i > 0; i--) skills.RaiseSkill(skillType);
+                    Skills.Skill skill = skills.GetSkill(skillType);
+                    return Say(skillType + ": level " + skill.m_level.ToString("F0", CultureInfo.InvariantCulture) + ", progress " + skill.m_accumulator.ToString("F2", CultureInfo.InvariantCulture));
+                case "input":
+                    if (words.Length < 2 || !TryKey(words[1], out KeyCode pressed)) return Say("Usage: input <key>");
+                    GuiRecorder.PressKey(pressed);
+                    Frames.Step();
+                    return Say("Read on that frame: key " + pressed + " " + (ZInput.GetKey(pressed) ? "down" : "up") + ", player takes input " + player.ReadsInput() +
+                               ", controller takes input " + player.GetComponent<PlayerController>().ReadsInput() + ", game menu open " + Menu.IsVisible());
+                case "music":
+                    foreach (AudioSource source in Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
+                        if (source.isPlaying)
+                            Say("[Music] " + (source == MusicMan.instance.MusicSource ? "the game's own music" : "'" + source.clip.name + "'") + " at volume " + source.volume.ToString("F2", CultureInfo.InvariantCulture));
+                    return true;
+                case "language":
+                    if (words.Length > 1) Localization.instance.SetupLanguage(words[1]);
+                    return Say("Language: " + Localization.instance.GetSelectedLanguage());
                 default:
                     return false;
             }
@@ -196,6 +240,21 @@ namespace ValheimStandIn
         private bool Look(string target)
         {
             Player player = _world.Player;
+            Transform best = Find(target);
+            if (best == null) return false;
+            Vector3 flat = best.position - player.transform.position;
+            flat.y = 0f;
+            if (flat.sqrMagnitude > 0.0001f) player.transform.rotation = Quaternion.LookRotation(flat);
+            Collider collider = best.GetComponentInChildren<Collider>();
+            Vector3 aim = collider != null ? collider.bounds.center : best.position + Vector3.up;
+            GameCamera.instance.LookAt(aim);
+            return true;
+        }
+
+        // The nearest object with that hover name (a resident by its name), else made from that prefab.
+        private Transform Find(string target)
+        {
+            Player player = _world.Player;
             Transform best = null;
             float nearest = float.MaxValue;
             foreach (ZNetView view in Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None))
@@ -207,14 +266,7 @@ namespace ValheimStandIn
                 float distance = Vector3.Distance(view.transform.position, player.transform.position);
                 if (distance < nearest) { nearest = distance; best = view.transform; }
             }
-            if (best == null) return false;
-            Vector3 flat = best.position - player.transform.position;
-            flat.y = 0f;
-            if (flat.sqrMagnitude > 0.0001f) player.transform.rotation = Quaternion.LookRotation(flat);
-            Collider collider = best.GetComponentInChildren<Collider>();
-            Vector3 aim = collider != null ? collider.bounds.center : best.position + Vector3.up;
-            GameCamera.instance.LookAt(aim);
-            return true;
+            return best;
         }
 
         private GameObject LookedAt()

@@ -70,6 +70,7 @@ namespace ValheimStandIn
             Item("Tankard", Type.Tool, 1, 1f);
 
             Player();
+            Creature("Greydwarf", Character.Faction.ForestMonsters, 40f);
             Chair("piece_chair", "attach_chair", new Vector3(0.7f, 1f, 0.7f));
             Chair("piece_bench01", "attach_chair", new Vector3(2f, 1f, 0.7f));
             Chair("piece_throne01", "attach_throne", new Vector3(1f, 1.6f, 1f));
@@ -145,6 +146,15 @@ namespace ValheimStandIn
             return child.transform;
         }
 
+        private static void Body(GameObject go, float radius, float height)
+        {
+            go.AddComponent<Rigidbody>();
+            CapsuleCollider body = go.AddComponent<CapsuleCollider>();
+            body.radius = radius;
+            body.height = height;
+            body.center = new Vector3(0f, height / 2f, 0f);
+        }
+
         private static BoxCollider Box(GameObject go, Vector3 size)
         {
             BoxCollider box = go.AddComponent<BoxCollider>();
@@ -190,6 +200,19 @@ namespace ValheimStandIn
             return go;
         }
 
+        // A plain creature of another faction: it stands where it is placed and can be looked at and hit.
+        private static void Creature(string name, Character.Faction faction, float health)
+        {
+            GameObject go = NetworkedPrefab(name, "character");
+            Body(go, 0.4f, 1.6f);
+            Humanoid creature = go.AddComponent<Humanoid>();
+            creature.m_name = "$enemy_" + name.ToLowerInvariant();
+            creature.m_faction = faction;
+            creature.m_health = health;
+            go.AddComponent<BaseAI>();
+            Localization.s_baseWords["enemy_" + name.ToLowerInvariant()] = name;
+        }
+
         private static void Player()
         {
             GameObject go = NetworkedPrefab("Player", "character");
@@ -199,11 +222,7 @@ namespace ValheimStandIn
             ZSyncAnimation sync = go.AddComponent<ZSyncAnimation>();
             sync.m_syncBools = new List<string> { "attach_chair", "attach_throne" };
             sync.m_syncInts = new List<string>();
-            go.AddComponent<Rigidbody>();
-            CapsuleCollider body = go.AddComponent<CapsuleCollider>();
-            body.radius = 0.3f;
-            body.height = 1.85f;
-            body.center = new Vector3(0f, 0.925f, 0f);
+            Body(go, 0.3f, 1.85f);
             Player player = go.AddComponent<Player>();
             player.m_name = "Human";
             player.m_health = 25f;

@@ -22,7 +22,7 @@ public class Attack
 
 public class Character : MonoBehaviour, Hoverable
 {
-    public enum Faction { Players }
+    public enum Faction { Players, ForestMonsters }
     public enum GroundTiltType { None }
 
     private static readonly List<Character> s_characters = new List<Character>();
@@ -450,6 +450,8 @@ public class Player : Humanoid
     public override void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null) =>
         base.AttachStart(attachPoint, colliderRoot, hideWeapons, isBed, onShip, attachAnimation, detachOffset, cameraPos);
 
+    internal bool ReadsInput() => TakeInput();
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override bool TakeInput() => !global::Console.IsVisible() && !InventoryGui.IsVisible() && !StoreGui.IsVisible() && !Menu.IsVisible();
 
@@ -503,6 +505,8 @@ public class PlayerController : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool TakeInput(bool look = false) => true;
+
+    internal bool ReadsInput() => TakeInput();
 }
 
 public class BaseAI : MonoBehaviour

@@ -67,6 +67,7 @@ public class Localization
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SetupLanguage(string language)
     {
+        s_selectedLanguage = language;
         m_translations.Clear();
         foreach (KeyValuePair<string, string> word in s_baseWords) m_translations[word.Key] = word.Value;
         return true;
@@ -290,15 +291,22 @@ public class MusicMan : MonoBehaviour
     {
         m_instance = this;
         m_musicSource = gameObject.AddComponent<AudioSource>();
+        m_musicSource.loop = true;
+        m_musicSource.volume = 0f;
+        m_musicSource.clip = AudioClip.Create("meadows", 22050, 1, 22050, false);
+        m_musicSource.Play();
     }
+
+    internal AudioSource MusicSource => m_musicSource;
 
     private void OnDestroy()
     {
         if (m_instance == this) m_instance = null;
     }
 
+    // As the game: the playing track fades toward the music volume of the settings.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Update() { }
+    private void Update() => m_musicSource.volume = Mathf.Clamp(m_masterMusicVolume, m_musicSource.volume - Time.deltaTime / 3f, m_musicSource.volume + Time.deltaTime / 3f);
 }
 
 public static class Utils
