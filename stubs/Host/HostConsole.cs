@@ -188,7 +188,7 @@ namespace ValheimStandIn
                     Character first = words.Length > 1 ? Find(words[1])?.GetComponent<Character>() : null;
                     Character second = words.Length > 2 ? Find(words[2])?.GetComponent<Character>() : player;
                     if (first == null || second == null) return Say("Usage: enemy <name|prefab> [name|prefab], both characters nearby");
-                    return Say(NameOf(first.gameObject) + " and " + NameOf(second.gameObject) + (BaseAI.IsEnemy(first, second) ? " are enemies." : " are not enemies."));
+                    return Say(NameOf(first.gameObject) + " and " + (second == player ? "you" : NameOf(second.gameObject)) + (BaseAI.IsEnemy(first, second) ? " are enemies." : " are not enemies."));
                 case "skill":
                     if (words.Length < 2 || !Enum.TryParse(words[1], true, out Skills.SkillType skillType)) return Say("Usage: skill <skill> [times]");
                     Skills skills = player.GetComponent<Skills>();

@@ -23,9 +23,9 @@ namespace RoleplayNPCs.Tests
             using Session session = new Session();
             session.Summon("female", "Astrid");
             session.Run("spawn Greydwarf");
-            Assert.Contains("Greydwarf and Human are enemies.", session.Run("enemy Greydwarf"));
+            Assert.Contains("Greydwarf and you are enemies.", session.Run("enemy Greydwarf"));
             Assert.Contains("Greydwarf and Astrid are not enemies.", session.Run("enemy Greydwarf Astrid"));
-            Assert.Contains("Astrid and Human are not enemies.", session.Run("enemy Astrid"));
+            Assert.Contains("Astrid and you are not enemies.", session.Run("enemy Astrid"));
         }
 
         [Fact]
