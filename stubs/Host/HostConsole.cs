@@ -200,7 +200,7 @@ namespace ValheimStandIn
                     GuiRecorder.PressKey(pressed);
                     Frames.Step();
                     return Say("Read on that frame: key " + pressed + " " + (ZInput.GetKey(pressed) ? "down" : "up") + ", player takes input " + player.ReadsInput() +
-                               ", controller takes input " + player.GetComponent<PlayerController>().ReadsInput() + ", game menu open " + Menu.IsVisible());
+                               ", controller takes input " + player.GetComponent<PlayerController>().ReadsInput() + ", game menu open " + Menu.IsVisible() + ", cursor " + (ZCursor.LockState == CursorLockMode.Locked ? "locked" : "free"));
                 case "music":
                     foreach (AudioSource source in Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
                         if (source.isPlaying)

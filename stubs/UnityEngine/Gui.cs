@@ -9,7 +9,7 @@ namespace UnityEngine
     public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum CursorLockMode { None }
+    public enum CursorLockMode { None, Locked }
 
     public static class Screen
     {

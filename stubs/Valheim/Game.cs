@@ -250,8 +250,13 @@ public class GameCamera : MonoBehaviour
         Follow();
     }
 
+    // As the game: the cursor is locked to the view unless a window (console, inventory, store, menu) is open.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdateMouseCapture() { }
+    private void UpdateMouseCapture()
+    {
+        ZCursor.s_visible = global::Console.IsVisible() || InventoryGui.IsVisible() || StoreGui.IsVisible() || Menu.IsVisible();
+        ZCursor.LockState = ZCursor.s_visible ? CursorLockMode.None : CursorLockMode.Locked;
+    }
 }
 
 public class Menu : MonoBehaviour

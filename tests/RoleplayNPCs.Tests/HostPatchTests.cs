@@ -53,12 +53,12 @@ namespace RoleplayNPCs.Tests
             session.Run("give RP_SummoningScroll");
             session.Run("give Club");
             session.Run("key 1");
-            Assert.Contains("key W up, player takes input False, controller takes input False", session.Run("input W"));
+            Assert.Contains("key W up, player takes input False, controller takes input False, game menu open False, cursor free", session.Run("input W"));
             session.Run("input 2");
             Assert.DoesNotContain("(equipped)", session.Run("inventory"));
             Assert.Contains("game menu open False", session.Run("input Escape"));
             session.Run("wait 1");
-            Assert.Contains("key W down, player takes input True, controller takes input True", session.Run("input W"));
+            Assert.Contains("key W down, player takes input True, controller takes input True, game menu open False, cursor locked", session.Run("input W"));
             session.Run("input 2");
             Assert.Contains("(equipped)", session.Run("inventory"));
         }
