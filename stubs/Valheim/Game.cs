@@ -67,6 +67,7 @@ public class Localization
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SetupLanguage(string language)
     {
+        s_selectedLanguage = language;
         m_translations.Clear();
         foreach (KeyValuePair<string, string> word in s_baseWords) m_translations[word.Key] = word.Value;
         return true;
@@ -249,8 +250,13 @@ public class GameCamera : MonoBehaviour
         Follow();
     }
 
+    // As the game: the cursor is locked to the view unless a window (console, inventory, store, menu) is open.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdateMouseCapture() { }
+    private void UpdateMouseCapture()
+    {
+        ZCursor.s_visible = global::Console.IsVisible() || InventoryGui.IsVisible() || StoreGui.IsVisible() || Menu.IsVisible();
+        ZCursor.LockState = ZCursor.s_visible ? CursorLockMode.None : CursorLockMode.Locked;
+    }
 }
 
 public class Menu : MonoBehaviour
@@ -290,15 +296,22 @@ public class MusicMan : MonoBehaviour
     {
         m_instance = this;
         m_musicSource = gameObject.AddComponent<AudioSource>();
+        m_musicSource.loop = true;
+        m_musicSource.volume = 0f;
+        m_musicSource.clip = AudioClip.Create("meadows", 22050, 1, 22050, false);
+        m_musicSource.Play();
     }
+
+    internal AudioSource MusicSource => m_musicSource;
 
     private void OnDestroy()
     {
         if (m_instance == this) m_instance = null;
     }
 
+    // As the game: the playing track fades toward the music volume of the settings.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Update() { }
+    private void Update() => m_musicSource.volume = Mathf.Clamp(m_masterMusicVolume, m_musicSource.volume - Time.deltaTime / 3f, m_musicSource.volume + Time.deltaTime / 3f);
 }
 
 public static class Utils
