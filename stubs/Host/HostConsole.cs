@@ -26,6 +26,7 @@ namespace ValheimStandIn
             "  tod <HH:mm>                move the clock forward to that time of day\n" +
             "  env <name> | resetenv      force weather (e.g. env Rain) | clear it\n" +
             "  event <name> | stopevent   start a raid here | stop it\n" +
+            "  setkey <key>               set a world progress key, e.g. defeated_eikthyr (Valheim's dev command)\n" +
             "  save [name] | load [name]  save the world (and a named copy) | reload the world from a save\n" +
             "  screen                     print what the screen shows\n" +
             "  help | quit";
@@ -153,6 +154,10 @@ namespace ValheimStandIn
                 case "event":
                     RandEventSystem.instance.SetRandomEventByName(words.Length > 1 ? words[1] : "army_eikthyr", player.transform.position);
                     return Say("Raid started here.");
+                case "setkey":
+                    if (words.Length < 2) return Say("Usage: setkey <key>");
+                    ZoneSystem.instance.SetGlobalKey(words[1]);
+                    return Say("Global key '" + words[1] + "' set.");
                 case "stopevent":
                     RandEventSystem.instance.ResetRandomEvent();
                     return Say("Raid stopped.");
@@ -189,6 +194,8 @@ namespace ValheimStandIn
             if (InventoryGui.instance.CurrentContainer != null)
                 foreach (ItemDrop.ItemData data in InventoryGui.instance.CurrentContainer.GetInventory().GetAllItems())
                     _output.Add("[Container] " + data.m_dropPrefab?.name + " x" + data.m_stack);
+            foreach (StatusEffect effect in _world.Player.GetSEMan().m_statusEffects)
+                _output.Add("[Status] " + effect.name + (effect.m_ttl > 0f ? " " + Mathf.CeilToInt(effect.m_ttl - effect.m_time) + " s left" : ""));
             _output.Add("[Hover] " + HoverText());
         }
 

@@ -161,6 +161,7 @@ namespace ValheimStandIn
             ItemDrop drop = go.AddComponent<ItemDrop>();
             ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
             shared.m_name = "$item_" + name.ToLowerInvariant();
+            Localization.s_baseWords["item_" + name.ToLowerInvariant()] = name;
             shared.m_itemType = type;
             shared.m_maxStackSize = maxStack;
             shared.m_weight = weight;

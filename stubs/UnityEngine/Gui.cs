@@ -1,5 +1,6 @@
 // Stand-in for the host (Unity): IMGUI - GUI and GUILayout record what OnGUI draws (ValheimStandIn.GuiRecorder); styles, skins, textures, sprites, fonts, the screen.
 using System;
+using System.Globalization;
 using ValheimStandIn;
 
 namespace UnityEngine
@@ -282,7 +283,13 @@ namespace UnityEngine
         public static void Box(Rect position, string text) => GuiRecorder.Draw("Box", text);
         public static void Box(Rect position, string text, GUIStyle style) => GuiRecorder.Draw("Box", text);
         public static void Label(Rect position, GUIContent content, GUIStyle style) => GuiRecorder.Draw("Label", content?.text);
-        public static void DrawTexture(Rect position, Texture image) { }
+        // A texture over the whole screen tints what the player sees (a fade to black); smaller ones are art and are not recorded.
+        public static void DrawTexture(Rect position, Texture image)
+        {
+            if (position.x > 0f || position.y > 0f || position.width < Screen.width || position.height < Screen.height || color.a <= 0f) return;
+            GuiRecorder.Draw("Overlay", "screen tinted " + color.r.ToString("0.##", CultureInfo.InvariantCulture) + "," + color.g.ToString("0.##", CultureInfo.InvariantCulture) + "," +
+                color.b.ToString("0.##", CultureInfo.InvariantCulture) + " at " + (int)Math.Round(color.a * 100f) + "%");
+        }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static void BeginGroup(Rect position) { }
         public static void EndGroup() { }

@@ -146,6 +146,7 @@ public class Inventory
         m_height = h;
     }
 
+    internal string Name => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
@@ -391,11 +392,34 @@ public class InventoryGui : MonoBehaviour
 
     private void Awake() => instance = this;
 
-    // Valheim keeps an open container marked in use by its owner, and closes it when the container is gone.
+    // Valheim keeps an open container marked in use by its owner, and closes it when the container is gone; Tab or Escape closes the GUI.
     private void Update()
     {
         if (!m_currentContainer) m_currentContainer = null;
         else m_currentContainer.SetInUse(true);
+        if (m_visible && (ZInput.GetButtonDown("Inventory") || ZInput.GetKeyDown(KeyCode.Escape))) Hide();
+    }
+
+    // The open container's grid beside the player's: a click on an item moves it to the other grid (Valheim's quick move).
+    private void OnGUI()
+    {
+        Inventory own = Player.m_localPlayer?.GetInventory();
+        if (!m_visible || own == null) return;
+        Inventory other = m_currentContainer ? m_currentContainer.GetInventory() : null;
+        if (other != null) Grid(other, own);
+        Grid(own, other);
+    }
+
+    private static void Grid(Inventory inventory, Inventory other)
+    {
+        string name = inventory.Name;
+        GUILayout.Label(name + " (" + inventory.GetWidth() + "x" + inventory.GetHeight() + ")");
+        foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(inventory.GetAllItems()))
+        {
+            string label = "[" + name + "] " + item.m_dropPrefab?.name + " x" + item.m_stack;
+            if (!GUILayout.Button(label) || other == null) continue;
+            if (other.AddItem(item)) inventory.RemoveItem(item);
+        }
     }
 
     public static bool IsVisible() => instance != null && instance.m_visible;
