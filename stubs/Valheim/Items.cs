@@ -385,6 +385,7 @@ public class InventoryGui : MonoBehaviour
 {
     private bool m_visible;
     private Container m_currentContainer;
+    private int m_hiddenFrame = int.MinValue / 2;
 
     public static InventoryGui instance { get; private set; }
 
@@ -422,7 +423,8 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
-    public static bool IsVisible() => instance != null && instance.m_visible;
+    // As the game: it still counts as visible in the frame after it hides, so the key that closed it opens nothing else.
+    public static bool IsVisible() => instance != null && (instance.m_visible || Time.frameCount - instance.m_hiddenFrame <= 1);
 
     public void Show(Container container, int activeGroup = 1)
     {
@@ -434,6 +436,7 @@ public class InventoryGui : MonoBehaviour
     {
         if (m_currentContainer) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
+        if (m_visible) m_hiddenFrame = Time.frameCount;
         m_visible = false;
     }
 
