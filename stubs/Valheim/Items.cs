@@ -413,7 +413,7 @@ public class InventoryGui : MonoBehaviour
 
     private static void Grid(Inventory inventory, Inventory other)
     {
-        string name = inventory.Name;
+        string name = Localization.instance.Localize(inventory.Name);
         GUILayout.Label(name + " (" + inventory.GetWidth() + "x" + inventory.GetHeight() + ")");
         foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(inventory.GetAllItems()))
         {
