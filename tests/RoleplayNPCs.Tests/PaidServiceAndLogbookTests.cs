@@ -99,7 +99,8 @@ namespace RoleplayNPCs.Tests
             Assert.Equal(50, Count(session, "Coins"));
             session.Run("tod 06:00");
             session.Run("wait 30");
-            Assert.Contains("There are finer goods to be had now.", Choose(session, "Orm", 1));
+            // The order pays off by chance (65-95% for a trader); either way the trader tells the outcome of the restock.
+            Assert.Matches("There are finer goods to be had now.|Nothing finer to offer this time.", Choose(session, "Orm", 1));
         }
 
         [Fact]
