@@ -146,6 +146,7 @@ public class Inventory
         m_height = h;
     }
 
+    internal string Name => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
@@ -384,6 +385,7 @@ public class InventoryGui : MonoBehaviour
 {
     private bool m_visible;
     private Container m_currentContainer;
+    private int m_hiddenFrame = int.MinValue / 2;
 
     public static InventoryGui instance { get; private set; }
 
@@ -391,14 +393,38 @@ public class InventoryGui : MonoBehaviour
 
     private void Awake() => instance = this;
 
-    // Valheim keeps an open container marked in use by its owner, and closes it when the container is gone.
+    // Valheim keeps an open container marked in use by its owner, and closes it when the container is gone; Tab or Escape closes the GUI.
     private void Update()
     {
         if (!m_currentContainer) m_currentContainer = null;
         else m_currentContainer.SetInUse(true);
+        if (m_visible && (ZInput.GetButtonDown("Inventory") || ZInput.GetKeyDown(KeyCode.Escape))) Hide();
     }
 
-    public static bool IsVisible() => instance != null && instance.m_visible;
+    // The open container's grid beside the player's: a click on an item moves it to the other grid (Valheim's quick move).
+    private void OnGUI()
+    {
+        Inventory own = Player.m_localPlayer?.GetInventory();
+        if (!m_visible || own == null) return;
+        Inventory other = m_currentContainer ? m_currentContainer.GetInventory() : null;
+        if (other != null) Grid(other, own);
+        Grid(own, other);
+    }
+
+    private static void Grid(Inventory inventory, Inventory other)
+    {
+        string name = Localization.instance.Localize(inventory.Name);
+        GUILayout.Label(name + " (" + inventory.GetWidth() + "x" + inventory.GetHeight() + ")");
+        foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(inventory.GetAllItems()))
+        {
+            string label = "[" + name + "] " + item.m_dropPrefab?.name + " x" + item.m_stack;
+            if (!GUILayout.Button(label) || other == null) continue;
+            if (other.AddItem(item)) inventory.RemoveItem(item);
+        }
+    }
+
+    // As the game: it still counts as visible in the frame after it hides, so the key that closed it opens nothing else.
+    public static bool IsVisible() => instance != null && (instance.m_visible || Time.frameCount - instance.m_hiddenFrame <= 1);
 
     public void Show(Container container, int activeGroup = 1)
     {
@@ -410,6 +436,7 @@ public class InventoryGui : MonoBehaviour
     {
         if (m_currentContainer) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
+        if (m_visible) m_hiddenFrame = Time.frameCount;
         m_visible = false;
     }
 
