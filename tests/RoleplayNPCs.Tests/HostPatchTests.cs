@@ -72,6 +72,7 @@ namespace RoleplayNPCs.Tests
             session.Run("goto 3 3");
             session.Run("key 1");
             session.Run("click Astrid");
+            session.Run("click Places"); // the logbook keeps its last page
             Assert.Contains("Set 'Astrid' home to 3.0,0.0,3.0.", session.Console.Run("click Set center here"));
             Assert.Contains("[GUI] [Label] Set 'Astrid' home to 3.0,0.0,3.0.", session.Console.Run("screen"));
         }

@@ -145,6 +145,7 @@ namespace RoleplayNPCs.Tests
             session.Run("key 1");
             Assert.Contains("THE SETTLEMENT CHRONICLE", session.Run("screen"));
             session.Run("click Astrid");
+            session.Run("click Places"); // the logbook keeps its last page
             session.Run("click Set center here");
             Assert.Contains("Set 'Astrid' home to 5.0,0.0,5.0.", session.Run("screen"));
             session.Run("click Schedule");
