@@ -16,6 +16,8 @@ namespace ValheimStandIn
             "Host commands (anything else goes to the game console, as the F5 console does):\n" +
             "  spawn <prefab> [count]     place a vanilla piece or item 2 m in front of you\n" +
             "  give <item> [count]        put items into your inventory\n" +
+            "  store <item> [count]       move items from your inventory into the open chest\n" +
+            "  setkey <key>               set a world global key (e.g. defeated_eikthyr), as the dev command does\n" +
             "  goto <x> <z> | pos         move to a point on the ground | print where you are\n" +
             "  look <name|prefab>         face a resident (by name) or the nearest object of a prefab\n" +
             "  use [name|prefab]          press E on what you look at (after looking at the target)\n" +
@@ -25,6 +27,7 @@ namespace ValheimStandIn
             "  wait <seconds>             let game time pass\n" +
             "  tod <HH:mm>                move the clock forward to that time of day\n" +
             "  env <name> | resetenv      force weather (e.g. env Rain) | clear it\n" +
+            "  wind <angle> <intensity>   fix the wind (intensity 0..1), as the dev command does\n" +
             "  event <name> | stopevent   start a raid here | stop it\n" +
             "  save [name] | load [name]  save the world (and a named copy) | reload the world from a save\n" +
             "  screen                     print what the screen shows\n" +
@@ -100,6 +103,19 @@ namespace ValheimStandIn
                     if (item == null) return Say("Unknown item '" + (words.Length > 1 ? words[1] : "") + "'.");
                     int amount = words.Length > 2 ? int.Parse(words[2], CultureInfo.InvariantCulture) : 1;
                     return Say(player.GetInventory().AddItem(item, amount) ? "Gave " + amount + " " + words[1] + "." : "No room in the inventory.");
+                case "store":
+                    Container open = InventoryGui.instance.CurrentContainer;
+                    GameObject stored = ObjectDB.instance.GetItemPrefab(words.Length > 1 ? words[1] : "");
+                    if (open == null || stored == null) return Say("Open a chest first (use piece_chest_wood), then: store <item> [count]");
+                    string shared = stored.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+                    int moving = Math.Min(words.Length > 2 ? int.Parse(words[2], CultureInfo.InvariantCulture) : 1, player.GetInventory().CountItems(shared));
+                    if (moving <= 0 || !open.GetInventory().AddItem(stored, moving)) return Say("You have no " + words[1] + " to store there.");
+                    player.GetInventory().RemoveItem(shared, moving);
+                    return Say("Stored " + moving + " " + words[1] + ".");
+                case "setkey":
+                    if (words.Length < 2) return Say("Usage: setkey <key>");
+                    ZoneSystem.instance.SetGlobalKey(words[1]);
+                    return Say("Global key '" + words[1] + "' set.");
                 case "goto":
                     if (words.Length < 3) return Say("Usage: goto <x> <z>");
                     Vector3 target = new Vector3(Number(words[1]), 0f, Number(words[2]));
@@ -147,6 +163,10 @@ namespace ValheimStandIn
                     if (words.Length < 2) return Say("Usage: env <name>");
                     EnvMan.instance.SetForceEnvironment(words[1], words[1].IndexOf("rain", StringComparison.OrdinalIgnoreCase) >= 0 || words[1].IndexOf("storm", StringComparison.OrdinalIgnoreCase) >= 0);
                     return Say("Weather: " + words[1]);
+                case "wind":
+                    if (words.Length < 3) return Say("Usage: wind <angle> <intensity>");
+                    EnvMan.instance.SetDebugWind(Number(words[2]));
+                    return Say("Wind: " + EnvMan.instance.GetWindIntensity().ToString("F2", CultureInfo.InvariantCulture));
                 case "resetenv":
                     EnvMan.instance.SetForceEnvironment("Clear", false);
                     return Say("Weather: Clear");

@@ -30,8 +30,12 @@ namespace ValheimStandIn
             foreach (string name in new[] { "FishingBait", "FishingBaitForest", "FishingBaitSwamp", "FishingBaitCave", "FishingBaitPlains",
                          "FishingBaitOcean", "FishingBaitMistlands", "FishingBaitAshlands", "FishingBaitDeepNorth" })
                 Item(name, Type.Ammo, 100, 0.1f);
-            foreach (string name in new[] { "Fish1", "Fish2", "Fish3", "Fish4_cave", "Fish5", "Fish6", "Fish7", "Fish8", "Fish9", "Fish10", "Fish11", "Fish12" })
-                Item(name, Type.Fish, 1, 1f);
+            // Each fish bites on the bait of its biome (Fish4_cave on cave bait).
+            string[] fishBaits = { "FishingBait", "FishingBaitForest", "FishingBaitOcean", "FishingBaitCave", "FishingBaitSwamp", "FishingBaitOcean",
+                "FishingBaitPlains", "FishingBaitOcean", "FishingBaitMistlands", "FishingBaitDeepNorth", "FishingBaitAshlands", "FishingBaitOcean" };
+            for (int i = 0; i < fishBaits.Length; i++)
+                Item(i == 3 ? "Fish4_cave" : "Fish" + (i + 1), Type.Fish, 1, 1f).gameObject.AddComponent<Fish>().m_baits.Add(
+                    new Fish.BaitSetting { m_bait = ItemPrefab(fishBaits[i]), m_chance = 1f });
             Food("Raspberry", 10, 20, 600);
             Food("Honey", 8, 35, 900);
             Food("Mushroom", 15, 15, 900);
@@ -166,6 +170,7 @@ namespace ValheimStandIn
             shared.m_weight = weight;
             shared.m_icons = new[] { s_blank };
             drop.m_itemData.m_dropPrefab = go;
+            Child(go, "attach", Vector3.zero);
             Items.Add(go);
             return drop;
         }
@@ -252,6 +257,7 @@ namespace ValheimStandIn
             Fireplace fire = go.AddComponent<Fireplace>();
             fire.m_fuelItem = ItemPrefab(fuel);
             fire.m_maxFuel = maxFuel;
+            fire.m_secPerFuel = 5000f;
             fire.m_canTurnOff = canTurnOff;
             return go;
         }

@@ -56,11 +56,31 @@ namespace ValheimStandIn
             terrain.transform.SetParent(world.GameMain.transform, false);
             terrain.layer = LayerMask.NameToLayer("terrain");
             terrain.AddComponent<Heightmap>();
-            BoxCollider ground = terrain.AddComponent<BoxCollider>();
-            ground.size = new Vector3(8000f, 10f, 8000f);
-            ground.center = new Vector3(0f, -5f, 0f);
+            Ground(terrain);
             world.StartSession();
             return world;
+        }
+
+        // Flat ground at height 0 around a pond (x and z 40..70): its bed lies 3 m down, its water 1 m below the ground.
+        internal static readonly Bounds Pond = new Bounds(new Vector3(55f, -2f, 55f), new Vector3(30f, 2f, 30f));
+
+        private static void Ground(GameObject terrain)
+        {
+            const float edge = 4000f;
+            Vector3 low = Pond.min, high = Pond.max;
+            GroundBox(terrain, -edge, -edge, low.x, edge, 0f);
+            GroundBox(terrain, high.x, -edge, edge, edge, 0f);
+            GroundBox(terrain, low.x, -edge, high.x, low.z, 0f);
+            GroundBox(terrain, low.x, high.z, high.x, edge, 0f);
+            GroundBox(terrain, low.x, low.z, high.x, high.z, low.y);
+            Floating.s_pond = Pond;
+        }
+
+        private static void GroundBox(GameObject terrain, float minX, float minZ, float maxX, float maxZ, float top)
+        {
+            BoxCollider box = terrain.AddComponent<BoxCollider>();
+            box.size = new Vector3(maxX - minX, 10f, maxZ - minZ);
+            box.center = new Vector3((minX + maxX) / 2f, top - 5f, (minZ + maxZ) / 2f);
         }
 
         // BepInEx's chainloader: every [BepInPlugin] class becomes a component of the manager object, so its Awake runs.

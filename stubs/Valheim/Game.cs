@@ -150,6 +150,9 @@ public class EnvMan : MonoBehaviour
 
     public float GetWindIntensity() => m_windIntensity;
 
+    // Valheim's dev command "wind <angle> <intensity>" fixes the wind; the stand-in keeps only its strength.
+    internal void SetDebugWind(float intensity) => m_windIntensity = Mathf.Clamp01(intensity);
+
     internal void SetForceEnvironment(string name, bool wet) =>
         m_currentEnv = new EnvSetup { m_name = string.IsNullOrEmpty(name) ? "Clear" : name, m_isWet = wet };
 }

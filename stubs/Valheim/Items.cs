@@ -394,6 +394,7 @@ public class InventoryGui : MonoBehaviour
     // Valheim keeps an open container marked in use by its owner, and closes it when the container is gone.
     private void Update()
     {
+        if (m_visible && ZInput.GetKeyDown(KeyCode.Escape)) Hide();
         if (!m_currentContainer) m_currentContainer = null;
         else m_currentContainer.SetInUse(true);
     }

@@ -49,7 +49,7 @@ public class Piece : StaticTarget
     }
 }
 
-public class Container : MonoBehaviour
+public class Container : MonoBehaviour, Interactable
 {
     public enum PrivacySetting { Private = 0, Group = 1, Public = 2 }
 
@@ -97,6 +97,16 @@ public class Container : MonoBehaviour
     }
 
     public Inventory GetInventory() => m_inventory;
+
+    // E on a chest asks its owner to open it; the answer shows it in the inventory screen.
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || m_nview == null || !m_nview.IsValid()) return false;
+        m_nview.InvokeRPC("RPC_RequestOpen", character is Player player ? player.GetPlayerID() : 0L);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     public bool IsInUse() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0) == 1;
 

@@ -1,4 +1,4 @@
-// Stand-in for the host (Valheim): the world's ground - zones and global keys, floor, straight-line pathfinding, biome, liquid, roof cover, building supports.
+// Stand-in for the host (Valheim): the world's ground - zones and global keys, floor, straight-line pathfinding, biome, liquid (one pond), roof cover, building supports.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -204,8 +204,11 @@ public enum LiquidType { Water, Tar, All = 10 }
 
 public class Floating : MonoBehaviour
 {
-    // The flat stand-in world has no water or tar.
-    public static float GetLiquidLevel(Vector3 p, float waterLevelFactor = 1f, LiquidType type = LiquidType.All) => -10000f;
+    // The water the start places: a pond sunk into the flat ground, its box from the bed up to the surface. No tar.
+    internal static Bounds s_pond;
+
+    public static float GetLiquidLevel(Vector3 p, float waterLevelFactor = 1f, LiquidType type = LiquidType.All) =>
+        type != LiquidType.Tar && p.x >= s_pond.min.x && p.x <= s_pond.max.x && p.z >= s_pond.min.z && p.z <= s_pond.max.z ? s_pond.max.y : -10000f;
 }
 
 public class Cover

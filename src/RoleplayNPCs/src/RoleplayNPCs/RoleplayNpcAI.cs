@@ -110,7 +110,7 @@ namespace RoleplayNPCs {
             if(Time.time>=_fishingFloorCheck)
             {
                 _fishingFloorCheck=Time.time+0.5f; Vector3 f;
-                if(!NpcSafePlacement.TryFloor(_fishingFloor,0.5f,out f) || Floating.GetLiquidLevel(_fishingFloor,1f,LiquidType.All)>_fishingFloor.y-0.3f){EnterIdle();_fishingNext=Time.time+20f;return true;}
+                if(!NpcSafePlacement.TryFloor(_fishingFloor,0.5f,out f,true,m_character) || Floating.GetLiquidLevel(_fishingFloor,1f,LiquidType.All)>_fishingFloor.y-0.3f){EnterIdle();_fishingNext=Time.time+20f;return true;}
             }
             if (_fishingTravel) {
                 if(Time.time>_fishingUntil){EnterIdle();return true;}
