@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using ValheimStandIn;
 using Xunit;
 
 namespace RoleplayNPCs.Tests
@@ -22,7 +23,7 @@ namespace RoleplayNPCs.Tests
         private static void Place(Session session, string prefab, float x, float z)
         {
             session.Run("goto " + x + " " + (z - 2f));
-            Assert.Contains("Spawned " + prefab, session.Run("spawn " + prefab));
+            Assert.Contains("Spawned " + prefab.Split(' ')[0], session.Run("spawn " + prefab));
         }
 
         // A resident with a profession whose work area is centred where the player stands.
@@ -75,6 +76,82 @@ namespace RoleplayNPCs.Tests
                 higher |= outside.Count > 0;
             }
             Assert.True(higher);
+        }
+
+        // A fisherman living by the pond, working its shore in the morning hours.
+        private static void Fisherman(Session session)
+        {
+            session.Summon("male", "Finn");
+            session.Run("rpnpc_profession fisherman Finn");
+            session.Run("goto 33 45");
+            session.Run("rpnpc_sethome Finn");
+            session.Run("goto 35 50");
+            session.Run("rpnpc_setwork Finn");
+            session.Run("rpnpc_setradius_work 12 Finn");
+            session.Run("rpnpc_sethours_work 08:00 11:00 Finn");
+            session.Run("goto 30 38");
+            session.Run("wait 40");
+        }
+
+        [Fact]
+        public void FishermanCastsARodFromTheShoreInCalmWindAndUnsoldCatchBecomesSupper()
+        {
+            using Session session = new Session();
+            Fisherman(session);
+            session.Run("tod 8:00");
+            session.Run("wait 45");
+            ZDO finn = session.Resident("Finn");
+            Assert.Equal("FishingRod".GetStableHashCode(), finn.GetInt(ZDOVars.s_rightItem));
+            Assert.InRange(Position(session, "Finn").x, HostWorld.Pond.min.x - 5f, HostWorld.Pond.min.x);
+            Assert.Equal("v2:6:2:pending", Stock(session, "Finn"));
+            session.Run("wait 40");
+            string catchToday = Stock(session, "Finn");
+            Assert.StartsWith("v2:6:2:catch", catchToday);
+            Assert.All(Goods(catchToday), fish => Assert.Equal("Fish1", fish));
+            session.Run("tod 11:30");
+            session.Run("wait 3");
+            Assert.DoesNotMatch("=[1-9]", Stock(session, "Finn"));
+            if (Goods(catchToday).Count > 0) Assert.Equal(2, finn.GetInt("RPNPC_FishSupperDay"));
+        }
+
+        [Fact]
+        public void FishermanRemarksOnStrongWindAndDoesNotFish()
+        {
+            using Session session = new Session();
+            Fisherman(session);
+            Assert.Contains("Wind: 0.80", session.Run("wind 0 0.8"));
+            session.Run("tod 8:00");
+            Assert.Contains("Finn: The wind is too strong for fishing.", session.Run("wait 60"));
+            Assert.Equal("v2:6:2:pending", Stock(session, "Finn"));
+            Assert.NotEqual("FishingRod".GetStableHashCode(), session.Resident("Finn").GetInt(ZDOVars.s_rightItem));
+        }
+
+        [Fact]
+        public void BlacksmithStoresBarsFromTheGroundAndFeedsTheSmelterCoalAndOreFromAChest()
+        {
+            using Session session = new Session();
+            Employ(session, "male", "Bjorn", "blacksmith", 20f, 0f, 12f);
+            Place(session, "forge", 20f, 7f);
+            Place(session, "smelter", 20f, -3f);
+            Place(session, "piece_chest_wood", 15f, 2f);
+            session.Run("give Coal 5");
+            session.Run("give CopperOre 4");
+            session.Run("use piece_chest_wood");
+            session.Run("store Coal 5");
+            Assert.Contains("Stored 4 CopperOre.", session.Run("store CopperOre 4"));
+            session.Run("key Escape");
+            Place(session, "Iron 2", 17f, 5f);
+            session.Run("goto 0 8");
+            session.Run("tod 8:00");
+            session.Run("wait 120");
+            ZDO smelter = ZDOMan.instance.All.Single(zdo => zdo.GetPrefab() == "smelter".GetStableHashCode());
+            Assert.True(smelter.GetInt(ZDOVars.s_queued) > 0);
+            session.Run("goto 15 0");
+            session.Run("use piece_chest_wood");
+            string chest = session.Run("screen");
+            Assert.Contains("[Container] Iron x2", chest);
+            Assert.Matches(@"\[Container\] Coal x[0-4]\b", chest);
+            Assert.Matches(@"\[Container\] CopperOre x[0-3]\b", chest);
         }
     }
 }
