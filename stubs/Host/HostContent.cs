@@ -175,9 +175,13 @@ namespace ValheimStandIn
             return drop;
         }
 
+        // Food can also be placed on a table as a piece (as in the game since food placement).
         private static void Food(string name, float health, float stamina, float burnTime)
         {
-            ItemDrop.ItemData.SharedData shared = Item(name, Type.Consumable, 20).m_itemData.m_shared;
+            ItemDrop drop = Item(name, Type.Consumable, 20);
+            drop.gameObject.AddComponent<Piece>().m_name = drop.m_itemData.m_shared.m_name;
+            drop.gameObject.AddComponent<WearNTear>();
+            ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
             shared.m_food = health;
             shared.m_foodStamina = stamina;
             shared.m_foodBurnTime = burnTime;

@@ -247,7 +247,7 @@ public class Bed : MonoBehaviour, Hoverable
     public string GetHoverName() => "Bed";
 }
 
-public class Chair : MonoBehaviour
+public class Chair : MonoBehaviour, Interactable
 {
     public string m_attachAnimation = "attach_chair";
     public Transform m_attachPoint;
@@ -262,6 +262,16 @@ public class Chair : MonoBehaviour
             if (player != null && player.GetAttachPoint() == m_attachPoint) return true;
         return false;
     }
+
+    // E on a free seat within reach sits the player down on it.
+    public bool Interact(Humanoid human, bool hold, bool alt)
+    {
+        if (hold || !(human is Player player) || IsInUse() || Vector3.Distance(player.transform.position, transform.position) > m_useDistance + 1f) return false;
+        player.AttachStart(m_attachPoint, gameObject, false, false, m_inShip, m_attachAnimation, m_detachOffset);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 public class Barber : MonoBehaviour

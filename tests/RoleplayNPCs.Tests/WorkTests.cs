@@ -17,6 +17,20 @@ namespace RoleplayNPCs.Tests
 
         private static string Stock(Session session, string name) => session.Resident(name).GetString("RPNPC_TraderStock");
 
+        private static bool WorkRecorded(Session session, string name, int day) =>
+            System.Text.RegularExpressions.Regex.IsMatch(session.Resident(name).GetString("RPNPC_Wellbeing"), "\"work\":" + day + "\\b");
+
+        // Lets game time pass a second at a time until the condition holds (at most the given seconds).
+        private static bool WaitFor(Session session, System.Func<bool> condition, int seconds)
+        {
+            for (int i = 0; i < seconds && !condition(); i++) session.Run("wait 1");
+            return condition();
+        }
+
+        // Food lying within a metre and a half of the point.
+        private static int MealsNear(float x, float z) => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
+            .Count(drop => drop.m_itemData.m_shared.m_food > 0f && FlatDistance(drop.transform.position, x, z) < 1.5f);
+
         private static List<string> Goods(string stock) => stock.Split(';').Skip(1).Select(part => part.Split('=')[0]).ToList();
 
         // Places a piece standing at a spot of its own: the player walks there and faces north.
@@ -152,6 +166,29 @@ namespace RoleplayNPCs.Tests
             Assert.Contains("[Container] Iron x2", chest);
             Assert.Matches(@"\[Container\] Coal x[0-4]\b", chest);
             Assert.Matches(@"\[Container\] CopperOre x[0-3]\b", chest);
+        }
+
+        [Fact]
+        public void TavernkeeperCooksOnTheBurningStationAndServesASeatedGuestOneFreeMealADay()
+        {
+            using Session session = new Session();
+            Employ(session, "female", "Helga", "tavernkeeper", 20f, 0f, 12f);
+            Place(session, "fire_pit", 25f, 5f);
+            session.Run("spawn piece_cookingstation");
+            Place(session, "piece_chair", 20f, 10f);
+            Place(session, "piece_table", 20f, 8.5f);
+            session.Run("goto 20 11");
+            session.Run("tod 8:00");
+            session.Run("use piece_chair");
+            CookingStation station = Object.FindObjectsByType<CookingStation>(FindObjectsSortMode.None).Single();
+            ZDO stationZdo = station.GetComponent<ZNetView>().GetZDO();
+            Assert.True(WaitFor(session, () => Enumerable.Range(0, station.transform.childCount)
+                .Any(i => station.transform.GetChild(i).name == "attach(Clone)"), 120));
+            Assert.Matches("^(RawMeat|DeerMeat|NeckTail);", stationZdo.GetString("RPNPC_CookingDisplay"));
+            Assert.True(WaitFor(session, () => MealsNear(20f, 8.5f) == 1, 120));
+            session.Run("wait 60");
+            Assert.Equal(1, MealsNear(20f, 8.5f));
+            Assert.True(WorkRecorded(session, "Helga", 2));
         }
     }
 }
