@@ -166,6 +166,7 @@ namespace RoleplayNPCs.Tests
             Assert.Contains("[Container] Iron x2", chest);
             Assert.Matches(@"\[Container\] Coal x[0-4]\b", chest);
             Assert.Matches(@"\[Container\] CopperOre x[0-3]\b", chest);
+            Assert.True(WaitFor(session, () => WorkRecorded(session, "Bjorn", 2), 60));
         }
 
         [Fact]
@@ -189,6 +190,37 @@ namespace RoleplayNPCs.Tests
             session.Run("wait 60");
             Assert.Equal(1, MealsNear(20f, 8.5f));
             Assert.True(WorkRecorded(session, "Helga", 2));
+        }
+
+        [Fact]
+        public void TraderWorksAtAWorkbenchInItsArea()
+        {
+            using Session session = new Session();
+            Employ(session, "male", "Bjorn", "trader", 20f, 0f, 12f);
+            Place(session, "piece_workbench", 26f, 5f);
+            session.Run("goto 22 -3");
+            session.Run("tod 8:00");
+            Assert.True(WaitFor(session, () => WorkRecorded(session, "Bjorn", 2), 120));
+            Assert.True(FlatDistance(Position(session, "Bjorn"), 26f, 5f) < 3f);
+        }
+
+        [Fact]
+        public void TavernkeeperLeavesTheStationForHerCounterWhenACustomerOpensTheShop()
+        {
+            using Session session = new Session();
+            Employ(session, "female", "Helga", "tavernkeeper", 20f, 0f, 12f);
+            Place(session, "fire_pit", 25f, 5f);
+            session.Run("spawn piece_cookingstation");
+            session.Run("goto 22 1");
+            session.Run("tod 8:00");
+            ZDO station = ZDOMan.instance.All.Single(zdo => zdo.GetPrefab() == "piece_cookingstation".GetStableHashCode());
+            Assert.True(WaitFor(session, () => station.GetString("RPNPC_CookingDisplay").Length > 0, 120));
+            Assert.True(FlatDistance(Position(session, "Helga"), 20f, 0f) > 3f);
+            session.Run("look Helga");
+            session.Run("use Helga");
+            Assert.Contains("Helga: Let me get back to the counter", session.Run("key 3"));
+            session.Run("wait 8");
+            Assert.True(FlatDistance(Position(session, "Helga"), 20f, 0f) < 2f);
         }
     }
 }
