@@ -50,6 +50,21 @@ namespace RoleplayNPCs.Tests
             session.Run("rpnpc_setradius_work " + radius + " " + name);
         }
 
+        // The player waits at the spot while the working day begins.
+        private static void Workday(Session session, float x, float z)
+        {
+            session.Run("goto " + x + " " + z);
+            session.Run("tod 8:00");
+        }
+
+        // A tavernkeeper whose cooking station stands over a fire pit in her area around (20, 0).
+        private static void Tavern(Session session)
+        {
+            Employ(session, "female", "Helga", "tavernkeeper", 20f, 0f, 12f);
+            Place(session, "fire_pit", 25f, 5f);
+            session.Run("spawn piece_cookingstation");
+        }
+
         [Fact]
         public void MerchantGoesOnDutyInItsWorkAreaByDayAndHomeToBedAfter()
         {
@@ -155,8 +170,7 @@ namespace RoleplayNPCs.Tests
             Assert.Contains("Stored 4 CopperOre.", session.Run("store CopperOre 4"));
             session.Run("key Escape");
             Place(session, "Iron 2", 17f, 5f);
-            session.Run("goto 0 8");
-            session.Run("tod 8:00");
+            Workday(session, 0f, 8f);
             session.Run("wait 120");
             ZDO smelter = ZDOMan.instance.All.Single(zdo => zdo.GetPrefab() == "smelter".GetStableHashCode());
             Assert.True(smelter.GetInt(ZDOVars.s_queued) > 0);
@@ -173,13 +187,10 @@ namespace RoleplayNPCs.Tests
         public void TavernkeeperCooksOnTheBurningStationAndServesASeatedGuestOneFreeMealADay()
         {
             using Session session = new Session();
-            Employ(session, "female", "Helga", "tavernkeeper", 20f, 0f, 12f);
-            Place(session, "fire_pit", 25f, 5f);
-            session.Run("spawn piece_cookingstation");
+            Tavern(session);
             Place(session, "piece_chair", 20f, 10f);
             Place(session, "piece_table", 20f, 8.5f);
-            session.Run("goto 20 11");
-            session.Run("tod 8:00");
+            Workday(session, 20f, 11f);
             session.Run("use piece_chair");
             CookingStation station = Object.FindObjectsByType<CookingStation>(FindObjectsSortMode.None).Single();
             ZDO stationZdo = station.GetComponent<ZNetView>().GetZDO();
@@ -198,8 +209,7 @@ namespace RoleplayNPCs.Tests
             using Session session = new Session();
             Employ(session, "male", "Bjorn", "trader", 20f, 0f, 12f);
             Place(session, "piece_workbench", 26f, 5f);
-            session.Run("goto 22 -3");
-            session.Run("tod 8:00");
+            Workday(session, 22f, -3f);
             Assert.True(WaitFor(session, () => WorkRecorded(session, "Bjorn", 2), 120));
             Assert.True(FlatDistance(Position(session, "Bjorn"), 26f, 5f) < 3f);
         }
@@ -208,11 +218,8 @@ namespace RoleplayNPCs.Tests
         public void TavernkeeperLeavesTheStationForHerCounterWhenACustomerOpensTheShop()
         {
             using Session session = new Session();
-            Employ(session, "female", "Helga", "tavernkeeper", 20f, 0f, 12f);
-            Place(session, "fire_pit", 25f, 5f);
-            session.Run("spawn piece_cookingstation");
-            session.Run("goto 22 1");
-            session.Run("tod 8:00");
+            Tavern(session);
+            Workday(session, 22f, 1f);
             ZDO station = ZDOMan.instance.All.Single(zdo => zdo.GetPrefab() == "piece_cookingstation".GetStableHashCode());
             Assert.True(WaitFor(session, () => station.GetString("RPNPC_CookingDisplay").Length > 0, 120));
             Assert.True(FlatDistance(Position(session, "Helga"), 20f, 0f) > 3f);
