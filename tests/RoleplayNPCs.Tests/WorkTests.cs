@@ -128,14 +128,12 @@ namespace RoleplayNPCs.Tests
             using Session session = new Session();
             Fisherman(session);
             session.Run("tod 8:00");
-            session.Run("wait 45");
             ZDO finn = session.Resident("Finn");
-            Assert.Equal("FishingRod".GetStableHashCode(), finn.GetInt(ZDOVars.s_rightItem));
+            Assert.True(WaitFor(session, () => finn.GetInt(ZDOVars.s_rightItem) == "FishingRod".GetStableHashCode(), 90));
             Assert.InRange(Position(session, "Finn").x, HostWorld.Pond.min.x - 5f, HostWorld.Pond.min.x);
             Assert.Equal("v2:6:2:pending", Stock(session, "Finn"));
-            session.Run("wait 40");
+            Assert.True(WaitFor(session, () => Stock(session, "Finn").StartsWith("v2:6:2:catch"), 60));
             string catchToday = Stock(session, "Finn");
-            Assert.StartsWith("v2:6:2:catch", catchToday);
             Assert.All(Goods(catchToday), fish => Assert.Equal("Fish1", fish));
             session.Run("tod 11:30");
             session.Run("wait 3");
