@@ -227,5 +227,47 @@ namespace RoleplayNPCs.Tests
             session.Run("wait 8");
             Assert.True(FlatDistance(Position(session, "Helga"), 20f, 0f) < 2f);
         }
+
+        [Fact]
+        public void SeatedPatronGreetsAPlayerWhoArrivesBesideHerAndChats()
+        {
+            using Session session = new Session();
+            Employ(session, "female", "Pia", "patron", 20f, 0f, 8f);
+            Place(session, "piece_chair", 20f, 3f);
+            session.Run("goto 0 -10");
+            session.Run("rpnpc_log on");
+            Assert.DoesNotContain("[Patron]", session.Run("wait 40"));
+            Assert.Equal(0.5f, Position(session, "Pia").y, 0.1f);
+            session.Run("goto 21 1.5");
+            Assert.Matches(@"\[Patron\] Pia: greeting new arrival Ragnar\.[\s\S]*\[Speech\] Pia: ", session.Run("wait 40"));
+        }
+
+        [Fact]
+        public void SkaldStaysAtHomeWhileNotBooked()
+        {
+            using Session session = new Session();
+            Employ(session, "male", "Sven", "skald", 40f, 0f, 8f);
+            session.Run("goto 0 -8");
+            session.Run("tod 9:00");
+            session.Run("wait 60");
+            Assert.Contains("onDuty=False", session.Run("rpnpc_work Sven"));
+            Assert.True(FlatDistance(Position(session, "Sven"), 0f, 0f) <= 10f);
+        }
+
+        [Fact]
+        public void ResidentGivesHerSpouseSeatedAtHomeOneCookedMealADay()
+        {
+            using Session session = new Session();
+            session.Summon("female", "Astrid");
+            Assert.Contains("= Spouse", session.Run("rpnpc_relation spouse p:1001 Astrid"));
+            Place(session, "piece_chair", 3f, 5f);
+            Place(session, "piece_table", 3f, 3.5f);
+            session.Run("goto 3 6");
+            session.Run("use piece_chair");
+            Assert.True(WaitFor(session, () => MealsNear(3f, 3.5f) == 1, 60));
+            Assert.Equal(1, session.Resident("Astrid").GetInt("RPNPC_HomeMealGiftDay"));
+            session.Run("wait 60");
+            Assert.Equal(1, MealsNear(3f, 3.5f));
+        }
     }
 }
