@@ -394,9 +394,14 @@ public class InventoryGui : MonoBehaviour
     // Valheim keeps an open container marked in use by its owner, and closes it when the container is gone.
     private void Update()
     {
-        if (m_visible && ZInput.GetKeyDown(KeyCode.Escape)) Hide();
         if (!m_currentContainer) m_currentContainer = null;
         else m_currentContainer.SetInUse(true);
+    }
+
+    // Escape closes the inventory after this frame's updates, so the same key press does not also open the menu.
+    private void LateUpdate()
+    {
+        if (m_visible && ZInput.GetKeyDown(KeyCode.Escape)) Hide();
     }
 
     public static bool IsVisible() => instance != null && instance.m_visible;

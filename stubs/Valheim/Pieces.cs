@@ -266,7 +266,7 @@ public class Chair : MonoBehaviour, Interactable
     // E on a free seat within reach sits the player down on it.
     public bool Interact(Humanoid human, bool hold, bool alt)
     {
-        if (hold || !(human is Player player) || IsInUse() || Vector3.Distance(player.transform.position, transform.position) > m_useDistance + 1f) return false;
+        if (hold || !(human is Player player) || IsInUse() || Vector3.Distance(player.transform.position, m_attachPoint.position) >= m_useDistance) return false;
         player.AttachStart(m_attachPoint, gameObject, false, false, m_inShip, m_attachAnimation, m_detachOffset);
         return true;
     }
