@@ -16,7 +16,7 @@ public interface Hoverable
     string GetHoverName();
 }
 
-public class ItemDrop : MonoBehaviour
+public class ItemDrop : MonoBehaviour, Interactable
 {
     [Serializable]
     public class ItemData
@@ -120,6 +120,16 @@ public class ItemDrop : MonoBehaviour
         if (m_nview == null || !m_nview.IsValid()) return true;
         return !autoPickupDelay || Time.time - m_spawnTime >= 0.5f;
     }
+
+    // E picks the item up into the user's inventory, as Player.Pickup does.
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || m_nview == null || !m_nview.IsValid() || !CanPickup() || !character.GetInventory().AddItem(m_itemData.Clone())) return false;
+        m_nview.Destroy();
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemData item) => false;
 
     public bool IsPiece() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_piece, false);
 

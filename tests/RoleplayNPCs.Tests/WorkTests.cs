@@ -27,9 +27,10 @@ namespace RoleplayNPCs.Tests
             return condition();
         }
 
-        // Food lying within a metre and a half of the point.
-        private static int MealsNear(float x, float z) => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
-            .Count(drop => drop.m_itemData.m_shared.m_food > 0f && FlatDistance(drop.transform.position, x, z) < 1.5f);
+        // The prefabs of the food lying within a metre and a half of the point.
+        private static List<string> MealsNear(float x, float z) => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
+            .Where(drop => drop.m_itemData.m_shared.m_food > 0f && FlatDistance(drop.transform.position, x, z) < 1.5f)
+            .Select(drop => drop.m_itemData.m_dropPrefab.name).ToList();
 
         private static List<string> Goods(string stock) => stock.Split(';').Skip(1).Select(part => part.Split('=')[0]).ToList();
 
@@ -195,10 +196,16 @@ namespace RoleplayNPCs.Tests
             Assert.True(WaitFor(session, () => Enumerable.Range(0, station.transform.childCount)
                 .Any(i => station.transform.GetChild(i).name == "attach(Clone)"), 120));
             Assert.Matches("^(RawMeat|DeerMeat|NeckTail);", stationZdo.GetString("RPNPC_CookingDisplay"));
-            Assert.True(WaitFor(session, () => MealsNear(20f, 8.5f) == 1, 120));
-            session.Run("wait 60");
-            Assert.Equal(1, MealsNear(20f, 8.5f));
+            Assert.True(WaitFor(session, () => MealsNear(20f, 8.5f).Count == 1, 120));
             Assert.True(WorkRecorded(session, "Helga", 2));
+            string meal = MealsNear(20f, 8.5f)[0];
+            session.Run("wait 1");
+            session.Run("use " + meal);
+            Assert.Contains(session.World.Player.GetInventory().GetAllItems(), item => item.m_dropPrefab.name == meal);
+            session.Run("wait 60");
+            Assert.Empty(MealsNear(20f, 8.5f));
+            session.Run("tod 8:00");
+            Assert.True(WaitFor(session, () => MealsNear(20f, 8.5f).Count == 1, 120));
         }
 
         [Fact]
@@ -264,10 +271,12 @@ namespace RoleplayNPCs.Tests
             Place(session, "piece_table", 3f, 3.5f);
             session.Run("goto 3 6");
             session.Run("use piece_chair");
-            Assert.True(WaitFor(session, () => MealsNear(3f, 3.5f) == 1, 60));
+            Assert.True(WaitFor(session, () => MealsNear(3f, 3.5f).Count == 1, 60));
             Assert.Equal(1, session.Resident("Astrid").GetInt("RPNPC_HomeMealGiftDay"));
+            session.Run("wait 1");
+            session.Run("use " + MealsNear(3f, 3.5f)[0]);
             session.Run("wait 60");
-            Assert.Equal(1, MealsNear(3f, 3.5f));
+            Assert.Empty(MealsNear(3f, 3.5f));
         }
     }
 }
