@@ -34,7 +34,7 @@ namespace RoleplayNPCs.Tests
 
         private static List<string> Goods(string stock) => stock.Split(';').Skip(1).Select(part => part.Split('=')[0]).ToList();
 
-        // Places a piece standing at a spot of its own: the player walks there and faces north.
+        // Places a piece (or items) at a spot of its own: the player stands 2 m south of it, still facing north as at the start.
         private static void Place(Session session, string prefab, float x, float z)
         {
             session.Run("goto " + x + " " + (z - 2f));
@@ -161,6 +161,7 @@ namespace RoleplayNPCs.Tests
             Employ(session, "male", "Bjorn", "blacksmith", 20f, 0f, 12f);
             Place(session, "forge", 20f, 7f);
             Place(session, "smelter", 20f, -3f);
+            Place(session, "Iron 2", 17f, 5f);
             Place(session, "piece_chest_wood", 15f, 2f);
             session.Run("give Coal 5");
             session.Run("give CopperOre 4");
@@ -168,7 +169,6 @@ namespace RoleplayNPCs.Tests
             session.Run("store Coal 5");
             Assert.Contains("Stored 4 CopperOre.", session.Run("store CopperOre 4"));
             session.Run("key Escape");
-            Place(session, "Iron 2", 17f, 5f);
             Workday(session, 0f, 8f);
             session.Run("wait 120");
             ZDO smelter = ZDOMan.instance.All.Single(zdo => zdo.GetPrefab() == "smelter".GetStableHashCode());
