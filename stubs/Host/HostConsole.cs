@@ -26,6 +26,7 @@ namespace ValheimStandIn
             "  wait <seconds>             let game time pass\n" +
             "  tod <HH:mm>                move the clock forward to that time of day\n" +
             "  env <name> | resetenv      force weather (e.g. env Rain) | clear it\n" +
+            "  wind <angle> <intensity>   fix the wind (intensity 0..1), as the dev command does\n" +
             "  event <name> | stopevent   start a raid here | stop it\n" +
             "  setkey <key>               set a world progress key, e.g. defeated_eikthyr (Valheim's dev command)\n" +
             "  save [name] | load [name]  save the world (and a named copy) | reload the world from a save\n" +
@@ -163,6 +164,10 @@ namespace ValheimStandIn
                     if (words.Length < 2) return Say("Usage: env <name>");
                     EnvMan.instance.SetForceEnvironment(words[1], words[1].IndexOf("rain", StringComparison.OrdinalIgnoreCase) >= 0 || words[1].IndexOf("storm", StringComparison.OrdinalIgnoreCase) >= 0);
                     return Say("Weather: " + words[1]);
+                case "wind":
+                    if (words.Length < 3) return Say("Usage: wind <angle> <intensity>");
+                    EnvMan.instance.SetDebugWind(Number(words[2]));
+                    return Say("Wind: " + EnvMan.instance.GetWindIntensity().ToString("F2", CultureInfo.InvariantCulture));
                 case "resetenv":
                     EnvMan.instance.SetForceEnvironment("Clear", false);
                     return Say("Weather: Clear");

@@ -30,8 +30,12 @@ namespace ValheimStandIn
             foreach (string name in new[] { "FishingBait", "FishingBaitForest", "FishingBaitSwamp", "FishingBaitCave", "FishingBaitPlains",
                          "FishingBaitOcean", "FishingBaitMistlands", "FishingBaitAshlands", "FishingBaitDeepNorth" })
                 Item(name, Type.Ammo, 100, 0.1f);
-            foreach (string name in new[] { "Fish1", "Fish2", "Fish3", "Fish4_cave", "Fish5", "Fish6", "Fish7", "Fish8", "Fish9", "Fish10", "Fish11", "Fish12" })
-                Item(name, Type.Fish, 1, 1f);
+            // Each fish bites on the bait of its biome (Fish4_cave on cave bait).
+            string[] fishBaits = { "FishingBait", "FishingBaitForest", "FishingBaitOcean", "FishingBaitCave", "FishingBaitSwamp", "FishingBaitOcean",
+                "FishingBaitPlains", "FishingBaitOcean", "FishingBaitMistlands", "FishingBaitDeepNorth", "FishingBaitAshlands", "FishingBaitOcean" };
+            for (int i = 0; i < fishBaits.Length; i++)
+                Item(i == 3 ? "Fish4_cave" : "Fish" + (i + 1), Type.Fish, 1, 1f).gameObject.AddComponent<Fish>().m_baits.Add(
+                    new Fish.BaitSetting { m_bait = ItemPrefab(fishBaits[i]), m_chance = 1f });
             Food("Raspberry", 10, 20, 600);
             Food("Honey", 8, 35, 900);
             Food("Mushroom", 15, 15, 900);
@@ -177,13 +181,18 @@ namespace ValheimStandIn
             shared.m_weight = weight;
             shared.m_icons = new[] { s_blank };
             drop.m_itemData.m_dropPrefab = go;
+            Child(go, "attach", Vector3.zero);
             Items.Add(go);
             return drop;
         }
 
+        // Food can also be placed on a table as a piece (as in the game since food placement).
         private static void Food(string name, float health, float stamina, float burnTime)
         {
-            ItemDrop.ItemData.SharedData shared = Item(name, Type.Consumable, 20).m_itemData.m_shared;
+            ItemDrop drop = Item(name, Type.Consumable, 20);
+            drop.gameObject.AddComponent<Piece>().m_name = drop.m_itemData.m_shared.m_name;
+            drop.gameObject.AddComponent<WearNTear>();
+            ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
             shared.m_food = health;
             shared.m_foodStamina = stamina;
             shared.m_foodBurnTime = burnTime;
@@ -273,6 +282,7 @@ namespace ValheimStandIn
             Fireplace fire = go.AddComponent<Fireplace>();
             fire.m_fuelItem = ItemPrefab(fuel);
             fire.m_maxFuel = maxFuel;
+            fire.m_secPerFuel = 5000f;
             fire.m_canTurnOff = canTurnOff;
             return go;
         }

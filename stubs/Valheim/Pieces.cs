@@ -49,7 +49,7 @@ public class Piece : StaticTarget
     }
 }
 
-public class Container : MonoBehaviour
+public class Container : MonoBehaviour, Interactable
 {
     public enum PrivacySetting { Private = 0, Group = 1, Public = 2 }
 
@@ -97,6 +97,16 @@ public class Container : MonoBehaviour
     }
 
     public Inventory GetInventory() => m_inventory;
+
+    // E on a chest asks its owner to open it; the answer shows it in the inventory screen.
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || m_nview == null || !m_nview.IsValid()) return false;
+        m_nview.InvokeRPC("RPC_RequestOpen", character is Player player ? player.GetPlayerID() : 0L);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     public bool IsInUse() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0) == 1;
 
@@ -263,7 +273,7 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
     public string GetHoverName() => "Bed";
 }
 
-public class Chair : MonoBehaviour
+public class Chair : MonoBehaviour, Interactable
 {
     public string m_attachAnimation = "attach_chair";
     public Transform m_attachPoint;
@@ -278,6 +288,16 @@ public class Chair : MonoBehaviour
             if (player != null && player.GetAttachPoint() == m_attachPoint) return true;
         return false;
     }
+
+    // E on a free seat within reach sits the player down on it.
+    public bool Interact(Humanoid human, bool hold, bool alt)
+    {
+        if (hold || !(human is Player player) || IsInUse() || Vector3.Distance(player.transform.position, m_attachPoint.position) >= m_useDistance) return false;
+        player.AttachStart(m_attachPoint, gameObject, false, false, m_inShip, m_attachAnimation, m_detachOffset);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 public class Barber : MonoBehaviour
