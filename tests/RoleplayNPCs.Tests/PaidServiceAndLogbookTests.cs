@@ -117,6 +117,28 @@ namespace RoleplayNPCs.Tests
         }
 
         [Fact]
+        public void GiveBaitTakesTwentyOfTheBaitChosenInTheSubMenuFromAFishermanWhoseAreaHasAShore()
+        {
+            using Session session = new Session();
+            session.Summon("male", "Finn");
+            session.Run("rpnpc_profession fisherman Finn");
+            session.Run("goto 33 45");
+            session.Run("rpnpc_sethome Finn");
+            session.Run("goto 35 50");
+            session.Run("rpnpc_setwork Finn");
+            session.Run("rpnpc_setradius_work 12 Finn");
+            session.Run("give FishingBait 25");
+            session.Run("tod 10:00");
+            session.Run("wait 60");
+            Vector3 finn = session.Resident("Finn").GetPosition();
+            session.Run("goto " + finn.x + " " + (finn.z - 3f));
+            Assert.Contains("Choose 20 bait.", Choose(session, "Finn", 4) + session.Run("screen"));
+            Assert.Contains("I will try this bait on my next fishing day", session.Run("key 1"));
+            Assert.Equal(5, Count(session, "FishingBait"));
+            Assert.Contains("|FishingBait|", session.Resident("Finn").GetString("rpnpc_stock_request_v1"));
+        }
+
+        [Fact]
         public void WardrobeOpensBesideTheInventoryAndDressesTheResidentInWhatIsLeftInIt()
         {
             using Session session = new Session();
