@@ -208,11 +208,11 @@ namespace ValheimStandIn
                 if (distance < nearest) { nearest = distance; best = view.transform; }
             }
             if (best == null) return false;
-            Vector3 flat = best.position - player.transform.position;
-            flat.y = 0f;
-            if (flat.sqrMagnitude > 0.0001f) player.transform.rotation = Quaternion.LookRotation(flat);
             Collider collider = best.GetComponentInChildren<Collider>();
             Vector3 aim = collider != null ? collider.bounds.center : best.position + Vector3.up;
+            Vector3 flat = aim - player.transform.position;
+            flat.y = 0f;
+            if (flat.sqrMagnitude > 0.0001f) player.transform.rotation = Quaternion.LookRotation(flat);
             GameCamera.instance.LookAt(aim);
             return true;
         }

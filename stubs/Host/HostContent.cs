@@ -96,7 +96,7 @@ namespace ValheimStandIn
             Station("piece_artisanstation", 1, new Vector3(1.5f, 1f, 1f));
             Piece("piece_fermenter", new Vector3(1f, 1.5f, 1f), "piece");
             GameObject tub = Fire("piece_bathtub", "Wood", 10f, false, new Vector3(2.5f, 0.8f, 2.5f));
-            SeatOf(tub, "attach_chair", new Vector3(0f, 0.3f, 0f));
+            SeatOf(tub, "attach_chair", new Vector3(0f, 0.3f, 0f)).m_useDistance = 2.5f; // reached from beside the wide tub
             Smelter("smelter", "Coal", ("CopperOre", "Copper"), ("TinOre", "Tin"), ("IronScrap", "Iron"), ("SilverOre", "Silver"));
             Smelter("blastfurnace", "Coal", ("BlackMetalScrap", "BlackMetal"), ("FlametalOreNew", "FlametalNew"));
             Smelter("charcoal_kiln", null, ("Wood", "Coal"));
@@ -228,11 +228,12 @@ namespace ValheimStandIn
             visual.gameObject.AddComponent<CharacterAnimEvent>();
         }
 
-        private static void SeatOf(GameObject go, string animation, Vector3 attach)
+        private static Chair SeatOf(GameObject go, string animation, Vector3 attach)
         {
             Chair chair = go.AddComponent<Chair>();
             chair.m_attachAnimation = animation;
             chair.m_attachPoint = Child(go, "attachpoint", attach);
+            return chair;
         }
 
         private static void Chair(string name, string animation, Vector3 size)

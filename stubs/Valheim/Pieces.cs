@@ -267,11 +267,34 @@ public class Door : MonoBehaviour, Interactable
     public ItemDrop m_keyItem;
 
     private ZNetView m_nview;
+    private BoxCollider m_leaf;
+    private Vector3 m_closedCenter;
+    private Vector3 m_closedSize;
+    private int m_shownState;
 
     private void Awake()
     {
         m_nview = GetComponentInParent<ZNetView>();
         if (m_nview != null && m_nview.IsValid()) m_nview.Register<bool>("UseDoor", RPC_UseDoor);
+        m_leaf = GetComponent<BoxCollider>();
+        if (m_leaf != null)
+        {
+            m_closedCenter = m_leaf.center;
+            m_closedSize = m_leaf.size;
+        }
+    }
+
+    // As Valheim's door follows its ZDO state: an open leaf swings on its hinge (the left edge) to the side of the state,
+    // so the doorway is free; a closed leaf fills it again.
+    private void Update()
+    {
+        if (m_leaf == null || m_nview == null || !m_nview.IsValid()) return;
+        int state = m_nview.GetZDO().GetInt(ZDOVars.s_state, 0);
+        if (state == m_shownState) return;
+        m_shownState = state;
+        float width = m_closedSize.x, depth = m_closedSize.z;
+        m_leaf.size = state == 0 ? m_closedSize : new Vector3(depth, m_closedSize.y, width);
+        m_leaf.center = state == 0 ? m_closedCenter : m_closedCenter + new Vector3((depth - width) / 2f, 0f, state * (width + depth) / 2f);
     }
 
     public bool Interact(Humanoid character, bool hold, bool alt)

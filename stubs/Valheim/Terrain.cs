@@ -96,6 +96,7 @@ public class Pathfinding : MonoBehaviour
     private const float c_bodyLow = 0.3f;
     private const float c_bodyHigh = 1.6f;
     private const float c_detourMargin = 0.5f;
+    private const float c_stepHeight = 0.5f;
     private static Pathfinding m_instance;
     private int m_floorMask;
     private int m_blockMask;
@@ -119,7 +120,9 @@ public class Pathfinding : MonoBehaviour
     {
         path.Clear();
         if (!OnFloor(from, from.y, out Vector3 start) || !OnFloor(to, to.y, out Vector3 end)) return false;
+        if (Mathf.Abs(end.y - from.y) > c_stepHeight) return false; // no ramps or stairs: a higher floor (a table top) is out of reach
         List<Bounds> blockers = Blockers(from, to, start, end);
+        if (!requireExactEnd) end = ClearOf(end, blockers);
         if (!FirstBlock(start, end, blockers, out Bounds box))
         {
             path.Add(start);
@@ -169,6 +172,24 @@ public class Pathfinding : MonoBehaviour
             result.Add(box);
         }
         return result;
+    }
+
+    // As the NavMesh snaps a goal too close to a solid box for the body: the nearest point beside the box.
+    private static Vector3 ClearOf(Vector3 p, List<Bounds> blockers)
+    {
+        foreach (Bounds box in blockers)
+        {
+            Vector3 lo = box.min, hi = box.max;
+            if (p.y + c_bodyLow > hi.y || p.y + c_bodyHigh < lo.y) continue;
+            float[] gaps = { p.x - lo.x + c_bodyRadius, hi.x + c_bodyRadius - p.x, p.z - lo.z + c_bodyRadius, hi.z + c_bodyRadius - p.z };
+            int side = 0;
+            for (int i = 1; i < 4; i++) if (gaps[i] < gaps[side]) side = i;
+            if (gaps[side] <= 0f) continue;
+            float step = (side % 2 == 0 ? -1f : 1f) * (gaps[side] + 0.01f);
+            if (side < 2) p.x += step;
+            else p.z += step;
+        }
+        return p;
     }
 
     // The body (c_bodyLow..c_bodyHigh above the floor, c_bodyRadius wide) walking from a to b: the first box it runs into.
