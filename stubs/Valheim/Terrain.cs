@@ -123,7 +123,7 @@ public class Pathfinding : MonoBehaviour
         if (Mathf.Abs(end.y - from.y) > c_stepHeight) return false; // no ramps or stairs: a higher floor (a table top) is out of reach
         List<Bounds> blockers = Blockers(from, to, start, end);
         if (!requireExactEnd) end = ClearOf(end, blockers);
-        if (!FirstBlock(start, end, blockers, out Bounds box))
+        if (!FirstBlock(start, end, blockers, out Bounds box, out float reach))
         {
             path.Add(start);
             path.Add(end);
@@ -137,7 +137,7 @@ public class Pathfinding : MonoBehaviour
             Vector3 corner = new Vector3((i & 1) == 0 ? min.x - c_detourMargin : max.x + c_detourMargin, 0f,
                 (i & 2) == 0 ? min.z - c_detourMargin : max.z + c_detourMargin);
             if (!OnFloor(corner, Mathf.Max(start.y, end.y), out Vector3 waypoint) ||
-                FirstBlock(start, waypoint, blockers, out _) || FirstBlock(waypoint, end, blockers, out _)) continue;
+                FirstBlock(start, waypoint, blockers, out _, out _) || FirstBlock(waypoint, end, blockers, out _, out _)) continue;
             float length = Vector3.Distance(start, waypoint) + Vector3.Distance(waypoint, end);
             if (length < bestLength)
             {
@@ -145,7 +145,14 @@ public class Pathfinding : MonoBehaviour
                 best = waypoint;
             }
         }
-        if (bestLength == float.MaxValue) return false;
+        if (bestLength == float.MaxValue)
+        {
+            if (requireFullPath || requireExactEnd) return false;
+            // A partial path, as the NavMesh gives: along the straight line up to the box that blocks it.
+            path.Add(start);
+            path.Add(start + (end - start).normalized * Mathf.Max(0f, reach - 0.05f));
+            return true;
+        }
         path.Add(start);
         path.Add(best);
         path.Add(end);
@@ -192,12 +199,13 @@ public class Pathfinding : MonoBehaviour
         return p;
     }
 
-    // The body (c_bodyLow..c_bodyHigh above the floor, c_bodyRadius wide) walking from a to b: the first box it runs into.
-    private static bool FirstBlock(Vector3 a, Vector3 b, List<Bounds> blockers, out Bounds blocking)
+    // The body (c_bodyLow..c_bodyHigh above the floor, c_bodyRadius wide) walking from a to b: the first box it runs into, and how far.
+    private static bool FirstBlock(Vector3 a, Vector3 b, List<Bounds> blockers, out Bounds blocking, out float nearest)
     {
         blocking = default;
+        nearest = float.MaxValue;
         Vector3 bottom = a + Vector3.up * c_bodyLow, step = b - a;
-        float length = step.magnitude, nearest = float.MaxValue;
+        float length = step.magnitude;
         if (length < 1e-4f) return false;
         Vector3 grow = new Vector3(c_bodyRadius, 0f, c_bodyRadius), below = Vector3.up * (c_bodyHigh - c_bodyLow);
         foreach (Bounds box in blockers)

@@ -9,6 +9,8 @@ namespace RoleplayNPCs.Tests
     {
         private static Vector3 Position(Session session, string name) => session.Resident(name).GetPosition();
 
+        private static ZDO Piece(string prefab) => ZDOMan.instance.All.Single(zdo => zdo.GetPrefab() == prefab.GetStableHashCode());
+
         // Astrid called to 0,0,2 (her home) with autonomy off, so that only the admin's commands move her.
         private static Session AstridAlone()
         {
@@ -80,6 +82,24 @@ namespace RoleplayNPCs.Tests
         }
 
         [Fact]
+        public void ReturnHomeOpensTheClosedDoorInAWallOnTheWay()
+        {
+            using Session session = AstridAlone();
+            foreach (float x in new[] { 1.6f, 3.6f, 5.6f, 7.6f, 9.6f })
+            {
+                Place(session, "piece_table", x + " 4");
+                Place(session, "piece_table", -x + " 4");
+            }
+            Place(session, "wood_door", "0 4"); // the doorway of a wall along z = 6
+            session.Run("goto 0 14");
+            session.Run("rpnpc_sethome Astrid");
+            session.Run("goto 5 16");
+            session.Run("wait 13");
+            Assert.NotEqual(0, Piece("wood_door").GetInt(ZDOVars.s_state));
+            Assert.True(Utils.DistanceXZ(Position(session, "Astrid"), new Vector3(0f, 0f, 14f)) <= 1f);
+        }
+
+        [Fact]
         public void SitLeasesOneChairPerResidentAndSeatsThem()
         {
             using Session session = new Session();
@@ -90,6 +110,8 @@ namespace RoleplayNPCs.Tests
             Place(session, "piece_chair", "-3 0");
             Place(session, "piece_chair", "3 -3");
             session.Run("goto 0 -6");
+            session.Run("rpnpc_walk Astrid"); // walking, neither picks a chair of their own accord in the frames before the commands
+            session.Run("rpnpc_walk Bjorn");
             Assert.Contains("Seat scan: 2 loaded chair(s)", session.Run("rpnpc_seats Astrid"));
             Assert.Contains("'Astrid' is reserving and walking to a reachable chair.", session.Run("rpnpc_sit Astrid"));
             Assert.Contains("'Bjorn' is reserving and walking to a reachable chair.", session.Run("rpnpc_sit Bjorn"));
