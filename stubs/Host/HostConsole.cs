@@ -19,6 +19,8 @@ namespace ValheimStandIn
             "  goto <x> <z> | pos         move to a point on the ground | print where you are\n" +
             "  look <name|prefab>         face a resident (by name) or the nearest object of a prefab\n" +
             "  use [name|prefab]          press E on what you look at (after looking at the target)\n" +
+            "  altuse [name|prefab]       press Shift+E on what you look at (turn a candle or torch on or off)\n" +
+            "  put <item> [count]         move items from your inventory into the open chest\n" +
             "  key <key>                  press a key (1-5, Escape, E, Tab, ...)\n" +
             "  click <label>              click a GUI button (or tab) by its label\n" +
             "  type <field> <text>        type text into the numbered GUI text field\n" +
@@ -112,12 +114,22 @@ namespace ValheimStandIn
                     return Say("You are at " + Describe(player.transform.position) + ", facing " + Describe(player.transform.forward));
                 case "look":
                 case "use":
+                case "altuse":
                     if (words.Length > 1 && !Look(line.Substring(words[0].Length).Trim())) return Say("Nothing called '" + line.Substring(words[0].Length).Trim() + "' is nearby.");
                     if (words[0].ToLowerInvariant() == "look") return Say("Looking at " + HoverText());
                     Interactable interactable = LookedAt()?.GetComponentInParent<Interactable>();
                     if (interactable == null) return Say("Nothing to use there.");
-                    interactable.Interact(player, false, false);
+                    interactable.Interact(player, false, words[0].ToLowerInvariant() == "altuse");
                     return true;
+                case "put":
+                    Container open = InventoryGui.instance.CurrentContainer;
+                    GameObject stored = ObjectDB.instance.GetItemPrefab(words.Length > 1 ? words[1] : "");
+                    if (open == null || stored == null) return Say("Usage: put <item> [count], with a chest open.");
+                    string shared = stored.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+                    int moved = Math.Min(words.Length > 2 ? int.Parse(words[2], CultureInfo.InvariantCulture) : 1, player.GetInventory().CountItems(shared));
+                    if (moved <= 0 || !open.GetInventory().AddItem(stored, moved)) return Say("Nothing of that to put in.");
+                    player.GetInventory().RemoveItem(shared, moved);
+                    return Say("Put " + moved + " " + words[1] + " into the chest.");
                 case "key":
                     if (words.Length < 2 || !TryKey(words[1], out KeyCode key)) return Say("Usage: key <key>, e.g. key 1, key Escape, key E");
                     GuiRecorder.PressKey(key);

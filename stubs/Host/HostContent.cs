@@ -85,7 +85,7 @@ namespace ValheimStandIn
             Fire("hearth", "Wood", 20f, false, new Vector3(2.5f, 0.5f, 1.5f));
             Fire("piece_walltorch", "Resin", 6f, false, new Vector3(0.2f, 0.6f, 0.2f));
             Fire("piece_groundtorch_wood", "Resin", 4f, false, new Vector3(0.2f, 1.5f, 0.2f));
-            Fire("Candle_resin", "Resin", 6f, true, new Vector3(0.15f, 0.3f, 0.15f));
+            Fire("Candle_resin", "Resin", 6f, true, new Vector3(0.15f, 0.3f, 0.15f)).GetComponent<Piece>().m_name = "$piece_candle";
             Cooking("piece_cookingstation", 2, null, ("RawMeat", "CookedMeat"), ("NeckTail", "NeckTailGrilled"), ("DeerMeat", "CookedDeerMeat"));
             Cooking("piece_cookingstation_iron", 5, null, ("RawMeat", "CookedMeat"), ("NeckTail", "NeckTailGrilled"), ("DeerMeat", "CookedDeerMeat"));
             Cooking("piece_oven", 4, "Wood");
@@ -94,6 +94,11 @@ namespace ValheimStandIn
             Station("piece_workbench", 1, new Vector3(1.5f, 1f, 1f));
             Station("forge", 2, new Vector3(2f, 1.5f, 2f));
             Station("piece_artisanstation", 1, new Vector3(1.5f, 1f, 1f));
+            Piece("wood_floor", new Vector3(2f, 0.1f, 2f), "piece");
+            Piece("wood_roof", new Vector3(4f, 0.2f, 4f), "piece").GetComponent<BoxCollider>().center = new Vector3(0f, 3f, 0f);
+            GameObject water = NetworkedPrefab("WaterVolume", "Water");
+            Box(water, new Vector3(8f, 2.25f, 8f)).isTrigger = true;
+            water.AddComponent<WaterVolume>();
             Piece("piece_fermenter", new Vector3(1f, 1.5f, 1f), "piece");
             GameObject tub = Fire("piece_bathtub", "Wood", 10f, false, new Vector3(2.5f, 0.8f, 2.5f));
             SeatOf(tub, "attach_chair", new Vector3(0f, 0.3f, 0f));
@@ -253,6 +258,7 @@ namespace ValheimStandIn
             fire.m_fuelItem = ItemPrefab(fuel);
             fire.m_maxFuel = maxFuel;
             fire.m_canTurnOff = canTurnOff;
+            fire.m_secPerFuel = 5000f;
             return go;
         }
 

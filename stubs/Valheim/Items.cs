@@ -391,10 +391,11 @@ public class InventoryGui : MonoBehaviour
 
     private void Awake() => instance = this;
 
-    // Valheim keeps an open container marked in use by its owner, and closes it when the container is gone.
+    // Valheim keeps an open container marked in use by its owner, and closes it when the container is gone or on Escape / Tab.
     private void Update()
     {
         if (!m_currentContainer) m_currentContainer = null;
+        else if (ZInput.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("Inventory")) Hide();
         else m_currentContainer.SetInUse(true);
     }
 

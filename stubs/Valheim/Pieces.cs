@@ -49,7 +49,7 @@ public class Piece : StaticTarget
     }
 }
 
-public class Container : MonoBehaviour
+public class Container : MonoBehaviour, Interactable
 {
     public enum PrivacySetting { Private = 0, Group = 1, Public = 2 }
 
@@ -97,6 +97,16 @@ public class Container : MonoBehaviour
     }
 
     public Inventory GetInventory() => m_inventory;
+
+    // E asks the owner to open the chest for this player.
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || m_nview == null || !m_nview.IsValid()) return false;
+        m_nview.InvokeRPC("RPC_RequestOpen", (character as Player)?.GetPlayerID() ?? 0L);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     public bool IsInUse() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0) == 1;
 
@@ -302,7 +312,7 @@ public class CraftingStation : MonoBehaviour
     public void PokeInUse() => m_lastUseTime = Time.time;
 }
 
-public class Fireplace : MonoBehaviour
+public class Fireplace : MonoBehaviour, Interactable, Hoverable
 {
     internal static readonly List<Fireplace> s_fireplaces = new List<Fireplace>();
 
@@ -328,6 +338,24 @@ public class Fireplace : MonoBehaviour
 
     private void OnDestroy() => s_fireplaces.Remove(this);
 
+    // E adds one fuel item from the user's inventory; Shift+E turns a fire that can be turned off on or off.
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || m_nview == null || !m_nview.IsValid()) return false;
+        if (alt && m_canTurnOff)
+        {
+            m_nview.InvokeRPC("RPC_ToggleOn");
+            return true;
+        }
+        string fuel = m_fuelItem.m_itemData.m_shared.m_name;
+        if (m_infiniteFuel || user.GetInventory().CountItems(fuel) == 0) return false;
+        user.GetInventory().RemoveItem(fuel, 1);
+        m_nview.InvokeRPC("RPC_AddFuel");
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
     // The fire burns one fuel per m_secPerFuel seconds of game time, written every two seconds by the owner.
     private void Update()
     {
@@ -338,6 +366,12 @@ public class Fireplace : MonoBehaviour
         m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Max(0f, fuel - m_burnTimer / m_secPerFuel));
         m_burnTimer = 0f;
     }
+
+    public string GetHoverName() => GetComponentInParent<Piece>()?.m_name ?? name;
+
+    // As the game shows it: the fuel, rounded up, out of the maximum; and whether it is turned off.
+    public string GetHoverText() => GetHoverName() + " ( " + Mathf.CeilToInt(m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f)) + "/" + m_maxFuel + " )" +
+        (IsOn() ? "" : " off") + "\n[<color=yellow><b>$KEY_Use</b></color>] Add fuel";
 
     private bool IsOn() => m_nview.GetZDO().GetInt(ZDOVars.s_state, 1) != 2;
 

@@ -1,4 +1,4 @@
-// Stand-in for the host (Valheim): the world's ground - zones and global keys, floor, straight-line pathfinding, biome, liquid, roof cover, building supports.
+// Stand-in for the host (Valheim): the world's ground - zones and global keys, floor, straight-line pathfinding, biome, water and its liquid level, roof cover, building supports.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -204,8 +204,27 @@ public enum LiquidType { Water, Tar, All = 10 }
 
 public class Floating : MonoBehaviour
 {
-    // The flat stand-in world has no water or tar.
-    public static float GetLiquidLevel(Vector3 p, float waterLevelFactor = 1f, LiquidType type = LiquidType.All) => -10000f;
+    // The surface of the water volume that the point lies within (seen from above), or -10000 where there is no water; the world has no tar.
+    public static float GetLiquidLevel(Vector3 p, float waterLevelFactor = 1f, LiquidType type = LiquidType.All)
+    {
+        float level = -10000f;
+        if (type == LiquidType.Tar) return level;
+        foreach (WaterVolume water in WaterVolume.s_volumes)
+        {
+            Bounds box = water.GetComponent<Collider>().bounds;
+            if (p.x >= box.min.x && p.x <= box.max.x && p.z >= box.min.z && p.z <= box.max.z) level = Mathf.Max(level, box.max.y);
+        }
+        return level;
+    }
+}
+
+// A body of water: its trigger box is the water, its top the surface.
+public class WaterVolume : MonoBehaviour
+{
+    internal static readonly List<WaterVolume> s_volumes = new List<WaterVolume>();
+
+    private void Awake() => s_volumes.Add(this);
+    private void OnDestroy() => s_volumes.Remove(this);
 }
 
 public class Cover
