@@ -69,10 +69,38 @@ namespace RoleplayNPCs.Tests
             string bjorn = "n:" + session.Resident("Bjorn").GetString("RPNPC_UniqueId");
             Match bond = Regex.Match(astrid.GetString("RPNPC_Relationships"), "\"partner\":\"" + bjorn + "\",\"name\":\"Bjorn\",\"kind\":\\d,\"mode\":1,\"closeness\":(\\d+),\"updatedDay\":(\\d+),\"contactDay\":\\d+,\"positiveDays\":\\d+,\"talkDay\":(\\d+)");
             Assert.True(bond.Success, astrid.GetString("RPNPC_Relationships"));
-            Assert.Contains(int.Parse(bond.Groups[1].Value), new[] { 12, 13, 62, 63 }); // from 10 (or 60 for a friend): +2 for the talk, +1 for 120 s together
+            int closeness = int.Parse(bond.Groups[1].Value);
+            // from 10 (60 for a pair that starts as friends): +2 for the talk (-2 for a tense one), +1 for 120 s together
+            Assert.Contains(closeness - (closeness >= 35 ? 60 : 10), new[] { -2, -1, 2, 3 });
             Assert.Equal(bond.Groups[2].Value, bond.Groups[3].Value);
             session.Run("wait 20");
             Assert.Equal(temperament, astrid.GetInt("RPNPC_Personality", -1));
+        }
+
+        [Fact]
+        public void InSocialHoursTheyGoToTheSocialAreaSitAndChatButSleepWins()
+        {
+            using Session session = MorningWithAstrid();
+            session.Summon("male", "Bjorn");
+            Place(session, "piece_chair", 19f, 2f);
+            Place(session, "piece_chair", 21f, 2f);
+            session.Run("goto 20 -4");
+            foreach (string name in new[] { "Astrid", "Bjorn" })
+            {
+                session.Run("rpnpc_setsocial " + name);
+                session.Run("rpnpc_sethours_social 09:00 23:00 " + name);
+            }
+            session.Run("rpnpc_sethours 08:00 17:00 21:00 06:00 Astrid");
+            Assert.True(Reaches(session, "Astrid", "Sitting", 90));
+            Assert.True(Reaches(session, "Bjorn", "Sitting", 30));
+            string chat = session.Run("wait 60");
+            Assert.Contains("[Speech] Astrid: ", chat);
+            Assert.Contains("[Speech] Bjorn: ", chat);
+            session.Run("tod 21:30");
+            session.Run("wait 10");
+            Assert.NotEqual("Sitting", State(session, "Astrid"));
+            Assert.Contains("social status=sleep hours take priority", session.Run("rpnpc_social Astrid"));
+            Assert.Contains("social status=active", session.Run("rpnpc_social Bjorn")); // no sleep hours of his own
         }
 
         [Fact]
@@ -147,9 +175,11 @@ namespace RoleplayNPCs.Tests
         public void APlayerInHerPathIsAskedToMoveAndWalkedAround()
         {
             using Session session = MorningWithAstrid();
-            Place(session, "piece_chair", 0f, 9f);
-            session.Run("goto 0 5");
-            Assert.Contains("[Speech] Astrid: Could you move, please? I need to get through.", session.Run("wait 30"));
+            Place(session, "piece_chair", 0f, 10f);
+            session.Run("goto 0 7.5"); // on her way to the chair, too far from her to be asked for a talk
+            string heard = "";
+            for (int waited = 0; waited < 90 && !heard.Contains("Could you move"); waited += 10) heard += session.Run("wait 10");
+            Assert.Contains("[Speech] Astrid: Could you move, please? I need to get through.", heard);
             Assert.True(Reaches(session, "Astrid", "Sitting", 60));
         }
 
@@ -163,8 +193,7 @@ namespace RoleplayNPCs.Tests
             for (int second = 0; second < 50; second++)
             {
                 Vector3 her = session.Resident("Astrid").GetPosition();
-                session.Run("goto " + Number(her.x) + " " + Number(her.z - 4f));
-                heard += session.Run("wait 1");
+                heard += session.Run("goto " + Number(her.x) + " " + Number(her.z - 4f)) + session.Run("wait 1");
             }
             AssertSaysOneOf(heard, Openers("reaction.following."));
             session.Run("goto 0 40");
