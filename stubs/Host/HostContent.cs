@@ -67,7 +67,9 @@ namespace ValheimStandIn
             Item("AtgeirIron", Type.TwoHandedWeapon, 1, 3f);
             Item("AtgeirBlackmetal", Type.TwoHandedWeapon, 1, 3f);
             Item("FishingRod", Type.TwoHandedWeapon, 1, 1f);
-            Item("Tankard", Type.Tool, 1, 1f);
+            Transform tankard = Child(Item("Tankard", Type.Tool, 1, 1f).gameObject, "attach", Vector3.zero);
+            Child(tankard.gameObject, "mug", new Vector3(0f, 0.1f, 0f)).gameObject.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "tankard" };
+            tankard.GetChild(0).gameObject.AddComponent<MeshRenderer>();
 
             Player();
             Chair("piece_chair", "attach_chair", new Vector3(0.7f, 1f, 0.7f));
@@ -230,6 +232,8 @@ namespace ValheimStandIn
             foreach (string parameter in new[] { "emote_wave", "emote_shrug", "emote_comehere", "emote_stop", "eat", "drink", "interact", "equipment" })
                 animator.AddParameter(parameter, AnimatorControllerParameterType.Trigger);
             animator.AddParameter("crafting", AnimatorControllerParameterType.Int);
+            animator.AddTriggeredState("upperbody", "None", "eat", "eat", new AnimationClip { name = "Eat", m_length = 2f });
+            animator.runtimeAnimatorController.m_clips.Add(new AnimationClip { name = "drink", m_length = 3.5f });
             visual.gameObject.AddComponent<CharacterAnimEvent>();
         }
 

@@ -21,7 +21,10 @@ namespace UnityEngine
 
     public class AnimationClip : Motion
     {
+        [SerializeField] internal float m_length = 1f;
         private AnimationEvent[] m_events = new AnimationEvent[0];
+
+        public float length => m_length;
         public AnimationEvent[] events { get => (AnimationEvent[])m_events.Clone(); set => m_events = value == null ? new AnimationEvent[0] : (AnimationEvent[])value.Clone(); }
     }
 
@@ -32,6 +35,9 @@ namespace UnityEngine
         internal readonly List<AnimatorControllerParameter> m_parameters = new List<AnimatorControllerParameter>();
         internal readonly List<string> m_layers = new List<string> { "Base Layer" };
         internal readonly HashSet<int> m_states = new HashSet<int>();
+        // A trigger that moves a layer into a state for the length of the clip the state plays, then back to the layer's first state.
+        internal readonly Dictionary<int, (int Layer, int State, string Clip)> m_triggeredStates = new Dictionary<int, (int, int, string)>();
+        internal readonly Dictionary<int, int> m_layerEntryStates = new Dictionary<int, int>();
 
         internal RuntimeAnimatorController() { }
 
@@ -91,6 +97,7 @@ namespace UnityEngine
         private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
         private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
         private readonly Dictionary<int, int> m_currentStates = new Dictionary<int, int>();
+        private readonly Dictionary<int, float> m_stateEnds = new Dictionary<int, float>();
 
         // Unity's hash: the CRC-32 of the UTF-8 name.
         public static int StringToHash(string name)
@@ -126,7 +133,16 @@ namespace UnityEngine
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => m_floats.TryGetValue(id, out float value) ? value : 0f;
         public void SetTrigger(string name) => SetTrigger(StringToHash(name));
-        public void SetTrigger(int id) => m_bools[id] = true;
+
+        public void SetTrigger(int id)
+        {
+            m_bools[id] = true;
+            if (Definition == null || !Definition.m_triggeredStates.TryGetValue(id, out var entry)) return;
+            AnimationClip clip = Array.Find(m_controller.animationClips, c => c != null && c.name == entry.Clip);
+            m_currentStates[entry.Layer] = entry.State;
+            m_stateEnds[entry.Layer] = Time.time + (clip != null ? clip.length : 1f);
+            m_bools[id] = false;
+        }
         public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
         public void ResetTrigger(int id) => m_bools[id] = false;
 
@@ -137,12 +153,34 @@ namespace UnityEngine
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
         {
             if (layer < 0) layer = 0;
+            m_stateEnds.Remove(layer);
             if (HasState(layer, stateNameHash)) m_currentStates[layer] = stateNameHash;
             else HostLog.Write("[Warning: Unity Log] Animator.Play: State could not be found");
         }
 
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) =>
-            new AnimatorStateInfo(m_currentStates.TryGetValue(layerIndex, out int hash) ? hash : 0);
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
+        {
+            if (m_stateEnds.TryGetValue(layerIndex, out float end) && Time.time >= end)
+            {
+                m_stateEnds.Remove(layerIndex);
+                m_currentStates[layerIndex] = Definition != null && Definition.m_layerEntryStates.TryGetValue(layerIndex, out int entry) ? entry : 0;
+            }
+            return new AnimatorStateInfo(m_currentStates.TryGetValue(layerIndex, out int hash) ? hash : 0);
+        }
+
+        // The host's controller: a layer whose first state is `entry`, and a trigger that plays a clip in one of its states.
+        internal void AddTriggeredState(string layer, string entry, string trigger, string state, AnimationClip clip)
+        {
+            AddParameter(trigger, AnimatorControllerParameterType.Trigger);
+            RuntimeAnimatorController controller = Definition;
+            if (!controller.m_layers.Contains(layer)) controller.m_layers.Add(layer);
+            int index = controller.m_layers.IndexOf(layer);
+            controller.m_layerEntryStates[index] = StringToHash(layer + "." + entry);
+            controller.m_states.Add(StringToHash(layer + "." + entry));
+            controller.m_states.Add(StringToHash(layer + "." + state));
+            controller.m_clips.Add(clip);
+            controller.m_triggeredStates[StringToHash(trigger)] = (index, StringToHash(layer + "." + state), clip.name);
+        }
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
         public bool IsInTransition(int layerIndex) => false;
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) => new AnimatorClipInfo[0];

@@ -51,6 +51,18 @@ namespace RoleplayNPCs.Tests
             return State(session, name) == state;
         }
 
+        // Lets game time pass, a second at a time, until a seated resident lifts a tankard (the hand prop of the seated sip).
+        private static bool DrinksWithin(Session session, int seconds)
+        {
+            for (int waited = 0; waited < seconds; waited++, session.Run("wait 1"))
+                foreach (RoleplayNpc npc in Object.FindObjectsByType<RoleplayNpc>(FindObjectsSortMode.None))
+                {
+                    Transform hand = npc.GetComponent<VisEquipment>().m_rightHand;
+                    if (hand.childCount > 0 && hand.GetChild(0).name == "Resident hand prop") return true;
+                }
+            return false;
+        }
+
         private static string Number(float value) => value.ToString("F1", CultureInfo.InvariantCulture);
 
         [Fact]
@@ -78,21 +90,21 @@ namespace RoleplayNPCs.Tests
         }
 
         [Fact]
-        public void InSocialHoursTheyGoToTheSocialAreaSitAndChatButSleepWins()
+        public void InSocialHoursTheyGoToTheSocialAreaSitDrinkAndChatButSleepWins()
         {
             using Session session = MorningWithAstrid();
-            session.Summon("male", "Bjorn");
             Place(session, "piece_chair", 19f, 2f);
             Place(session, "piece_chair", 21f, 2f);
             session.Run("goto 20 -4");
-            foreach (string name in new[] { "Astrid", "Bjorn" })
-            {
-                session.Run("rpnpc_setsocial " + name);
-                session.Run("rpnpc_sethours_social 09:00 23:00 " + name);
-            }
+            session.Run("rpnpc_setsocial Astrid");
+            session.Run("rpnpc_sethours_social 09:00 23:00 Astrid");
             session.Run("rpnpc_sethours 08:00 17:00 21:00 06:00 Astrid");
             Assert.True(Reaches(session, "Astrid", "Sitting", 90));
-            Assert.True(Reaches(session, "Bjorn", "Sitting", 30));
+            Assert.True(DrinksWithin(session, 180));
+            session.Summon("male", "Bjorn");
+            session.Run("rpnpc_setsocial Bjorn");
+            session.Run("rpnpc_sethours_social 09:00 23:00 Bjorn");
+            Assert.True(Reaches(session, "Bjorn", "Sitting", 60));
             string chat = session.Run("wait 60");
             Assert.Contains("[Speech] Astrid: ", chat);
             Assert.Contains("[Speech] Bjorn: ", chat);
