@@ -20,6 +20,7 @@ namespace ValheimStandIn
             "  goto <x> <z> | pos         move to a point on the ground | print where you are\n" +
             "  look <name|prefab>         face a resident (by name) or the nearest object of a prefab\n" +
             "  use [name|prefab]          press E on what you look at (after looking at the target)\n" +
+            "  altuse [name|prefab]       press Shift+E on what you look at (turn a candle or torch on or off)\n" +
             "  key <key>                  press a key (1-5, Escape, E, Tab, ...)\n" +
             "  click <label>              click a GUI button (or tab) by its label\n" +
             "  type <field> <text>        type text into the numbered GUI text field\n" +
@@ -129,11 +130,12 @@ namespace ValheimStandIn
                     return Say("You are at " + Describe(player.transform.position) + ", facing " + Describe(player.transform.forward));
                 case "look":
                 case "use":
+                case "altuse":
                     if (words.Length > 1 && !Look(line.Substring(words[0].Length).Trim())) return Say("Nothing called '" + line.Substring(words[0].Length).Trim() + "' is nearby.");
                     if (words[0].ToLowerInvariant() == "look") return Say("Looking at " + HoverText());
                     Interactable interactable = LookedAt()?.GetComponentInParent<Interactable>();
                     if (interactable == null) return Say("Nothing to use there.");
-                    interactable.Interact(player, false, false);
+                    interactable.Interact(player, false, words[0].ToLowerInvariant() == "altuse");
                     return true;
                 case "key":
                     if (words.Length < 2 || !TryKey(words[1], out KeyCode key)) return Say("Usage: key <key>, e.g. key 1, key Escape, key E");

@@ -73,7 +73,14 @@ namespace ValheimStandIn
             GroundBox(terrain, low.x, -edge, high.x, low.z, 0f);
             GroundBox(terrain, low.x, high.z, high.x, edge, 0f);
             GroundBox(terrain, low.x, low.z, high.x, high.z, low.y);
-            Floating.s_pond = Pond;
+            GameObject water = new GameObject("Pond");
+            water.transform.SetParent(terrain.transform, false);
+            water.layer = LayerMask.NameToLayer("Water");
+            BoxCollider surface = water.AddComponent<BoxCollider>();
+            surface.center = Pond.center;
+            surface.size = Pond.size;
+            surface.isTrigger = true;
+            water.AddComponent<WaterVolume>();
         }
 
         private static void GroundBox(GameObject terrain, float minX, float minZ, float maxX, float maxZ, float top)
