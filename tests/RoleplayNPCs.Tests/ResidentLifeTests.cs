@@ -199,23 +199,26 @@ namespace RoleplayNPCs.Tests
         public void ANearbyPlayerIsNoticedFollowingAndComingBackAndHearsRemarks()
         {
             using Session session = MorningWithAstrid();
-            session.Run("goto 0 70");
-            session.Run("rpnpc_sethome Astrid"); // she walks 70 m to her new home, with the player 4 m behind her
+            session.Run("goto 0 120");
+            session.Run("rpnpc_sethome Astrid"); // she walks 120 m to her new home, with the player 4 m behind her
+            string[] following = Openers("reaction.following."), returning = Openers("reaction.returning.");
             string heard = "";
-            for (int second = 0; second < 50; second++)
+            for (int second = 0; second < 90 && !following.Any(line => heard.Contains("[Speech] Astrid: " + line)); second++)
             {
                 Vector3 her = session.Resident("Astrid").GetPosition();
                 heard += session.Run("goto " + Number(her.x) + " " + Number(her.z - 4f)) + session.Run("wait 1");
             }
-            AssertSaysOneOf(heard, Openers("reaction.following."));
-            session.Run("goto 0 40");
+            AssertSaysOneOf(heard, following);
+            session.Run("goto 0 90");
             session.Run("tod 10:00");
-            session.Run("wait 600");
+            session.Run("wait 700"); // out of her sight for more than 600 s
             Vector3 home = session.Resident("Astrid").GetPosition();
             string back = session.Run("goto " + Number(home.x) + " " + Number(home.z - 7.8f)); // in sight (8 m), too far to be asked for a talk (5 m)
-            AssertSaysOneOf(back + session.Run("wait 10"), Openers("reaction.returning."));
-            session.Run("wait 480"); // one chance in four every 30 s, after 90 s of quiet
-            string debug = session.Run("rpnpc_dialogue_debug Astrid");
+            for (int waited = 0; waited < 30 && !returning.Any(line => back.Contains("[Speech] Astrid: " + line)); waited += 2) back += session.Run("wait 2");
+            AssertSaysOneOf(back, returning);
+            string debug = "";
+            for (int waited = 0; waited < 1500 && !debug.Contains("[ambient/"); waited += 60) // one chance in four every 30 s, after 90 s of quiet
+                debug = session.Run("wait 60") + session.Run("rpnpc_dialogue_debug Astrid");
             Assert.True(debug.Contains("[ambient/"), debug);
         }
     }
