@@ -120,13 +120,7 @@ namespace RoleplayNPCs.Tests
         public void GiveBaitTakesTwentyOfTheBaitChosenInTheSubMenuFromAFishermanWhoseAreaHasAShore()
         {
             using Session session = new Session();
-            session.Summon("male", "Finn");
-            session.Run("rpnpc_profession fisherman Finn");
-            session.Run("goto 33 45");
-            session.Run("rpnpc_sethome Finn");
-            session.Run("goto 35 50");
-            session.Run("rpnpc_setwork Finn");
-            session.Run("rpnpc_setradius_work 12 Finn");
+            session.FishermanByThePond();
             session.Run("give FishingBait 25");
             session.Run("tod 10:00");
             session.Run("wait 60");

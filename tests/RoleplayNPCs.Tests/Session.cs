@@ -32,6 +32,18 @@ namespace RoleplayNPCs.Tests
         // Calls a resident through the veil and lets the arrival finish.
         internal string Summon(string sex, string name) => Run("rpnpc_spawn " + sex + " " + name) + "\n" + Run("wait 5");
 
+        // Finn, a fisherman whose home lies beside the pond and whose 12 m work area takes in its shore.
+        internal void FishermanByThePond()
+        {
+            Summon("male", "Finn");
+            Run("rpnpc_profession fisherman Finn");
+            Run("goto 33 45");
+            Run("rpnpc_sethome Finn");
+            Run("goto 35 50");
+            Run("rpnpc_setwork Finn");
+            Run("rpnpc_setradius_work 12 Finn");
+        }
+
         // The server records of the residents, loaded or not.
         internal List<ZDO> Residents() => ZDOMan.instance.All.Where(zdo => zdo.GetPrefab() == "RP_HumanNPC".GetStableHashCode()).ToList();
 

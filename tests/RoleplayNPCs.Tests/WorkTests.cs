@@ -111,13 +111,7 @@ namespace RoleplayNPCs.Tests
         // A fisherman living by the pond, working its shore in the morning hours.
         private static void Fisherman(Session session)
         {
-            session.Summon("male", "Finn");
-            session.Run("rpnpc_profession fisherman Finn");
-            session.Run("goto 33 45");
-            session.Run("rpnpc_sethome Finn");
-            session.Run("goto 35 50");
-            session.Run("rpnpc_setwork Finn");
-            session.Run("rpnpc_setradius_work 12 Finn");
+            session.FishermanByThePond();
             session.Run("rpnpc_sethours_work 08:00 11:00 Finn");
             session.Run("goto 30 38");
             session.Run("wait 40");
