@@ -193,10 +193,7 @@ namespace ValheimStandIn
                     Screen();
                     return true;
                 case "inventory":
-                    foreach (ItemDrop.ItemData data in player.GetInventory().GetAllItems())
-                        Say("[Item] " + Localization.instance.Localize(data.m_shared.m_name) + " x" + data.m_stack + (player.IsItemEquiped(data) ? " (equipped)" : ""));
-                    foreach (StatusEffect effect in player.GetSEMan().m_statusEffects)
-                        Say("[Effect] " + Localization.instance.Localize(effect.m_name) + ", " + Mathf.CeilToInt(effect.m_ttl - effect.m_time) + " s left");
+                    Inventory();
                     return true;
                 case "damage":
                     Character victim = LookedAt()?.GetComponentInParent<Character>();
@@ -251,10 +248,18 @@ namespace ValheimStandIn
             if (InventoryGui.instance.CurrentContainer != null)
                 foreach (ItemDrop.ItemData data in InventoryGui.instance.CurrentContainer.GetInventory().GetAllItems())
                     _output.Add("[Container] " + data.m_dropPrefab?.name + " x" + data.m_stack);
-            _output.Add("[Inventory] " + string.Join(", ", _world.Player.GetInventory().GetAllItems().ConvertAll(data => data.m_dropPrefab?.name + " x" + data.m_stack)));
-            foreach (StatusEffect effect in _world.Player.GetSEMan().m_statusEffects)
-                _output.Add("[Status] " + effect.name + (effect.m_ttl > 0f ? " " + Mathf.CeilToInt(effect.m_ttl - effect.m_time) + " s left" : ""));
+            Inventory();
             _output.Add("[Hover] " + HoverText());
+        }
+
+        // The player's items by their shown names (and which are equipped), and the status effects with their time left.
+        private void Inventory()
+        {
+            Player player = _world.Player;
+            foreach (ItemDrop.ItemData data in player.GetInventory().GetAllItems())
+                _output.Add("[Item] " + Localization.instance.Localize(data.m_shared.m_name) + " x" + data.m_stack + (player.IsItemEquiped(data) ? " (equipped)" : ""));
+            foreach (StatusEffect effect in player.GetSEMan().m_statusEffects)
+                _output.Add("[Effect] " + Localization.instance.Localize(effect.m_name) + (effect.m_ttl > 0f ? ", " + Mathf.CeilToInt(effect.m_ttl - effect.m_time) + " s left" : ""));
         }
 
         // Faces the target: a resident by its hover name, else the nearest object made from that prefab.
