@@ -177,6 +177,17 @@ namespace RoleplayNPCs.Tests
         }
 
         [Fact]
+        public void BlacksmithWithoutATaskForAMinuteSitsOnAFreeChairInHisWorkArea()
+        {
+            using Session session = new Session();
+            Employ(session, "male", "Bjorn", "blacksmith", 30f, 0f, 8f);
+            Place(session, "piece_chair", 33f, 6f);
+            Workday(session, 20f, 0f);
+            Assert.True(WaitFor(session, () => Position(session, "Bjorn").y > 0.4f, 150));
+            Assert.True(FlatDistance(Position(session, "Bjorn"), 33f, 6f) < 1f);
+        }
+
+        [Fact]
         public void TavernkeeperCooksOnTheBurningStationAndServesASeatedGuestOneFreeMealADay()
         {
             using Session session = new Session();
