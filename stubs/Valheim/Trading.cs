@@ -63,22 +63,24 @@ public class StoreGui : MonoBehaviour
     private Trader m_trader;
     private Trader.TradeItem m_selectedItem;
     private List<Trader.TradeItem> m_itemList = new List<Trader.TradeItem>();
+    private int m_hiddenFrame = int.MinValue / 2;
 
     public static StoreGui instance { get; private set; }
 
     private void Awake() => instance = this;
 
-    // As in the game, the window closes when its trader is gone, the local player is dead or walked away, or the inventory opened.
+    // As in the game, the window closes on Escape, or when its trader is gone, the local player is dead or walked away, or the inventory opened.
     private void Update()
     {
         if (!m_visible) return;
         Player player = Player.m_localPlayer;
-        if (m_trader == null || player == null || player.IsDead() || InventoryGui.IsVisible()
+        if (m_trader == null || player == null || player.IsDead() || InventoryGui.IsVisible() || ZInput.GetKeyDown(KeyCode.Escape)
             || Vector3.Distance(m_trader.transform.position, player.transform.position) > HideDistance)
             Hide();
     }
 
-    public static bool IsVisible() => instance != null && instance.m_visible;
+    // As the game: it still counts as visible in the frame after it hides, so the key that closed it opens nothing else.
+    public static bool IsVisible() => instance != null && (instance.m_visible || Time.frameCount - instance.m_hiddenFrame <= 1);
 
     public void Show(Trader trader)
     {
@@ -91,6 +93,7 @@ public class StoreGui : MonoBehaviour
     public void Hide()
     {
         m_trader = null;
+        if (m_visible) m_hiddenFrame = Time.frameCount;
         m_visible = false;
     }
 

@@ -99,6 +99,8 @@ namespace RoleplayNPCs.Tests
             Assert.Equal(units - 1, StockUnits(session, "Astrid"));
             Assert.Contains("You do not have enough coins.", session.Run("click Buy"));
             Assert.Contains("This trader is not buying items.", session.Run("click Sell"));
+            Assert.DoesNotContain("Store:", session.Run("key Escape") + session.Run("screen"));
+            Assert.Contains("1  Talk", session.Run("use") + session.Run("screen")); // neither the store nor a game menu holds the wheel back
         }
 
         [Fact]
