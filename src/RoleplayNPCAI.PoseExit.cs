@@ -406,7 +406,7 @@ namespace RoleplayNPCs
             {
                 if (_stateTimer <= 0f) { EnterIdle(); return; }
                 bool toStore = _state == ResidentState.MovingToFuelStore;
-                if (!MoveWalking(dt, toStore ? task.StoreApproach : task.FireApproach, ArrivalDistance)) return;
+                if (!(toStore ? MoveWalking(dt, task.StoreApproach, ArrivalDistance) : HasSafeFuelDelivery(task.Fire, task.FireApproach) || MoveWalking(dt, task.FireApproach, 0.5f))) return;
                 if (!ReferenceEquals(_refuelTask, task)) return;
                 _state = toStore ? ResidentState.CollectingFuel : ResidentState.Refuelling;
                 _stateTimer = 1.5f; LookAt((toStore ? task.Store.transform.position : task.Fire.transform.position) + Vector3.up);

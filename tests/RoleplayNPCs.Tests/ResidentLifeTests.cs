@@ -132,23 +132,26 @@ namespace RoleplayNPCs.Tests
         }
 
         [Fact]
-        public void SheFeedsTheFireFromThePublicChestLightsTheCandleAndWarnsWhenFuelRunsOut()
+        public void SheFeedsTheHotTubAndTheFireFromThePublicChestLightsTheCandleAndWarnsWhenFuelRunsOut()
         {
             using Session session = MorningWithAstrid();
             Place(session, "piece_chest_wood", 4f, 2f);
-            session.Run("give Wood 1");
+            session.Run("give Wood 4");
             session.Run("use piece_chest_wood");
-            session.Run("click [Inventory] Wood x1");
+            session.Run("click [Inventory] Wood x4");
             session.Run("key Escape");
             Place(session, "fire_pit", -4f, 2f);
             Assert.Contains("( 3/10 )", session.Run("look fire_pit"));
+            Place(session, "piece_bathtub", 3f, 7f);
+            Assert.Contains("( 3/10 )", session.Run("look piece_bathtub"));
             Place(session, "Candle_resin", -2f, 0f);
             session.Run("altuse Candle_resin");
             Assert.Contains("( 3/6 ) off", session.Run("look Candle_resin"));
-            session.Run("goto 0 -5"); // within hearing of the chest, the fire and the candle
-            string heard = session.Run("wait 120");
+            session.Run("goto 0 -5"); // within hearing of the chest, the fires and the candle
+            string heard = session.Run("wait 180");
             Assert.Contains("( 3/6 ) /", session.Run("look Candle_resin"));
-            Assert.Contains("( 4/10 )", session.Run("look fire_pit"));
+            Assert.Matches(@"\( [4-6]/10 \)", session.Run("look fire_pit"));
+            Assert.Matches(@"\( [4-6]/10 \)", session.Run("look piece_bathtub"));
             session.Run("goto 4 0");
             session.Run("use piece_chest_wood");
             Assert.DoesNotContain("[Container]", session.Run("screen"));
