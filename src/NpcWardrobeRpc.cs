@@ -120,7 +120,7 @@ internal static class NpcWardrobeRpc
             _requestedNpc = ZDOID.None;
             ShowMessage("The server did not acknowledge the wardrobe update. Its last synchronized contents were kept.");
         }
-        if (_requestToken != 0 && _pendingWardrobe.IsNone() && _openWardrobe == null && Time.unscaledTime > _requestUntil)
+        if (_requestToken != 0 && !_commitPending && _pendingWardrobe.IsNone() && _openWardrobe == null && Time.unscaledTime > _requestUntil)
         {
             CancelPendingRequest();
             ShowMessage("The server did not answer the wardrobe request.");
