@@ -36,7 +36,7 @@ namespace RoleplayNPCs
         {
             // Migrated saves do not carry the new field; preserve their former explicit intentions.
             return r.mode == NpcRelationMode.Auto
-                ? (r.kind == NpcRelationKind.Spouse || r.kind == NpcRelationKind.Rival
+                ? (r.kind == NpcRelationKind.Spouse || (r.kind == NpcRelationKind.Rival && r.lastNegativeDay < 0)
                     ? NpcRelationMode.Fixed : NpcRelationMode.Auto)
                 : r.mode;
         }
