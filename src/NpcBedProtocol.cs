@@ -226,8 +226,8 @@ namespace RoleplayNPCs
                 return false;
             }
 
-            FieldInfo zdos = AccessTools.Field(typeof(ZDOMan), "m_objectsByID");
-            Dictionary<ZDOID, ZDO> objects = zdos == null ? null : zdos.GetValue(ZDOMan.instance) as Dictionary<ZDOID, ZDO>;
+            FieldInfo objectsByIdField = AccessTools.Field(typeof(ZDOMan), "m_objectsByID");
+            Dictionary<ZDOID, ZDO> objects = objectsByIdField == null ? null : objectsByIdField.GetValue(ZDOMan.instance) as Dictionary<ZDOID, ZDO>;
             if (objects == null) {
                 return false;
             }

@@ -13,8 +13,8 @@ namespace RoleplayNPCs
     {
         internal const string State = "RPNPC_CookingDisplay";
         private static readonly FieldInfo Slots = AccessTools.Field(typeof(CookingStation), "m_slots");
-        private static readonly MethodInfo Fire = AccessTools.Method(typeof(CookingStation), "IsFireLit");
-        private static readonly MethodInfo Fuel = AccessTools.Method(typeof(CookingStation), "GetFuel");
+        private static readonly MethodInfo IsFireLitMethod = AccessTools.Method(typeof(CookingStation), "IsFireLit");
+        private static readonly MethodInfo GetFuelMethod = AccessTools.Method(typeof(CookingStation), "GetFuel");
         private static readonly ConditionalWeakTable<CookingStation, Visual> Visuals =
             new ConditionalWeakTable<CookingStation, Visual>();
         private sealed class Visual { internal GameObject Model; internal string Name; internal int Slot = -1; }
@@ -25,8 +25,8 @@ namespace RoleplayNPCs
         internal static bool Burning(CookingStation station)
         {
             if (station == null) return false;
-            if (!station.m_useFuel) return Fire != null && (bool)Fire.Invoke(station, null);
-            return Fuel != null && (float)Fuel.Invoke(station, null) > 0f;
+            if (!station.m_useFuel) return IsFireLitMethod != null && (bool)IsFireLitMethod.Invoke(station, null);
+            return GetFuelMethod != null && (float)GetFuelMethod.Invoke(station, null) > 0f;
         }
 
         // Fixtures without a cooking station are always workable.

@@ -974,8 +974,8 @@ namespace RoleplayNPCs
             {
                 string[] parts = text.Substring(Prefix.Length).Split('|');
                 string id = parts[0];
-                if (!(russian ? RussianEvents : EnglishEvents).TryGetValue(id, out string lookupFailsafe)) return russian ? "Дай немного собраться с мыслями." : "I need a moment to collect my thoughts.";
-                return NpcSpeechGrammar.Resolve(lookupFailsafe, gender, singular).Replace("{name}", parts.Length > 1 ? SafeName(parts[1]) : "?");
+                if (!(russian ? RussianEvents : EnglishEvents).TryGetValue(id, out string template)) return russian ? "Дай немного собраться с мыслями." : "I need a moment to collect my thoughts.";
+                return NpcSpeechGrammar.Resolve(template, gender, singular).Replace("{name}", parts.Length > 1 ? SafeName(parts[1]) : "?");
             }
             return NpcSpeechGrammar.Resolve(russian && Russian.TryGetValue(text, out var value) ? value : text, gender, singular);
         }

@@ -10,11 +10,11 @@ namespace RoleplayNPCs
         internal static void CloseShift(RoleplayNpc npc)
         {
             if (!CanWrite(npc) || NpcProfessionProtocol.HasReservedStock(npc)) return;
-            ZDO zdo = npc.View.GetZDO(); string revision = zdo.GetString(NpcPersistence.TraderStock, "");
-            if (NpcTraderStock.CountAvailable(revision) <= 0) return;
-            System.Collections.Generic.Dictionary<string, int> stock = NpcTraderStock.Parse(revision);
+            ZDO zdo = npc.View.GetZDO(); string stockData = zdo.GetString(NpcPersistence.TraderStock, "");
+            if (NpcTraderStock.CountAvailable(stockData) <= 0) return;
+            System.Collections.Generic.Dictionary<string, int> stock = NpcTraderStock.Parse(stockData);
             foreach (string item in new System.Collections.Generic.List<string>(stock.Keys)) stock[item] = 0;
-            zdo.Set(NpcPersistence.TraderStock, NpcTraderStock.Serialize(stock, NpcTraderStock.Revision(revision)));
+            zdo.Set(NpcPersistence.TraderStock, NpcTraderStock.Serialize(stock, NpcTraderStock.Revision(stockData)));
             zdo.Set(SupperDayKey, EnvMan.instance.GetDay(), false);
             RoleplayNPCPlugin.DebugLog("[Fishing] " + npc.DisplayName + ": unsold catch used for supper after shift.");
         }
@@ -25,8 +25,8 @@ namespace RoleplayNPCs
             ZDO zdo = npc.View.GetZDO();
             if (EnvMan.instance != null && zdo.GetInt(SupperDayKey, -1) == EnvMan.instance.GetDay())
                 return "The fish left over went into supper. We shall see what the next catch brings.";
-            string revision = zdo.GetString(NpcPersistence.TraderStock, "");
-            if (NpcTraderStock.Parse(revision).Count > 0 && NpcTraderStock.CountAvailable(revision) == 0)
+            string stockData = zdo.GetString(NpcPersistence.TraderStock, "");
+            if (NpcTraderStock.Parse(stockData).Count > 0 && NpcTraderStock.CountAvailable(stockData) == 0)
                 return "The last fish is gone. Try me after my next catch.";
             return "My line is put away for now. Find me when I am fishing again.";
         }
@@ -35,21 +35,21 @@ namespace RoleplayNPCs
         internal static string Ensure(RoleplayNpc npc)
         {
             if (npc == null || npc.View == null || !npc.View.IsValid()) return string.Empty;
-            ZDO zdo = npc.View.GetZDO(); string revision = zdo.GetString(NpcPersistence.TraderStock, "");
-            if (!CanWrite(npc)) return revision;
+            ZDO zdo = npc.View.GetZDO(); string stockData = zdo.GetString(NpcPersistence.TraderStock, "");
+            if (!CanWrite(npc)) return stockData;
             string prefix = "v2:6:";
-            NpcStockRequests.RememberOutcome(npc, revision);
+            NpcStockRequests.RememberOutcome(npc, stockData);
             int day = EnvMan.instance.GetDay();
-            string[] parts = NpcTraderStock.Revision(revision).Split(':');
+            string[] parts = NpcTraderStock.Revision(stockData).Split(':');
             int generatedDay;
-            if (revision.StartsWith(prefix, System.StringComparison.Ordinal) && parts.Length >= 4 && int.TryParse(parts[2], out generatedDay) && generatedDay >= day)
+            if (stockData.StartsWith(prefix, System.StringComparison.Ordinal) && parts.Length >= 4 && int.TryParse(parts[2], out generatedDay) && generatedDay >= day)
             {
-                NpcStockRequests.RememberOutcome(npc, revision);
-                return revision;
+                NpcStockRequests.RememberOutcome(npc, stockData);
+                return stockData;
             }
-            revision = prefix + day + ":pending";
-            zdo.Set(NpcPersistence.TraderStock, revision); zdo.Set(NpcPersistence.TraderRestockDay, day, false);
-            return revision;
+            stockData = prefix + day + ":pending";
+            zdo.Set(NpcPersistence.TraderStock, stockData); zdo.Set(NpcPersistence.TraderRestockDay, day, false);
+            return stockData;
         }
 
         /// <summary>Generate the day's fishing settlement after the player closes fish trade.</summary>
@@ -78,9 +78,9 @@ namespace RoleplayNPCs
         /// <summary>Return reasons for an exhausted shop without proving a fishing attempt when no data exists.</summary>
         internal static string EmptyLine(RoleplayNpc npc)
         {
-            string revision = npc.View.GetZDO().GetString(NpcPersistence.TraderStock, "");
-            if (NpcTraderStock.Revision(revision).EndsWith(":pending", System.StringComparison.Ordinal)) return "No catch yet. I need some time by the water.";
-            if (NpcTraderStock.Parse(revision).Count != 0) return "The last fish is gone. Try me after my next catch.";
+            string stockData = npc.View.GetZDO().GetString(NpcPersistence.TraderStock, "");
+            if (NpcTraderStock.Revision(stockData).EndsWith(":pending", System.StringComparison.Ordinal)) return "No catch yet. I need some time by the water.";
+            if (NpcTraderStock.Parse(stockData).Count != 0) return "The last fish is gone. Try me after my next catch.";
             return "Nothing bit today. Sorry, no fish to sell.";
         }
     }

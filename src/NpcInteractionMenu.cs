@@ -13,8 +13,8 @@ namespace RoleplayNPCs
         private static Texture2D[] _sectors;
         private static Texture2D _hub;
         private static GUIStyle _label, _detail, _title, _hint;
-        private static bool _choosingMetal;
-        private static bool _metalInputReady;
+        private static bool _choosingMaterial;
+        private static bool _materialInputReady;
         private static bool _controllerReady, _controllerSelection;
         private static int _controllerIndex, _materialPage;
         internal static bool BlocksGameplay { get { return NpcModalInput.BlocksGameplay; } }
@@ -29,7 +29,7 @@ namespace RoleplayNPCs
                 NpcProfessionClientEffects.IsFading) return;
             _npc = npc;
             NpcModalInput.Opened();
-            _choosingMetal = false;
+            _choosingMaterial = false;
             _controllerReady = false;
             _controllerSelection = ZInput.IsGamepadActive();
             _controllerIndex = 0;
@@ -61,9 +61,9 @@ namespace RoleplayNPCs
             }
             if (ZInput.GetButtonDown("JoyButtonB") || ZInput.GetButtonDown("JoyStart"))
             {
-                if (_choosingMetal)
+                if (_choosingMaterial)
                 {
-                    _choosingMetal = false;
+                    _choosingMaterial = false;
                     _controllerIndex = 0;
                     _controllerReady = false;
                 }
@@ -93,11 +93,11 @@ namespace RoleplayNPCs
         private static void DrawOwnInput()
         {
             if (!IsOpen) return;
-            if (_choosingMetal && (Event.current.type == EventType.KeyUp || Event.current.type == EventType.MouseUp))
-                _metalInputReady = true;
+            if (_choosingMaterial && (Event.current.type == EventType.KeyUp || Event.current.type == EventType.MouseUp))
+                _materialInputReady = true;
             if (Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Escape)
             {
-                if (_choosingMetal) _choosingMetal = false;
+                if (_choosingMaterial) _choosingMaterial = false;
                 else Close();
                 Event.current.Use();
                 return;
@@ -110,7 +110,7 @@ namespace RoleplayNPCs
                 if (key >= 0 && key < count)
                 {
                     Event.current.Use();
-                    if (!_choosingMetal || _metalInputReady) Select(Actions[key]);
+                    if (!_choosingMaterial || _materialInputReady) Select(Actions[key]);
                     return;
                 }
             }
@@ -118,7 +118,7 @@ namespace RoleplayNPCs
             {
                 if (Event.current.button == 1 || radius < 0.38f || radius > 1f)
                 {
-                    if (_choosingMetal) _choosingMetal = false;
+                    if (_choosingMaterial) _choosingMaterial = false;
                     else Close();
                     Event.current.Use();
                     return;
@@ -126,7 +126,7 @@ namespace RoleplayNPCs
                 if (Event.current.button == 0 && hovered >= 0)
                 {
                     Event.current.Use();
-                    if (!_choosingMetal || _metalInputReady) Select(Actions[hovered]);
+                    if (!_choosingMaterial || _materialInputReady) Select(Actions[hovered]);
                 }
             }
         }
@@ -134,7 +134,7 @@ namespace RoleplayNPCs
         private static int PopulateActions()
         {
             int count = 0;
-            if (_choosingMetal)
+            if (_choosingMaterial)
             {
                 var materials = CommissionMaterials(_npc);
                 int start = materials.Length > 5 ? _materialPage * 4 : 0;
@@ -241,7 +241,7 @@ namespace RoleplayNPCs
 
         internal static void Cleanup()
         {
-            _choosingMetal = false;
+            _choosingMaterial = false;
             _npc = null;
             DestroyTextures();
         }
@@ -249,7 +249,7 @@ namespace RoleplayNPCs
         private static void Close()
         {
             if (!IsOpen) return;
-            _choosingMetal = false;
+            _choosingMaterial = false;
             _npc = null;
             NpcModalInput.Closed();
         }
@@ -261,12 +261,12 @@ namespace RoleplayNPCs
             if (action == 99)
             {
                 _materialPage = (_materialPage + 1) % ((materials.Length + 3) / 4);
-                _metalInputReady = false;
+                _materialInputReady = false;
                 _controllerReady = false;
                 _controllerIndex = 0;
                 return;
             }
-            if (action == 3 && npc != null && (npc.Profession == NpcProfession.Blacksmith || npc.Profession == NpcProfession.Fisherman)) { _choosingMetal = true; _metalInputReady = false; _controllerReady = false; _controllerIndex = 0; return; }
+            if (action == 3 && npc != null && (npc.Profession == NpcProfession.Blacksmith || npc.Profession == NpcProfession.Fisherman)) { _choosingMaterial = true; _materialInputReady = false; _controllerReady = false; _controllerIndex = 0; return; }
             Close();
             if (action >= 10 && action < 10 + materials.Length) NpcStockRequestProtocol.Request(npc, materials[action - 10]);
             else if (action == 0) NpcProfessionProtocol.RequestTalk(npc);
@@ -355,20 +355,20 @@ namespace RoleplayNPCs
                 GUI.color = new Color(0.85f, 0.8f, 0.68f);
                 GUI.DrawTexture(new Rect(center.x - 80f, center.y - 80f, 160f, 160f), _hub);
                 GUI.color = Color.white;
-                FitLabel(new Rect(center.x - 54f, center.y - 30f, 108f, 60f), NpcDialogue.Localize(_choosingMetal ? "Back\nEsc" : "Leave\nEsc"), _label, 18, 14);
+                FitLabel(new Rect(center.x - 54f, center.y - 30f, 108f, 60f), NpcDialogue.Localize(_choosingMaterial ? "Back\nEsc" : "Leave\nEsc"), _label, 18, 14);
                 GUI.color = new Color(0.08f, 0.07f, 0.06f, 0.97f);
                 GUI.DrawTexture(new Rect(24f, 582f, 592f, 152f), Texture2D.whiteTexture);
                 GUI.color = Color.white;
                 string name = hovered < 0 ? NpcDialogue.Localize("Choose an action") : ShortLabel(Actions[hovered]);
                 FitLabel(new Rect(40f, 590f, 560f, 28f), name, _title, 20, 14);
-                string detail = _choosingMetal ? ImprovementTerms(_npc.Profession) : hovered < 0 ? "" :
+                string detail = _choosingMaterial ? ImprovementTerms(_npc.Profession) : hovered < 0 ? "" :
                     Actions[hovered] == 1 ? _npc.Profession == NpcProfession.Harlot ? NpcHarlotPayment.PriceLine(_npc) : NpcProfessionUtility.InteractionText(_npc.Profession) :
                     Actions[hovered] == 2 ? "Edit clothing and equipment" :
                     Actions[hovered] == 5 ? "Ask about mood and what is bothering them" :
                     Actions[hovered] == 4 ? "Why don't you try another seat?" :
                     Actions[hovered] == 3 ? ImprovementDescription(_npc.Profession) : "I would like to talk";
                 FitLabel(new Rect(40f, 622f, 560f, 48f), NpcDialogue.Localize(detail), _detail, 18, 14);
-                if (!_choosingMetal && hovered >= 0 && Actions[hovered] == 3)
+                if (!_choosingMaterial && hovered >= 0 && Actions[hovered] == 3)
                     FitLabel(new Rect(40f, 674f, 560f, 48f), NpcDialogue.Localize(ImprovementTerms(_npc.Profession)), _detail, 16, 13);
                 FitLabel(new Rect(24f, 741f, 592f, 28f), NpcDialogue.Localize(ZInput.IsGamepadActive() ? "Controller: D-pad/stick to choose, A confirm, B back" : "1-5 or click to choose. Esc / right click to go back."), _hint, 14, 11);
             }

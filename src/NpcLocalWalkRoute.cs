@@ -36,11 +36,11 @@ internal sealed class NpcLocalWalkPhysics : INpcLocalWalkWorld {
         reason = "ready"; return true;
     }
     bool ClearBodySegment(UnityEngine.Vector3 a, UnityEngine.Vector3 b, out string reason) {
-        UnityEngine.Vector3 bottom, top; float radius;
-        if (!NpcStandingCapsule.TryGet(character, a, out bottom, out top, out radius)) { reason = "local walking body shape is unsupported"; return false; }
-        foreach (var hit in UnityEngine.Physics.OverlapCapsule(bottom, top, radius, mask, UnityEngine.QueryTriggerInteraction.Ignore)) if (Blocked(hit, out reason)) return false;
+        UnityEngine.Vector3 bottom, top; float capsuleRadius;
+        if (!NpcStandingCapsule.TryGet(character, a, out bottom, out top, out capsuleRadius)) { reason = "local walking body shape is unsupported"; return false; }
+        foreach (var hit in UnityEngine.Physics.OverlapCapsule(bottom, top, capsuleRadius, mask, UnityEngine.QueryTriggerInteraction.Ignore)) if (Blocked(hit, out reason)) return false;
         var d = b - a;
-        if (d.magnitude > .001f) foreach (var hit in UnityEngine.Physics.CapsuleCastAll(bottom, top, radius, d.normalized, d.magnitude, mask, UnityEngine.QueryTriggerInteraction.Ignore)) if (Blocked(hit.collider, out reason)) return false;
+        if (d.magnitude > .001f) foreach (var hit in UnityEngine.Physics.CapsuleCastAll(bottom, top, capsuleRadius, d.normalized, d.magnitude, mask, UnityEngine.QueryTriggerInteraction.Ignore)) if (Blocked(hit.collider, out reason)) return false;
         reason = "ready"; return true;
     }
     bool Blocked(UnityEngine.Collider hit, out string reason) {

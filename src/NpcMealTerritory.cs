@@ -26,9 +26,9 @@ internal static class NpcMealTerritory {
         if (string.IsNullOrEmpty(animation)) return false;
         // Search the recorded pose fixture before the wider seat cache.
         var fixture = npc.View.GetZDO().GetZDOID("RPNPC_PoseExitFixture");
-        GameObject prefab = fixture.IsNone() || ZNetScene.instance == null ? null : ZNetScene.instance.FindInstance(fixture);
-        if (prefab != null) {
-            var diningChairs = prefab.GetComponentsInChildren<Chair>(true);
+        GameObject fixtureObject = fixture.IsNone() || ZNetScene.instance == null ? null : ZNetScene.instance.FindInstance(fixture);
+        if (fixtureObject != null) {
+            var diningChairs = fixtureObject.GetComponentsInChildren<Chair>(true);
             for (var i = 0; i < Math.Min(16, diningChairs.Length); i++) if (PatronChairMatches(npc, diningChairs[i], animation)) return true;
         }
         var seats = NpcSeatDiscovery.Snapshot(false);

@@ -68,9 +68,9 @@ namespace RoleplayNPCs
             if (selected == null || selectedPlayer == null || Time.time < memory.NextReaction) return;
             var voice = npc.GetComponent<NpcDialogueMemory>();
             if (voice != null && Time.time < voice.NextRemark) return;
-            var tracker = selectedPlayer.GetComponent<ZNetView>(); if (tracker == null || !tracker.IsValid()) return;
+            var playerView = selectedPlayer.GetComponent<ZNetView>(); if (playerView == null || !playerView.IsValid()) return;
             bool working = NpcProfessionProtocol.ShouldRemainAtWork(npc);
-            var character = tracker.GetZDO().m_uid;
+            var character = playerView.GetZDO().m_uid;
             bool blocked = NpcTalkConversation.HasPending(npc, character, working);
             if (!blocked && TryTopic(npc, character, working, selected.Event, selected.Evidence, out string first))
             {

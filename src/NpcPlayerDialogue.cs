@@ -25,8 +25,8 @@ namespace RoleplayNPCs
         internal static NpcPlayerDialogueReply Handle(
             RoleplayNpc npc, ZDOID characterId, bool working, bool mood)
         {
-            var worldEmergency = npc.GetComponent<RoleplayNpcAI>();
-            if (worldEmergency != null && worldEmergency.IsWorldReactionActive)
+            var ai = npc.GetComponent<RoleplayNpcAI>();
+            if (ai != null && ai.IsWorldReactionActive)
             {
                 // Emergency life safety outranks optional conversation. Keep
                 // the resident's current objective; do not repeat a one-shot

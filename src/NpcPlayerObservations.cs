@@ -94,18 +94,18 @@ namespace RoleplayNPCs
 
             float elapsed = now - visitor.Sample;
             float vx = ax - visitor.Ax, vz = az - visitor.Az, mx = px - visitor.Px, mz = pz - visitor.Pz;
-            float from = Length(vx, vz), moved = Length(mx, mz), gx = px - ax, gz = pz - az;
+            float residentMoved = Length(vx, vz), playerMoved = Length(mx, mz), gx = px - ax, gz = pz - az;
             float gap = Length(gx, gz);
             bool consistent = movementAllowed && visitor.Sample >= 0f &&
                 elapsed >= 0.5f &&
                 elapsed <= 6f &&
-                from >= 0.5f && moved >= 0.35f &&
-                from <= elapsed * 4f &&
-                moved <= elapsed * 5f &&
+                residentMoved >= 0.5f && playerMoved >= 0.35f &&
+                residentMoved <= elapsed * 4f &&
+                playerMoved <= elapsed * 5f &&
                 gap >= 2f && gap <= 8f &&
-                vx * mx + vz * mz >= from * moved * 0.65f &&
-                gx * vx + gz * vz <= -from;
-            if (consistent) { visitor.FollowSeconds += elapsed; visitor.FollowDistance += from; }
+                vx * mx + vz * mz >= residentMoved * playerMoved * 0.65f &&
+                gx * vx + gz * vz <= -residentMoved;
+            if (consistent) { visitor.FollowSeconds += elapsed; visitor.FollowDistance += residentMoved; }
             else visitor.FollowSeconds = visitor.FollowDistance = 0f;
             visitor.SeenPass = true; visitor.MissingSince = -1f; visitor.Seen = now; visitor.SeenDay = day;
             visitor.Sample = now; visitor.Ax = ax; visitor.Az = az; visitor.Px = px; visitor.Pz = pz;

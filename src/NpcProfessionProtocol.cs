@@ -254,24 +254,24 @@ namespace RoleplayNPCs
             ActionKind action = profession == NpcProfession.Harlot ? ActionKind.Harlot :
                 (NpcProfessionUtility.IsMerchant(profession) ? ActionKind.OpenTrader : ActionKind.Gamble);
             int gold = action == ActionKind.Gamble || action == ActionKind.Harlot ? GetLocalCoinCount() : 0;
-            long harlotToken = 0L;
+            long requestToken = 0L;
             if (action == ActionKind.Harlot)
             {
-                if (NpcHarlotPayment.TryPendingClient(npc, out harlotToken))
+                if (NpcHarlotPayment.TryPendingClient(npc, out requestToken))
                 {
-                    SendRequest(action, npc.View.GetZDO().m_uid, harlotToken, string.Empty, gold, string.Empty,
+                    SendRequest(action, npc.View.GetZDO().m_uid, requestToken, string.Empty, gold, string.Empty,
                         NpcHarlotPayment.Fee(npc));
                     return true;
                 }
-                harlotToken = NewToken();
-                if (!NpcHarlotPayment.BeginClient(npc, harlotToken))
+                requestToken = NewToken();
+                if (!NpcHarlotPayment.BeginClient(npc, requestToken))
                 {
                     RoleplayNPCPlugin.DebugLog("[Service] " + npc.DisplayName + ": client request blocked: " + NpcHarlotPayment.ClientBlockReason());
                     ShowMessage("Please finish your current visit or wait a moment before asking again.");
                     return false;
                 }
                 RoleplayNPCPlugin.DebugLog("[Service] " + npc.DisplayName + ": request sent; game=" + NpcScheduleDiagnostics.Clock());
-                SendRequest(action, npc.View.GetZDO().m_uid, harlotToken, string.Empty, gold, string.Empty,
+                SendRequest(action, npc.View.GetZDO().m_uid, requestToken, string.Empty, gold, string.Empty,
                     NpcHarlotPayment.Fee(npc));
                 return true;
             }
@@ -280,13 +280,13 @@ namespace RoleplayNPCs
             if (action == ActionKind.OpenTrader)
             {
                 if (!LocalShopPlayerReady(Player.m_localPlayer)) return false;
-                harlotToken = NewToken();
-                _pendingOpenToken = harlotToken;
+                requestToken = NewToken();
+                _pendingOpenToken = requestToken;
                 _pendingOpenNpc = npc.View.GetZDO().m_uid;
                 _pendingOpenPlayer = Player.m_localPlayer;
                 _pendingOpenUntil = Time.unscaledTime + 8f;
             }
-            SendRequest(action, npc.View.GetZDO().m_uid, harlotToken, string.Empty, gold);
+            SendRequest(action, npc.View.GetZDO().m_uid, requestToken, string.Empty, gold);
             return true;
         }
         internal static void RequestSeatChange(RoleplayNpc npc)

@@ -55,13 +55,13 @@ namespace RoleplayNPCs
         {
             string key = string.CompareOrdinal(owner, partner) < 0
                 ? owner + "|" + partner : partner + "|" + owner;
-            bool acquaintance = partner.StartsWith("n:", StringComparison.Ordinal) && (Hash(key) % 5) == 0;
+            bool startsAsFriend = partner.StartsWith("n:", StringComparison.Ordinal) && (Hash(key) % 5) == 0;
             return new NpcRelationship
             {
                 partner = partner, name = name,
-                kind = acquaintance ? NpcRelationKind.Friend : NpcRelationKind.Acquaintance,
+                kind = startsAsFriend ? NpcRelationKind.Friend : NpcRelationKind.Acquaintance,
                 mode = NpcRelationMode.Auto,
-                closeness = acquaintance ? 60 : 10,
+                closeness = startsAsFriend ? 60 : 10,
                 updatedDay = day, contactDay = day,
             };
         }

@@ -224,7 +224,7 @@ namespace RoleplayNPCs
                 if (!NpcProfessionProtocol.IsPeerNear(sender, request.Character, target.transform.position, 6f)) return;
                 Preparation currentPreparation;
                 if (Preparing.TryGetValue(request.Npc, out currentPreparation)) { if (currentPreparation.Request.Nonce != request.Nonce) Result(sender, request, "The Skald is preparing another performance."); return; }
-                float rate; if (RequestRates.TryGetValue(sender, out rate) && Time.unscaledTime < rate) return;
+                float retryAt; if (RequestRates.TryGetValue(sender, out retryAt) && Time.unscaledTime < retryAt) return;
                 List<long> rateKeys = new List<long>(); foreach (KeyValuePair<long, float> pair in RequestRates) if (pair.Value <= Time.unscaledTime) rateKeys.Add(pair.Key);
                 foreach (long key in rateKeys) RequestRates.Remove(key);
                 if (Preparing.Count + Performances.Count + Quoted.Count >= 32 || RequestRates.Count >= 128) return;

@@ -24,7 +24,7 @@ internal sealed class NpcTraderProxy : MonoBehaviour
         if (Npc==null||Trader==null) return;
         ZDO z=Npc.View==null||!Npc.View.IsValid()?null:Npc.View.GetZDO();
         _stockData=stockOverride??(z==null?string.Empty:z.GetString(NpcPersistence.TraderStock,string.Empty));
-        var valid=NpcTraderStock.Parse(_stockData);
+        var stock=NpcTraderStock.Parse(_stockData);
         Trader.m_items.Clear();
         if (ObjectDB.instance==null) return;
         var definitions=NpcTraderStock.GetDefinitions();
@@ -34,7 +34,7 @@ internal sealed class NpcTraderProxy : MonoBehaviour
         for (int i=0;i<definitions.Length;i++)
         {
             NpcTradeDefinition d=definitions[i]; int remaining;
-            if (d.Tier>NpcTraderStock.UnlockedTier()||!valid.TryGetValue(d.Prefab,out remaining)||remaining<=0||!added.Add(d.Prefab)) continue;
+            if (d.Tier>NpcTraderStock.UnlockedTier()||!stock.TryGetValue(d.Prefab,out remaining)||remaining<=0||!added.Add(d.Prefab)) continue;
             GameObject prefab=ObjectDB.instance.GetItemPrefab(d.Prefab); ItemDrop drop=prefab==null?null:prefab.GetComponent<ItemDrop>();
             if (d==null||drop==null) continue;
             var item=NpcTradeOfferFactory.Create(drop,d.Stack,isSpouse?0:d.Price,drop.m_itemData.m_shared.m_name);

@@ -13,9 +13,9 @@ namespace RoleplayNPCs
         internal static Vector3 FloorOrigin(Transform fixture)
         {
             Vector3 value = fixture.position;
-            var zdo = fixture.GetComponentInParent<ZNetView>();
-            bool wallTorch = zdo != null && zdo.IsValid()
-                && zdo.GetZDO().GetPrefab() == "piece_walltorch".GetStableHashCode();
+            var view = fixture.GetComponentInParent<ZNetView>();
+            bool wallTorch = view != null && view.IsValid()
+                && view.GetZDO().GetPrefab() == "piece_walltorch".GetStableHashCode();
             value.y = ProbeHeight(value.y, wallTorch);
             return value;
         }

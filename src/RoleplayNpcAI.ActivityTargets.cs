@@ -643,14 +643,14 @@ namespace RoleplayNPCs
                     BeginBathExitHold();
                 }
             }
-            ZDO seatingDogZdo = _npc == null || _npc.View == null || !_npc.View.IsValid() ? null : _npc.View.GetZDO();
-            if (seatingDogZdo != null && OwnsPoseExit())
+            ZDO zdo = _npc == null || _npc.View == null || !_npc.View.IsValid() ? null : _npc.View.GetZDO();
+            if (zdo != null && OwnsPoseExit())
             {
                 if (_isSeated)
                 {
                     if (!KeepsRecoveryPose(_seatAnimation))
                     {
-                        seatingDogZdo.Set(SeatAnimationKey, string.Empty);
+                        zdo.Set(SeatAnimationKey, string.Empty);
                     }
                 }
                 else

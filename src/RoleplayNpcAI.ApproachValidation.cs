@@ -470,15 +470,15 @@ namespace RoleplayNPCs
                 // Shared points must lie inside this resident's own home radius.
                 if (Utils.DistanceXZ(sharedPosition, _npc.HomePosition) > _npc.HomeRadius) continue;
                 Vector3 validatedPosition;
-                float distance;
-                string reasonUnused;
-                if (!TryValidatePointOfInterestApproach(sharedPosition, sharedForward, out validatedPosition, out distance, out reasonUnused)) {
-                    failure = "inherited from " + sharedNpc.DisplayName + ": " + reasonUnused;
+                float sharedPathLength;
+                string sharedReason;
+                if (!TryValidatePointOfInterestApproach(sharedPosition, sharedForward, out validatedPosition, out sharedPathLength, out sharedReason)) {
+                    failure = "inherited from " + sharedNpc.DisplayName + ": " + sharedReason;
                     if (!_navigationPreparationPending) continue;
                     break;
                 }
-                if (distance >= bestPathLength) continue;
-                bestPathLength = distance; position = validatedPosition; forward = sharedForward; pathLength = distance;
+                if (sharedPathLength >= bestPathLength) continue;
+                bestPathLength = sharedPathLength; position = validatedPosition; forward = sharedForward; pathLength = sharedPathLength;
                 string label = sharedNpc.UniqueId.Length > 8 ? sharedNpc.UniqueId.Substring(0, 8) : sharedNpc.UniqueId;
                 source = "inherited from " + sharedNpc.DisplayName + " (id:" + label + ")";
             }

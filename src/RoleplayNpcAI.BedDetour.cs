@@ -112,13 +112,13 @@ namespace RoleplayNPCs
                 _lastBedDetour = reason;
                 return false;
             }
-            Vector3 route = committedRoute.Corners[committedRoute.Corners.Length - 1];
+            Vector3 approachPoint = committedRoute.Corners[committedRoute.Corners.Length - 1];
             target = new NpcBedTarget
             {
                 Bed = bed,
                 BedId = bedId,
                 SleepPoint = bed.m_spawnPoint,
-                ApproachPoint = route,
+                ApproachPoint = approachPoint,
                 PathLength = prefixLength + committedRoute.Length,
                 LocalRoute = committedRoute
             };
@@ -188,10 +188,10 @@ namespace RoleplayNPCs
                     reason = "native discovery segment is nonfinite or exceeds 80m"; break;
                 }
                 int steps = Mathf.Max(1, Mathf.CeilToInt(segment / .4f));
-                Vector3 monitor = prior;
+                Vector3 segmentStart = prior;
                 for (int step = 0; step <= steps; step++)
                 {
-                    Vector3 sample = Vector3.Lerp(monitor, next, step / (float)steps);
+                    Vector3 sample = Vector3.Lerp(segmentStart, next, step / (float)steps);
                     if (Utils.DistanceXZ(sample, center) > radius)
                     {
                         reason = "native discovery leaves territory at " + NpcDryRoute.Position(sample);
@@ -380,8 +380,8 @@ namespace RoleplayNPCs
                     tried.Add(fixture.name + ": waiting after an earlier failed task");
                     continue;
                 }
-                bool owner = ore ? HasWorkFixtureAccess(fixture) : CanObserveWorkFixture(fixture);
-                if (!owner)
+                bool accessible = ore ? HasWorkFixtureAccess(fixture) : CanObserveWorkFixture(fixture);
+                if (!accessible)
                 {
                     tried.Add(fixture.name + ": unavailable for " +
                         (ore ? "owned ore loading" : "fuel delivery"));
@@ -487,8 +487,8 @@ namespace RoleplayNPCs
             duration = 0f;
             if (_displayCookingLease != null) return false;
             string why;
-            string owner = NpcCookingDisplay.Begin(station, out duration, out why);
-            if (owner == null)
+            string lease = NpcCookingDisplay.Begin(station, out duration, out why);
+            if (lease == null)
             {
                 if (station != null) ReportWorkResult("cooking display unavailable at " + station.name + ": " + why);
                 return false;
@@ -496,7 +496,7 @@ namespace RoleplayNPCs
             ReportWorkResult((station.m_useFuel ? "baking display: " : "roasting display: ") + why +
                 "; ready in " + (duration - 2f).ToString("F0") + "s");
             _displayCookingStation = station;
-            _displayCookingLease = owner;
+            _displayCookingLease = lease;
             _displayCookingTaken = false;
             _displayCookingCheck = Time.time + 1f;
             _displayCookingTake = Time.time + duration - 2f;

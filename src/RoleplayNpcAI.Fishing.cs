@@ -182,8 +182,8 @@ namespace RoleplayNPCs {
         }
         private void StopFishingCast() {
             if(_fishingCastPhase==1)_fishingReleaseUntil=Mathf.Max(_fishingReleaseUntil,Time.time+.6f);
-            var vanilla=m_character==null?null:m_character.GetZAnim();
-            if(vanilla!=null&&_npc!=null&&_npc.View!=null&&_npc.View.IsValid()&&_npc.View.IsOwner()){ClearFishingDrawAnimation(vanilla,"fishingrod_charge");if(!string.IsNullOrEmpty(_fishingDrawState)&&_fishingDrawState!="fishingrod_charge")ClearFishingDrawAnimation(vanilla,_fishingDrawState);if(vanilla.HasParameter("drawpercent",AnimatorControllerParameterType.Float))vanilla.SetFloat("drawpercent",0f);}
+            var animator=m_character==null?null:m_character.GetZAnim();
+            if(animator!=null&&_npc!=null&&_npc.View!=null&&_npc.View.IsValid()&&_npc.View.IsOwner()){ClearFishingDrawAnimation(animator,"fishingrod_charge");if(!string.IsNullOrEmpty(_fishingDrawState)&&_fishingDrawState!="fishingrod_charge")ClearFishingDrawAnimation(animator,_fishingDrawState);if(animator.HasParameter("drawpercent",AnimatorControllerParameterType.Float))animator.SetFloat("drawpercent",0f);}
             _fishingDrawState=null;_fishingCastPhase=0;_fishingCastUntil=0f;
         }
         private void ClearFishingDrawAnimation(ZSyncAnimation animator, string animation) {

@@ -155,7 +155,7 @@ namespace RoleplayNPCs
             // through the owned ZDO.
             _seatAnimation = chair.m_attachAnimation;
             zanim.SetBool(_seatAnimation, true);
-            if (_npc.View != null && _npc.View.IsValid()) { ZDO view = _npc.View.GetZDO(); if (view != null && _npc.View.IsOwner()) view.Set(SeatAnimationKey, _seatAnimation); }
+            if (_npc.View != null && _npc.View.IsValid()) { ZDO zdo = _npc.View.GetZDO(); if (zdo != null && _npc.View.IsOwner()) zdo.Set(SeatAnimationKey, _seatAnimation); }
             _isSeated = true;
             BeginSeatedDrinkDelay();
             UpdateSeatedCharacterCollisions();

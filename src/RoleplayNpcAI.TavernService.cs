@@ -312,8 +312,8 @@ namespace RoleplayNPCs
 
         private string ServingDispatchAudit()
         {
-            string housework;
-            if (InspectResidentActivity(out housework))
+            string inspectionReason;
+            if (InspectResidentActivity(out inspectionReason))
             {
                 if (_workActivity != null)
                     return "finishing committed work: " + (_workActivity.Target == null
@@ -348,7 +348,7 @@ namespace RoleplayNPCs
                         "s (the idle wait timer does not drive work)";
                 return "ready for the next bounded scan";
             }
-            return housework;
+            return inspectionReason;
         }
 
         private string ServingResidentAudit(RoleplayNpc resident)

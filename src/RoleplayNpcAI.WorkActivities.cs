@@ -361,9 +361,9 @@ namespace RoleplayNPCs
                 activity.Target.transform, transform.position)) return false;
             var drop = activity.Source as ItemDrop;
             if (drop != null) return CommitMetalDelivery(activity, drop);
-            ItemDrop.ItemData payment = NpcFuelSupply.FindFuel(activity.Store,
+            ItemDrop.ItemData supply = NpcFuelSupply.FindFuel(activity.Store,
                 activity.Prefab);
-            if (payment == null) return false;
+            if (supply == null) return false;
             var fireplace = activity.Target as Fireplace;
             var smelter = activity.Target as Smelter;
             var oven = activity.Target as CookingStation;
@@ -378,7 +378,7 @@ namespace RoleplayNPCs
             if (activity.Ore && smelter == null) return false;
             if (!WorkCommitSourceValid(activity)) return false;
             NpcWorkReservations.Release(activity);
-            if (!activity.Store.GetInventory().RemoveItem(payment, 1))
+            if (!activity.Store.GetInventory().RemoveItem(supply, 1))
                 return false;
             var targetZdo = activity.Target.GetComponentInParent<ZNetView>().GetZDO();
             if (activity.Ore)
@@ -387,7 +387,7 @@ namespace RoleplayNPCs
                 targetZdo.Set("item" + queued.ToString(CultureInfo.InvariantCulture),
                     activity.Prefab);
                 targetZdo.Set(ZDOVars.s_queued, queued + 1);
-                targetZdo.Set(ZDOVars.s_cheatedQueued, payment.m_cheated);
+                targetZdo.Set(ZDOVars.s_cheatedQueued, supply.m_cheated);
             }
             else NpcFuelTarget.AddOne(activity.Target);
             WorkSaveContainer.Invoke(activity.Store, null);
@@ -565,10 +565,10 @@ namespace RoleplayNPCs
             {
                 if (iteration > 0 && !CanContinueMetalBatch(activity, drop)) break;
                 if (!CanStoreOne(inventory, drop.m_itemData)) break;
-                var payment = drop.m_itemData.Clone(); payment.m_stack = 1;
+                var unit = drop.m_itemData.Clone(); unit.m_stack = 1;
                 int before = drop.m_itemData.m_stack;
                 drop.SetStack(before - 1);
-                if (!inventory.AddItem(payment)) { drop.SetStack(before); break; }
+                if (!inventory.AddItem(unit)) { drop.SetStack(before); break; }
                 stored++;
             }
             if (stored > 0) WorkSaveContainer.Invoke(activity.Store, null);

@@ -31,8 +31,8 @@ namespace RoleplayNPCs
             if (NpcSocialSchedule.IsSocialTime(_npc)) OrderSocialCandidatesByBond();
                 else _workSocialCandidates.Sort((a, b) =>
                 {
-                    int beginnerPriority = IsPatronArrival(b).CompareTo(IsPatronArrival(a));
-                    if (beginnerPriority != 0) return beginnerPriority;
+                    int arrivalPriority = IsPatronArrival(b).CompareTo(IsPatronArrival(a));
+                    if (arrivalPriority != 0) return arrivalPriority;
                     // Freshly converged residents have never spoken here yet; later
                     // meetings go to those furthest from their conversation cycle.
                     int completedPriority = _completedWorkConversations.IndexOf(a).CompareTo(_completedWorkConversations.IndexOf(b));
@@ -135,13 +135,13 @@ namespace RoleplayNPCs
                 if (_isSeated) HoldSeatPose(); else LookAt(inviter.transform.position + Vector3.up * 1.2f);
                 return true;
             }
-            Player presentSpeaker = Social.Target != null ? Social.Target.GetComponent<Player>() : null;
+            Player targetPlayer = Social.Target != null ? Social.Target.GetComponent<Player>() : null;
             bool speakerPresent = _npc != null && _npc.AutonomousEnabled && !_worldReactionActive &&
                 (NpcProfessionProtocol.ShouldRemainAtWork(_npc) || NpcSocialSchedule.IsSocialTime(_npc) || HarlotConversationTime()) &&
                 !NpcProfessionProtocol.HasActiveTradeCustomer(_npc) &&
                 Social.Target != null && Social.Target.gameObject.activeInHierarchy &&
                 (!_isSeated || CanContinueSeat(true, true)) &&
-                (presentSpeaker == null || (!presentSpeaker.IsDead() && !presentSpeaker.IsTeleporting())) &&
+                (targetPlayer == null || (!targetPlayer.IsDead() && !targetPlayer.IsTeleporting())) &&
                 (ConversationPartner == null || (ConversationPartner.ConversationInviter == this &&
                  ConversationPartner.WorkSocialAvailable()));
             bool internalTavernRoom = _tavernRoomConversation && _npc != null && _npc.Profession == NpcProfession.Tavernkeeper;
@@ -260,7 +260,7 @@ namespace RoleplayNPCs
             out string reason, bool useServiceTerritory = false)
         {
             bool wasChecking = _checkingWorkRoute;
-            bool wasChecking2 = _checkingSkaldRoute;
+            bool wasCheckingSkald = _checkingSkaldRoute;
             _checkingWorkRoute = true;
             _checkingSkaldRoute = _checkingSkaldRoute || useServiceTerritory;
             try
@@ -292,7 +292,7 @@ namespace RoleplayNPCs
             // Finish with a dry route check from the current origin to the workplace.
             return HasDryCandidateRoute(NavigationOrigin, position, out reason);
             }
-            finally { _checkingWorkRoute = wasChecking; _checkingSkaldRoute = wasChecking2; }
+            finally { _checkingWorkRoute = wasChecking; _checkingSkaldRoute = wasCheckingSkald; }
         }
         internal bool ShouldHideActivityClothing
         {

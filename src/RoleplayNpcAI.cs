@@ -102,11 +102,11 @@ namespace RoleplayNPCs
             {
                 return;
             }
-            ZNetView owner = chair.GetComponentInParent<ZNetView>();
+            ZNetView fixtureView = chair.GetComponentInParent<ZNetView>();
             ZDO zdo = _npc.View.GetZDO();
             zdo.Set(BathExitPoint, exit);
             zdo.Set(BathAttachPoint, NpcSeatingProtocol.GetAttachPosition(chair));
-            zdo.Set(BathFixtureId, owner.GetZDO().m_uid);
+            zdo.Set(BathFixtureId, fixtureView.GetZDO().m_uid);
             zdo.Set(BathExitPending, true);
         }
 
@@ -195,13 +195,13 @@ namespace RoleplayNPCs
 
         private Chair FindBathExitChair(ZDOID fixture, Vector3 origin)
         {
-            GameObject prefab = fixture.IsNone() || ZNetScene.instance == null ? null
+            GameObject fixtureObject = fixture.IsNone() || ZNetScene.instance == null ? null
                 : ZNetScene.instance.FindInstance(fixture);
-            if (prefab == null)
+            if (fixtureObject == null)
             {
                 return null;
             }
-            foreach (Chair chair in prefab.GetComponentsInChildren<Chair>(true))
+            foreach (Chair chair in fixtureObject.GetComponentsInChildren<Chair>(true))
             {
                 ZNetView view = chair.GetComponentInParent<ZNetView>();
                 if (view != null && view.IsValid() && view.GetZDO().m_uid == fixture

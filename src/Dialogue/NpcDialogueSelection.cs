@@ -144,17 +144,17 @@ namespace RoleplayNPCs
             foreach (Nearby entry in _nearby)
                 if (Utils.DistanceXZ(position, entry.Position) <= 20f &&
                     UnityEngine.Mathf.Abs(position.y - entry.Position.y) <= 4f) nearby.Add(entry.Key);
-            int key = NpcDialogueSelection.Choose(keys, npc == null ? "" : npc.UniqueId,
+            int index = NpcDialogueSelection.Choose(keys, npc == null ? "" : npc.UniqueId,
                 resident.Turn, resident.Recent, nearby, resident.Usage);
-            if (key < 0) return key;
+            if (index < 0) return index;
             resident.Turn = resident.Turn == int.MaxValue ? 0 : resident.Turn + 1;
             resident.Seen = UnityEngine.Time.time;
-            resident.Recent.Add(keys[key]);
-            resident.Usage.Remember(keys[key]);
+            resident.Recent.Add(keys[index]);
+            resident.Usage.Remember(keys[index]);
             if (resident.Recent.Count > 16) resident.Recent.RemoveAt(0);
             if (_nearby.Count >= 128) _nearby.RemoveAt(0);
-            _nearby.Add(new Nearby { Key = keys[key], Position = position, Until = UnityEngine.Time.time + 90f });
-            return key;
+            _nearby.Add(new Nearby { Key = keys[index], Position = position, Until = UnityEngine.Time.time + 90f });
+            return index;
         }
     }
 }

@@ -125,7 +125,7 @@ namespace RoleplayNPCs
             { lines.Add("[INFO] Re-run during active social hours to inspect the live social commute."); return; }
             if (NpcSocialSchedule.Contains(_npc, transform.position))
             { lines.Add("[OK] Resident is inside the social area. Live chair/conversation availability is checked by the routine."); return; }
-            bool outer = _checkingWorkRoute;
+            bool wasChecking = _checkingWorkRoute;
             _checkingWorkRoute = true;
             try
             {
@@ -133,7 +133,7 @@ namespace RoleplayNPCs
                     && NpcSocialSchedule.Contains(_npc, approach)) { lines.Add("[OK] Social approach route=" + route.ToString("F1") + "m; doors/physics still need a live walk."); }
                 else { warnings++; lines.Add("[WARN] Native social commute is not ready: " + failure + "; movement may attempt a bounded checked local repair after a rejected step."); }
             }
-            finally { _checkingWorkRoute = outer; }
+            finally { _checkingWorkRoute = wasChecking; }
         }
 
         internal bool TrySocialGesture(string trigger) {

@@ -365,10 +365,10 @@ namespace RoleplayNPCs
 
         private static void Remove(Terminal.ConsoleEventArgs args)
         {
-            string removalError;
-            if (args != null && args.Length == 2 && args[1].StartsWith("id:", StringComparison.OrdinalIgnoreCase) && NpcResidentRecords.TryRemoveUnloaded(args[1].Substring(3), out removalError))
+            string removalMessage;
+            if (args != null && args.Length == 2 && args[1].StartsWith("id:", StringComparison.OrdinalIgnoreCase) && NpcResidentRecords.TryRemoveUnloaded(args[1].Substring(3), out removalMessage))
             {
-                Write(args, removalError);
+                Write(args, removalMessage);
                 return;
             }
 
@@ -544,11 +544,11 @@ namespace RoleplayNPCs
 
         private static void SetHours(Terminal.ConsoleEventArgs args, bool work, bool both)
         {
-            int a;
-            int b;
+            int start;
+            int end;
             int sleepStart = 0;
             int sleepEnd = 0;
-            if (args.Length < (both ? 5 : 3) || !NpcSchedule.TryTime(args[1], out a) || !NpcSchedule.TryTime(args[2], out b) || (both && (!NpcSchedule.TryTime(args[3], out sleepStart) || !NpcSchedule.TryTime(args[4], out sleepEnd))))
+            if (args.Length < (both ? 5 : 3) || !NpcSchedule.TryTime(args[1], out start) || !NpcSchedule.TryTime(args[2], out end) || (both && (!NpcSchedule.TryTime(args[3], out sleepStart) || !NpcSchedule.TryTime(args[4], out sleepEnd))))
             {
                 Write(args, "Use HH:mm (00:00-23:59). For both windows: rpnpc_sethours <work start> <work end> <sleep start> <sleep end> [name].");
                 return;
@@ -562,13 +562,13 @@ namespace RoleplayNPCs
             NpcSchedule schedule = current == null ? new NpcSchedule() : NpcSchedule.Parse(current.Serialize());
             if (work)
             {
-                schedule.WorkStart = a;
-                schedule.WorkEnd = b;
+                schedule.WorkStart = start;
+                schedule.WorkEnd = end;
             }
             else
             {
-                schedule.SleepStart = a;
-                schedule.SleepEnd = b;
+                schedule.SleepStart = start;
+                schedule.SleepEnd = end;
             }
             if (both)
             {

@@ -456,10 +456,10 @@ namespace RoleplayNPCs
             GUILayout.Label(Text("Social hours are configured separately in Schedule.", "Часы общения задаются отдельно во вкладке «Расписание»."));
 
             GUILayout.Label(Text("Kitchen and bath are found automatically around the home.", "Кухня и купальня находятся автоматически рядом с домом."));
-            Vector3 ignoredP;
-            Vector3 ignoredK;
-            if (npc.TryGetPointOfInterest("kitchen", out ignoredP, out ignoredK) ||
-                npc.TryGetPointOfInterest("bath", out ignoredP, out ignoredK))
+            Vector3 ignoredPosition;
+            Vector3 ignoredForward;
+            if (npc.TryGetPointOfInterest("kitchen", out ignoredPosition, out ignoredForward) ||
+                npc.TryGetPointOfInterest("bath", out ignoredPosition, out ignoredForward))
                 GUILayout.Label(Text("Saved household preferences are active. Open preferences to change them or restore automatic discovery.", "Действуют сохранённые предпочтения. Открой настройки, чтобы изменить их или вернуть автоматический поиск."));
             if (GUILayout.Button(_householdPreferences
                     ? Text("Hide household preferences", "Скрыть предпочтения для дома")

@@ -123,21 +123,21 @@ namespace RoleplayNPCs
                 throw new FormatException("Expected version 1 with five default performances");
             NpcSkaldSong[] songs = basis == null ? new NpcSkaldSong[5] : (NpcSkaldSong[])basis.Clone();
             HashSet<int> seen = new HashSet<int>();
-            foreach (Work doc_work in doc.performances)
+            foreach (Work performance in doc.performances)
             {
-                int song = doc_work == null ? -1 : Array.IndexOf(Ids, doc_work.id);
-                if (song < 0 || !seen.Add(song) || doc_work.duration != 90f || doc_work.cues == null || doc_work.cues.Length != 6)
+                int song = performance == null ? -1 : Array.IndexOf(Ids, performance.id);
+                if (song < 0 || !seen.Add(song) || performance.duration != 90f || performance.cues == null || performance.cues.Length != 6)
                     throw new FormatException("Unknown/duplicate Skald work or invalid fixed 90-second structure");
-                ValidateText(doc_work.enTitle); ValidateText(doc_work.ruTitle);
+                ValidateText(performance.enTitle); ValidateText(performance.ruTitle);
                 NpcSkaldCue[] cues = new NpcSkaldCue[6];
                 for (int i = 0; i < cues.Length; i++)
                 {
-                    Cue c = doc_work.cues[i];
+                    Cue c = performance.cues[i];
                     if (c == null || c.at != Starts[i] || c.duration != Lengths[i]) throw new FormatException("Skald cue timing cannot change");
                     ValidateText(c.en); ValidateText(c.ru);
                     cues[i] = new NpcSkaldCue(c.at, c.duration, c.en, c.ru);
                 }
-                songs[song] = new NpcSkaldSong(doc_work.id, doc_work.enTitle, doc_work.ruTitle, cues);
+                songs[song] = new NpcSkaldSong(performance.id, performance.enTitle, performance.ruTitle, cues);
             }
             for (int i = 0; i < songs.Length; i++) if (songs[i] == null) throw new FormatException("Missing default Skald work");
             return songs;

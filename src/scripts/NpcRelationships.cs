@@ -97,9 +97,9 @@ internal static void Conversation(RoleplayNpc a,RoleplayNpc b,NpcConversationInt
     PairContact(a,b,true,intent);NpcWellbeing.Record(a,NpcWellbeingEvent.Conversation);NpcWellbeing.Record(b,NpcWellbeingEvent.Conversation);
 }
 private static void PairContact(RoleplayNpc a,RoleplayNpc b,bool talk,NpcConversationIntent intent=null) {
-    NpcRelationshipBook left=Read(a),right=Read(b);
-    bool created=Find(left,NpcId(b))==null||Find(right,NpcId(a))==null;
-    NpcRelationship r=Ensure(a,left,NpcId(b),b.DisplayName),l=Ensure(b,right,NpcId(a),a.DisplayName);
+    NpcRelationshipBook aBook=Read(a),bBook=Read(b);
+    bool created=Find(aBook,NpcId(b))==null||Find(bBook,NpcId(a))==null;
+    NpcRelationship r=Ensure(a,aBook,NpcId(b),b.DisplayName),l=Ensure(b,bBook,NpcId(a),a.DisplayName);
     if (r==null||l==null) {
         if (talk) {NpcDialogueDiagnostics.Contact(a,Unavailable("reciprocal relationship unavailable/full/invalid",NpcId(b)));NpcDialogueDiagnostics.Contact(b,Unavailable("reciprocal relationship unavailable/full/invalid",NpcId(a)));}
         return;
@@ -110,7 +110,7 @@ private static void PairContact(RoleplayNpc a,RoleplayNpc b,bool talk,NpcConvers
     bool rightCreditable=Day>=r.updatedDay&&r.talkDay<Day,leftCreditable=Day>=l.updatedDay&&l.talkDay<Day;
     bool negative=talk&&intent!=null&&intent.Tension&&Day>=intent.SelectedDay;
     bool rightContact=UpdateContact(r,talk,PairSeed(a,NpcId(b)),negative),leftContact=UpdateContact(l,talk,PairSeed(a,NpcId(b)),negative);
-    bool rightSaved=(created||dayRight||rightContact)?Save(a,left):true,leftSaved=(created||dayLeft||leftContact)?Save(b,right):true;
+    bool rightSaved=(created||dayRight||rightContact)?Save(a,aBook):true,leftSaved=(created||dayLeft||leftContact)?Save(b,bBook):true;
     if (talk) {
         NpcDialogueDiagnostics.Contact(a,new NpcConversationContact(talk&&rightCreditable&&rightContact&&rightSaved,negative,Day,rightSaved?r.closeness-rightClose:0,rightSaved?r.happiness-rightHappy:0,!rightSaved?"save failed":rightCreditable?"completed captured exchange":"daily contact already credited/rollback",NpcId(b)));
         NpcDialogueDiagnostics.Contact(b,new NpcConversationContact(talk&&leftCreditable&&leftContact&&leftSaved,negative,Day,leftSaved?l.closeness-leftClose:0,leftSaved?l.happiness-leftHappy:0,!leftSaved?"save failed":leftCreditable?"completed captured exchange":"daily contact already credited/rollback",NpcId(a)));

@@ -80,15 +80,15 @@ namespace RoleplayNPCs
                     return true;
                 }
 
-                var notesToDestroy = new List<ZDO>();
+                var wardrobesToDestroy = new List<ZDO>();
                 var bedsToClear = new List<ZDO>();
-                ZDOID preferredNote = resident.GetZDOID("RPNPC_WardrobeZDO");
+                ZDOID preferredWardrobe = resident.GetZDOID("RPNPC_WardrobeZDO");
                 foreach (ZDO candidate in all)
                 {
                     if (candidate == null) continue;
                     if (NpcBedProtocol.GetRawAssignedNpc(candidate) == id)
                         bedsToClear.Add(candidate);
-                    bool preferred = candidate.m_uid == preferredNote;
+                    bool preferred = candidate.m_uid == preferredWardrobe;
                     bool wardrobe = candidate.GetPrefab() ==
                         StringExtensionMethods.GetStableHashCode("RP_NPCWardrobe");
                     bool archived = wardrobe
@@ -107,7 +107,7 @@ namespace RoleplayNPCs
                         message = "Conflicting wardrobe ownership; no records were removed.";
                         return true;
                     }
-                    notesToDestroy.Add(candidate);
+                    wardrobesToDestroy.Add(candidate);
                 }
 
                 string archiveMessage;
@@ -118,10 +118,10 @@ namespace RoleplayNPCs
                 }
                 foreach (ZDO bed in bedsToClear)
                     NpcBedProtocol.ClearResidentClaim(bed, id);
-                foreach (ZDO note in notesToDestroy)
+                foreach (ZDO wardrobeRecord in wardrobesToDestroy)
                 {
-                    note.SetOwner(ZNet.GetUID());
-                    ZDOMan.instance.DestroyZDO(note);
+                    wardrobeRecord.SetOwner(ZNet.GetUID());
+                    ZDOMan.instance.DestroyZDO(wardrobeRecord);
                 }
                 string residentName = resident.GetString(NpcPersistence.Name, "Resident");
                 resident.SetOwner(ZNet.GetUID());

@@ -11,8 +11,8 @@ namespace RoleplayNPCs
             if (Time.time < _nextWorldReactionCheck) { return _worldReactionActive && _state == ResidentState.Idle; }
             _nextWorldReactionCheck = Time.time + 2f;
 
-            bool here = IsDangerEventAt(transform.position) || _worldReactionActive && IsDangerEventAt(_npc.HomePosition);
-            string event_kind = here ? "raid" : null;
+            bool dangerNearby = IsDangerEventAt(transform.position) || _worldReactionActive && IsDangerEventAt(_npc.HomePosition);
+            string event_kind = dangerNearby ? "raid" : null;
             if (string.IsNullOrEmpty(event_kind))
             {
                 if (_worldReactionActive)

@@ -33,9 +33,9 @@ namespace RoleplayNPCs
             {
                 if (!existing.StartsWith(Prefix, StringComparison.Ordinal)) { continue; }
                 int split = existing.IndexOf('_', Prefix.Length);
-                int age;
-                if (split < 0 || !int.TryParse(existing.Substring(Prefix.Length, split - Prefix.Length), out age)) { continue; }
-                if (age < day && stale < 32) { ZoneSystem.instance.RemoveGlobalKey(existing); stale++; } else { current++; }
+                int keyDay;
+                if (split < 0 || !int.TryParse(existing.Substring(Prefix.Length, split - Prefix.Length), out keyDay)) { continue; }
+                if (keyDay < day && stale < 32) { ZoneSystem.instance.RemoveGlobalKey(existing); stale++; } else { current++; }
             }
             if (current >= 512) { return false; }
             string key = Key(guest, day);

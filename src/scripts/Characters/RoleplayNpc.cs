@@ -307,8 +307,8 @@ namespace RoleplayNPCs
             ZDO zdo = GetZdo();
             if (zdo == null) return false;
             bool kitchen = string.Equals(type, "kitchen", StringComparison.OrdinalIgnoreCase);
-            int existing = kitchen ? NpcPersistence.HasKitchenPoint : NpcPersistence.HasBathPoint;
-            if (!zdo.GetBool(existing)) return false;
+            int pointKey = kitchen ? NpcPersistence.HasKitchenPoint : NpcPersistence.HasBathPoint;
+            if (!zdo.GetBool(pointKey)) return false;
             position = zdo.GetVec3(kitchen ? NpcPersistence.KitchenPosition : NpcPersistence.BathPosition, transform.position);
             forward = zdo.GetVec3(kitchen ? NpcPersistence.KitchenForward : NpcPersistence.BathForward, Vector3.forward);
             forward.y = 0f;
@@ -524,17 +524,17 @@ namespace RoleplayNPCs
                 return;
             }
 
-            ZDO staleZdo = GetZdo();
-            if (staleZdo != null)
+            ZDO zdo = GetZdo();
+            if (zdo != null)
             {
                 if (_view.IsOwner() && ZNet.instance != null && ZNet.instance.IsServer())
                 {
-                    bool authority = _ai != null && _ai.isActiveAndEnabled && _ai.ShouldHideActivityClothing;
-                    if (staleZdo.GetBool(NpcPersistence.ActivityUndressed) != authority)
-                        staleZdo.Set(NpcPersistence.ActivityUndressed, authority);
+                    bool hideClothing = _ai != null && _ai.isActiveAndEnabled && _ai.ShouldHideActivityClothing;
+                    if (zdo.GetBool(NpcPersistence.ActivityUndressed) != hideClothing)
+                        zdo.Set(NpcPersistence.ActivityUndressed, hideClothing);
                 }
-                bool activityUndressed = staleZdo.GetBool(NpcPersistence.ActivityUndressed);
-                string data = staleZdo.GetString(NpcPersistence.Appearance, "");
+                bool activityUndressed = zdo.GetBool(NpcPersistence.ActivityUndressed);
+                string data = zdo.GetString(NpcPersistence.Appearance, "");
                 if (!string.IsNullOrEmpty(data) && (data != _lastAppearanceData || activityUndressed != _lastActivityUndressed))
                 {
                     _lastActivityUndressed = activityUndressed;
@@ -546,7 +546,7 @@ namespace RoleplayNPCs
 
             if (_view != null && _view.IsOwner() && ZNet.instance != null && ZNet.instance.IsServer())
             {
-                NpcPersonality.Ensure(staleZdo);
+                NpcPersonality.Ensure(zdo);
                 NpcDialogue.Tick(this);
                 NpcRelationships.Tick(this);
                 NpcWellbeing.Tick(this);
