@@ -10,7 +10,7 @@ internal static class NpcSummoningRitual
     private static ZRoutedRpc _registered;
     private static int _pending;
 
-    internal static void DepartureEffect(Vector3 position)
+    internal static void SummoningEffect(Vector3 position)
     {
         if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
         Register();
@@ -83,7 +83,7 @@ internal static class NpcSummoningRitual
                 failed?.Invoke("No safe arrival spot nearby: " + reason + ". Stand on clear ground or a building floor and try again.");
                 yield break;
             }
-            DepartureEffect(arrival);
+            SummoningEffect(arrival);
             IEnumerator arriving = AwaitArrival(world, arrival, spawn, failed, false,
                 () => ZNet.instance == net && SummonerPresent(summoner, origin) &&
                       NpcServerSimulation.PlacementReady(origin));

@@ -12,7 +12,7 @@ namespace RoleplayNPCs {
 
         internal bool BeginDeparture(long requester, out string reason) {
             reason = "a departure is already in progress"; if (_departing || !CanDepart(out reason)) return false;
-            EnterIdle(); StopSocialGesture(); _departing = true; NpcSummoningRitual.DepartureEffect(transform.position); StartCoroutine(WaitThenDepart(ZNetScene.instance, requester)); return true;
+            EnterIdle(); StopSocialGesture(); _departing = true; NpcSummoningRitual.SummoningEffect(transform.position); StartCoroutine(WaitThenDepart(ZNetScene.instance, requester)); return true;
         }
         private void AppendDryRouteGeometry(List<string> lines) {
             if (_hasDryRouteSample) NpcDryRouteInspection.Append(lines,_lastDryRoutePoint,base.transform.position,m_character); }
@@ -64,7 +64,7 @@ namespace RoleplayNPCs {
             return "[EXIT] server=" + (ZNet.instance != null && ZNet.instance.IsServer()) + "; owner=" + z.GetOwner() + "; local=" + ZNet.GetUID() +
                 "; pending=" + z.GetBool(PoseExitPending) + "; legacy=" + z.GetBool(PoseExitLegacy) + "; building=" + z.GetBool(PoseExitBuilding, true) +
                 "; attach=" + z.GetVec3(PoseAttachPoint, transform.position).ToString("F3") + "; exit=" + z.GetVec3(PoseExitPoint, transform.position).ToString("F3") +
-                "; fixture=" + z.GetZDOID(PoseExitFixture) + "; localVerifiedFixture=" + _poseExitSourceFixture + "; localHold=" + _poseExitHolding +
+                "; fixture=" + z.GetZDOID(PoseExitFixture) + "; localVerifiedFixture=" + _poseExitSourceFixture + "; localHold=" + PoseExitHolding +
                 "; localPose=" + (_recoveryPoseAnimation ?? "none") + "; savedExitFailure=" + (_savedPoseExitFailure ?? "not probed here") +
                 "; lastProbeFailure=" + (_poseExitFailure ?? "not probed here") + "\n" + DescribeBathExitRecovery();
         }

@@ -22,7 +22,7 @@ namespace RoleplayNPCs
         internal bool CanSeparatePoseExit(Vector3 origin, ZDOID fixture)
         {
             if (!OwnsPoseExit() || fixture.IsNone() || Vector3.Distance(transform.position, origin) > 0.1f) return false;
-            if (_poseExitHolding)
+            if (PoseExitHolding)
                 return _poseExitSourceFixture == fixture &&
                     Vector3.Distance(_npc.View.GetZDO().GetVec3(PoseAttachPoint, transform.position), origin) <= 0.1f;
             Chair chair = _seatTarget == null ? null : _seatTarget.Chair;
@@ -36,7 +36,7 @@ namespace RoleplayNPCs
             {
                 if (_isSeated || _isSleeping || !OwnsPoseExit()) return false;
                 ZDO zdo = _npc.View.GetZDO();
-                return _poseExitHolding || zdo.GetBool(PoseExitPending, false) &&
+                return PoseExitHolding || zdo.GetBool(PoseExitPending, false) &&
                     BathExitNear(zdo.GetVec3(PoseAttachPoint, transform.position), transform.position);
             }
         }
@@ -159,7 +159,7 @@ namespace RoleplayNPCs
         }
         void BeginPoseExitHold()
         {
-            if (_poseExitHolding || !OwnsPoseExit()) return;
+            if (PoseExitHolding || !OwnsPoseExit()) return;
             Vector3 attach = _npc.View.GetZDO().GetVec3(PoseAttachPoint, transform.position);
             if (!BathExitNear(attach, transform.position)) return;
             _poseExitHold.Begin(transform, GetComponent<Rigidbody>());
@@ -169,7 +169,7 @@ namespace RoleplayNPCs
         }
         void HoldPoseExitPhysics()
         {
-            if (!_poseExitHolding || !OwnsPoseExit()) return;
+            if (!PoseExitHolding || !OwnsPoseExit()) return;
             _poseExitHold.Maintain();
             MaintainRecoveryPoseAnimation();
         }
@@ -191,7 +191,7 @@ namespace RoleplayNPCs
             if (_isSeated || _isSleeping || !OwnsPoseExit() || !_npc.View.GetZDO().GetBool(PoseExitPending, false))
                 return false;
             BeginPoseExitHold();
-            if (!_poseExitHolding) return false;
+            if (!PoseExitHolding) return false;
             if (_state != ResidentState.Idle) EnterIdle();
             ClearWorkRoutePlanning(); HoldPoseExitPhysics();
             StopWalking(); _locomotionMode = "Waiting for a safe seat/bed exit";
@@ -230,7 +230,7 @@ namespace RoleplayNPCs
         }
         void RestoreRecoveryPoseAnimation()
         {
-            if (!OwnsPoseExit() || !_poseExitHolding || !string.IsNullOrEmpty(_recoveryPoseAnimation)) return;
+            if (!OwnsPoseExit() || !PoseExitHolding || !string.IsNullOrEmpty(_recoveryPoseAnimation)) return;
             ZDO zdo = _npc.View.GetZDO();
             string animation = zdo.GetString(SeatAnimationKey);
             if (string.IsNullOrEmpty(animation) && zdo.GetString(ActivityAnimationKey) == BedAnimation)
@@ -242,12 +242,12 @@ namespace RoleplayNPCs
         }
         bool KeepsRecoveryPose(string animation)
         {
-            return _poseExitHolding && !string.IsNullOrEmpty(animation) &&
+            return PoseExitHolding && !string.IsNullOrEmpty(animation) &&
                 animation == _recoveryPoseAnimation;
         }
         void MaintainRecoveryPoseAnimation()
         {
-            if (!_poseExitHolding || !OwnsPoseExit()) return;
+            if (!PoseExitHolding || !OwnsPoseExit()) return;
             RestoreRecoveryPoseAnimation();
             if (string.IsNullOrEmpty(_recoveryPoseAnimation)) return;
             MaintainPoseAnimation(_recoveryPoseAnimation);
@@ -502,7 +502,7 @@ namespace RoleplayNPCs
             get
             {
                 if (_isSeated) return true;
-                if (_poseExitHolding && OwnsPoseExit() && !string.IsNullOrEmpty(_recoveryPoseAnimation) &&
+                if (PoseExitHolding && OwnsPoseExit() && !string.IsNullOrEmpty(_recoveryPoseAnimation) &&
                     _recoveryPoseAnimation != BedAnimation) return true;
                 return _npc != null && _npc.View != null && _npc.View.IsValid() &&
                     !_npc.View.IsOwner() &&

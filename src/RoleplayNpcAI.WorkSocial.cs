@@ -313,7 +313,7 @@ namespace RoleplayNPCs
 
         internal bool IsPoseLocked
         {
-            get { return _isSeated || _isSleeping || _poseExitHolding || _bathExitHold.Active; }
+            get { return _isSeated || _isSleeping || PoseExitHolding || _bathExitHold.Active; }
         }
 
         /// <summary>
@@ -368,7 +368,7 @@ namespace RoleplayNPCs
         {
             get
             {
-                if (_poseExitHolding && !string.IsNullOrEmpty(_recoveryPoseAnimation))
+                if (PoseExitHolding && !string.IsNullOrEmpty(_recoveryPoseAnimation))
                     return _recoveryPoseAnimation;
                 if (_isSeated && !string.IsNullOrEmpty(_seatAnimation))
                     return _seatAnimation;
