@@ -811,7 +811,7 @@ namespace RoleplayNPCs
                 if (collider == null) continue;
                 var ship = collider.GetComponentInParent<Ship>();
                 var other = collider.GetComponentInParent<RoleplayNpc>();
-                var visibleTarget = ship != (UnityEngine.Component)null ? ship : (UnityEngine.Component)other;
+                var visibleTarget = ship != null ? ship : (UnityEngine.Component)other;
                 if (visibleTarget == null || visibleTarget == npc || !Visible(npc, visibleTarget.transform.position)) continue;
                 int id = visibleTarget.GetInstanceID();
                 currentObserved.Add(id);
@@ -900,8 +900,7 @@ namespace RoleplayNPCs
 
         private static string AmbientLine(RoleplayNpc npc, NpcDialogueMemory memory)
         {
-            var mood = NpcWellbeing.Assess(npc);
-            bool lowSpirits = mood.Subdued;
+            bool lowSpirits = NpcWellbeing.Assess(npc).Subdued;
             string line = null;
             string ambientCategory = null;
             string ambientReason = null;

@@ -425,8 +425,8 @@ namespace RoleplayNPCs
         {
             if (_configured || ZNet.instance == null || !ZNet.instance.IsServer()) return;
             _configured = true;
-            string result; bool ok = Reload(out result);
-            if (ok) RoleplayNPCPlugin.Log.LogInfo(result);
+            string result;
+            if (Reload(out result)) RoleplayNPCPlugin.Log.LogInfo(result);
             else RoleplayNPCPlugin.Log.LogWarning(result);
         }
         internal static bool Reload(out string result)

@@ -27,8 +27,7 @@ namespace RoleplayNPCs
             {
                 var owner = AccessTools.TypeByName(owners[i]);
                 if (owner == null) continue;
-                var method = AccessTools.Method(owner, "Process");
-                yield return method;
+                yield return AccessTools.Method(owner, "Process");
             }
         }
 

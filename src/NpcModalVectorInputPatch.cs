@@ -12,8 +12,7 @@ namespace RoleplayNPCs
             for (int i = 0; i < names.Length; i++)
             {
                 string name = names[i];
-                var method = HarmonyLib.AccessTools.Method(typeof(ZInput), name);
-                yield return method;
+                yield return HarmonyLib.AccessTools.Method(typeof(ZInput), name);
             }
         }
 

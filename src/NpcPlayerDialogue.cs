@@ -72,9 +72,8 @@ namespace RoleplayNPCs
             if (NpcRelationshipDialogue.TrySpouseTalk(npc, characterId, working, assessment,
                                                       out hasSpouse, out line))
                 return Supported(npc, characterId, line, 8f);
-            bool subdued = assessment.Subdued;
             if (NpcTalkConversation.AllowContext(npc, characterId) &&
-                (subdued ? NpcDialogue.TryEquipmentLine(npc, characterId, assessment, out line)
+                (assessment.Subdued ? NpcDialogue.TryEquipmentLine(npc, characterId, assessment, out line)
                          : NpcDialogue.TryContextLine(npc, characterId, out line)))
                 return Supported(npc, characterId, line, 6f);
 

@@ -37,8 +37,7 @@ internal static class NpcStockRequests
 
     private static NpcStockRequest Read(RoleplayNpc npc)
     {
-        var zdo = Data(npc);
-        return ReadRecord(zdo);
+        return ReadRecord(Data(npc));
     }
     private static NpcStockRequest ReadRecord(ZDO zdo)
     {

@@ -37,8 +37,7 @@ internal sealed class NpcTraderProxy : MonoBehaviour
             if (d.Tier>NpcTraderStock.UnlockedTier()||!stock.TryGetValue(d.Prefab,out remaining)||remaining<=0||!added.Add(d.Prefab)) continue;
             GameObject prefab=ObjectDB.instance.GetItemPrefab(d.Prefab); ItemDrop drop=prefab==null?null:prefab.GetComponent<ItemDrop>();
             if (d==null||drop==null) continue;
-            var item=NpcTradeOfferFactory.Create(drop,d.Stack,isSpouse?0:d.Price,drop.m_itemData.m_shared.m_name);
-            Trader.m_items.Add(item);
+            Trader.m_items.Add(NpcTradeOfferFactory.Create(drop,d.Stack,isSpouse?0:d.Price,drop.m_itemData.m_shared.m_name));
         }
     }
     internal void SetRemaining(string prefab,int remaining) { var values=NpcTraderStock.Parse(_stockData); values[prefab]=Mathf.Max(0,remaining); Refresh(NpcTraderStock.Serialize(values,StockRevision)); }

@@ -88,8 +88,7 @@ namespace RoleplayNPCs
             }
             if (candidates.Count > 0)
             {
-                List<NpcSeatTarget> pool = candidates;
-                pool.Sort(delegate(NpcSeatTarget left, NpcSeatTarget right)
+                candidates.Sort(delegate(NpcSeatTarget left, NpcSeatTarget right)
                     {
                         int coveredOrder = NpcShelter.SeatCovered(right.Chair, false).CompareTo(NpcShelter.SeatCovered(left.Chair, false));
                         if (coveredOrder != 0) return coveredOrder;

@@ -160,7 +160,7 @@ namespace RoleplayNPCs
             if (activity.Completed && activity.Target != null)
             {
                 Piece pieceFixture = activity.Target.GetComponentInParent<Piece>();
-                Component completed = pieceFixture == null ? (Component)activity.Target : pieceFixture;
+                Component completed = pieceFixture == null ? activity.Target : pieceFixture;
                 _recentWorkFixtures.Remove(completed);
                 _recentWorkFixtures.RemoveAll(entry => entry == null);
                 if (_recentWorkFixtures.Count >= 3)
