@@ -73,7 +73,7 @@ internal sealed class NpcHandProp : MonoBehaviour
                 RoleplayNPCPlugin.DebugLog("[Drink] Seated sip skipped: compatible chair/upper-body clips unavailable.");
                 return;
             }
-            duration = 4.6f; // clip plus the pause after committing the swallow
+            duration = NpcSeatedSip.Duration; // clip plus the pause after committing the swallow
         }
         else
         {
@@ -83,7 +83,7 @@ internal sealed class NpcHandProp : MonoBehaviour
                 RoleplayNPCPlugin.DebugLog("[Meal] Seated eating skipped: compatible chair/upper-body clip unavailable.");
                 return;
             }
-            duration = 2f;
+            duration = NpcSeatedSip.EatingDuration;
         }
         if (attach == null || hand == null)
             return;

@@ -180,7 +180,7 @@ namespace RoleplayNPCs
         internal static bool Valid(NpcSkaldVisualState state)
         {
             return state.Active && state.Token != 0L && state.StartTicks > 0L && state.Song >= 0 && state.Song < 5
-                && NpcSkaldRepertoire.Finite(state.Elapsed) && state.Elapsed >= 0f && state.Elapsed < 90f
+                && NpcSkaldRepertoire.Finite(state.Elapsed) && state.Elapsed >= 0f && state.Elapsed < NpcSkaldSession.Duration
                 && NpcSkaldRepertoire.Finite(state.Rate) && state.Rate > 0f;
         }
         internal static bool Audible(float distance, bool visible) { return visible && NpcSkaldRepertoire.Finite(distance) && distance >= 0f && distance <= 10f; }
@@ -348,7 +348,7 @@ namespace RoleplayNPCs
             }
             try
             {
-                _clip = AudioClip.Create("The Bard's Tale (Example Composer, CC0)", 1984500, 1, 22050, false);
+                _clip = AudioClip.Create("The Bard's Tale (Example Composer, CC0)", NpcSkaldAudioData.Frames, 1, NpcSkaldAudioData.SampleRate, false);
                 if (_clip == null || SetClipData == null || !(bool)SetClipData.Invoke(_clip, new object[] { _data.Samples, 0 }))
                 {
                     ClipUnavailable();

@@ -450,7 +450,7 @@ namespace RoleplayNPCs
             if (zdo.GetOwner() != owner || zdo.GetLong(VisualWorld, 0) != _world || zdo.GetString(VisualProcess, "") != _serverProcess || elapsedTicks < 0 || elapsedTicks > TimeSpan.TicksPerSecond * 3 || zdo.GetLong(VisualToken, 0) == 0) return false;
             float elapsed = zdo.GetFloat(VisualElapsed, -1) + (float)(elapsedTicks / (double)TimeSpan.TicksPerSecond);
             float rate = zdo.GetFloat(VisualRate, 0); int song = zdo.GetInt(VisualSong, -1);
-            if (elapsed < 0 || elapsed >= 90 || float.IsNaN(elapsed) || float.IsInfinity(elapsed) || !NpcInspiration.ValidRate(rate) || song < 0 || song > 4) return false;
+            if (elapsed < 0 || elapsed >= NpcSkaldSession.Duration || float.IsNaN(elapsed) || float.IsInfinity(elapsed) || !NpcInspiration.ValidRate(rate) || song < 0 || song > 4) return false;
             state = new NpcSkaldVisualState { Active = true, Token = zdo.GetLong(VisualToken, 0), Song = song, Elapsed = elapsed, Rate = rate, StartTicks = zdo.GetLong(VisualStart, 0) }; return true;
         }
         private static void Publish(Performance performance)

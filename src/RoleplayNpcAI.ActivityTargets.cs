@@ -572,7 +572,7 @@ namespace RoleplayNPCs
             {
                 if (NpcWorkTerritory.IsBathSeat(chair))
                 {
-                    _nextBathTime = Time.time + 300f;
+                    _nextBathTime = Time.time + NpcBathPolicy.CooldownSeconds;
                     RoleplayNPCPlugin.DebugLog($"[Bath t={Time.time:F1}] {_npc.DisplayName} leaving tub; exit={_seatTarget.ApproachPoint}; cooldown=300s");
                 }
                 _bathUntil = 0f;

@@ -281,7 +281,7 @@ namespace RoleplayNPCs
                 if (IsSeatFixtureFloor(ignoredChair, hit.collider)) continue;
                 if (ignoredBed != null && hit.collider.GetComponentInParent<Bed>() == ignoredBed) continue;
                 float delta = hit.point.y - requested.y;
-                if (delta < -ApproachFloorBelowTolerance || delta > 0.75f) continue;
+                if (delta < -ApproachFloorBelowTolerance || delta > ApproachFloorAboveTolerance) continue;
                 if (Mathf.Abs(delta) >= bestDelta) continue;
                 approach.y = hit.point.y;
                 bestDelta = Mathf.Abs(delta);
@@ -377,8 +377,8 @@ namespace RoleplayNPCs
             if (!samePreparation || expiredAttempt) {
                 _navigationPreparationSource = Pathfinding.instance;
                 _navigationPreparationOrigin = transform.position;
-                _navigationPreparationDeadline = time + 10.0f;
-                _navigationPreparationRetryAfter = _navigationPreparationDeadline + 20.0f;
+                _navigationPreparationDeadline = time + NavigationPreparationSeconds;
+                _navigationPreparationRetryAfter = _navigationPreparationDeadline + NavigationPreparationCooldownSeconds;
             }
             if (time >= _navigationPreparationDeadline) { _navigationPreparationPending = false; return false; }
             _navigationPreparationPending = true;
@@ -493,7 +493,7 @@ namespace RoleplayNPCs
             reason = type + " point: no reachable household fixture was detected";
             float bestPathLength = float.MaxValue;
             _automaticPointPieces.Clear();
-            float pieceFinderRadius = Mathf.Sqrt(_npc.HomeRadius * _npc.HomeRadius + 20.0f * 20.0f);
+            float pieceFinderRadius = Mathf.Sqrt(_npc.HomeRadius * _npc.HomeRadius + AutomaticPointVerticalSearch * AutomaticPointVerticalSearch);
             Piece.GetAllPiecesInRadius(_npc.HomePosition, pieceFinderRadius, _automaticPointPieces);
             bool prefersHeat = string.Equals(type, "kitchen", System.StringComparison.OrdinalIgnoreCase);
             for (int i = 0; i < _automaticPointPieces.Count; i++)
@@ -503,7 +503,7 @@ namespace RoleplayNPCs
                 // The search sphere is wider than the home radius. Keep fixtures inside
                 // the home radius and within 20 m vertically of the home position.
                 if (Utils.DistanceXZ(piece.transform.position, _npc.HomePosition) > _npc.HomeRadius) continue;
-                if (Mathf.Abs(piece.transform.position.y - _npc.HomePosition.y) > 20.0f) continue;
+                if (Mathf.Abs(piece.transform.position.y - _npc.HomePosition.y) > AutomaticPointVerticalSearch) continue;
                 Transform fixture = null;
                 if (prefersHeat)
                 {

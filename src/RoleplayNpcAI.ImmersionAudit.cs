@@ -372,7 +372,7 @@ namespace RoleplayNPCs
         {
             if (candidate == null || candidate == transform) return;
             float distance = Vector3.Distance(transform.position, candidate.position);
-            if (distance > 5f || Utils.DistanceXZ(candidate.position, _npc.HomePosition) > _npc.HomeRadius) return;
+            if (distance > ConversationSearchDistance || Utils.DistanceXZ(candidate.position, _npc.HomePosition) > _npc.HomeRadius) return;
 
             // Once close with a clear view, standing in the current position is the entire
             // social approach; no path needs to be built.

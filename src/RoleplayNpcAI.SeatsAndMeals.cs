@@ -32,7 +32,7 @@ namespace RoleplayNPCs
             _seatTarget = target;
             _seatLeaseToken = 0L;
             _lastActivityFailure = "none";
-            _stateTimer = 5f;
+            _stateTimer = SeatRpcTimeoutSeconds;
             _hasDestination = false;
             StopWalking();
             LogTransition(oldState, _state);
@@ -163,7 +163,7 @@ namespace RoleplayNPCs
             _sitTimer = UnityEngine.Random.Range(CasualSitMinSeconds, CasualSitMaxSeconds);
             if (NpcWorkTerritory.IsBathSeat(chair))
             {
-                _sitTimer = UnityEngine.Random.Range(30f, 60f);
+                _sitTimer = UnityEngine.Random.Range(NpcBathPolicy.MinSeconds, NpcBathPolicy.MaxSeconds);
                 _bathUntil = Time.time + _sitTimer;
                 RoleplayNPCPlugin.DebugLog($"[Bath t={Time.time:F1}] {_npc.DisplayName} seated for {_sitTimer:F0}s; exit={_seatTarget.ApproachPoint}");
             }
@@ -318,14 +318,14 @@ namespace RoleplayNPCs
         private void BeginFoodReservation(NpcEatingTarget target)
         {
             if (target == null || target.Source == null || EnvMan.instance == null)
-            { _foodRetryTimer = 30f; EnterIdle(); return; }
+            { _foodRetryTimer = FoodRetrySeconds; EnterIdle(); return; }
             CancelEatingActivity(true);
             ResidentState oldState = _state;
             _state = ResidentState.ReservingFood;
             _foodTarget = target;
             _foodDay = EnvMan.instance.GetDay();
             _foodLeaseToken = 0L;
-            _stateTimer = 5f;
+            _stateTimer = FoodRpcTimeoutSeconds;
             _hasDestination = false;
             HoldSeatPose();
             LogTransition(oldState, _state);
@@ -346,7 +346,7 @@ namespace RoleplayNPCs
             ResidentState oldState = _state;
             _state = ResidentState.ConsumingFood;
             _hasDestination = false;
-            _stateTimer = 5f;
+            _stateTimer = FoodRpcTimeoutSeconds;
             StopWalking();
             FaceFoodSource();
             LogTransition(oldState, _state);
@@ -424,7 +424,7 @@ namespace RoleplayNPCs
         {
             if (_npc != null)
                 RoleplayNPCPlugin.DebugLog($"[RoleplayNpcAI] {_npc.DisplayName} aborted daily meal: {reason}.");
-            _foodRetryTimer = 30f;
+            _foodRetryTimer = FoodRetrySeconds;
             CancelEatingActivity(true);
             if (_isSeated && CanContinueSeat(true) && _sitTimer > 0f)
             {
@@ -444,7 +444,7 @@ namespace RoleplayNPCs
             _hasDestination = true;
             _stateTimer -= dt;
 
-            if (MoveWalking(dt, _destination, 1.0f))
+            if (MoveWalking(dt, _destination, HomeArrivalDistance))
             {
                 EnterIdle();
                 return;

@@ -38,7 +38,7 @@ namespace RoleplayNPCs
             _state = ResidentState.Idle;
             _pointOfInterestType = null;
             _hasDestination = false;
-            _stateTimer = RoleplayNPCPlugin.Settings == null ? 3.0f : RandomDuration(RoleplayNPCPlugin.Settings.IdleMinSeconds.Value, RoleplayNPCPlugin.Settings.IdleMaxSeconds.Value, 2.0f, 6.0f);
+            _stateTimer = RoleplayNPCPlugin.Settings == null ? 3.0f : RandomDuration(RoleplayNPCPlugin.Settings.IdleMinSeconds.Value, RoleplayNPCPlugin.Settings.IdleMaxSeconds.Value, DefaultIdleMinSeconds, DefaultIdleMaxSeconds);
             if(residentStillInConversation)
             {
                 _stateTimer = UnityEngine.Random.Range(1.0f, 3.0f);

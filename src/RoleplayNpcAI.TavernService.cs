@@ -728,8 +728,8 @@ namespace RoleplayNPCs
             _tavernRoomConversation = true;
             _tavernRoomAnchor = transform.position;
             _tavernContactUntil[target] = Time.time + 180f;
-            _conversationCooldownTimer = 30f;
-            if (partner != null) partner._conversationCooldownTimer = 30f;
+            _conversationCooldownTimer = ConversationCooldownSeconds;
+            if (partner != null) partner._conversationCooldownTimer = ConversationCooldownSeconds;
             BeginConversationSpeech();
             return true;
         }

@@ -68,7 +68,7 @@ namespace RoleplayNPCs
             return true;
         }
         internal void ResetToIdleAfterLoad() { EnterIdle(); }
-        internal void OnConfigurationReloaded() { if (_state == ResidentState.Idle) { _stateTimer = RandomDuration(RoleplayNPCPlugin.Settings.IdleMinSeconds.Value, RoleplayNPCPlugin.Settings.IdleMaxSeconds.Value, 2f, 6f); } }
+        internal void OnConfigurationReloaded() { if (_state == ResidentState.Idle) { _stateTimer = RandomDuration(RoleplayNPCPlugin.Settings.IdleMinSeconds.Value, RoleplayNPCPlugin.Settings.IdleMaxSeconds.Value, DefaultIdleMinSeconds, DefaultIdleMaxSeconds); } }
         internal void OnHomeTerritoryChanged()
         {
             if (_npc == null) { _npc = GetComponent<RoleplayNpc>(); }
@@ -88,7 +88,7 @@ namespace RoleplayNPCs
             CancelConversation();
             StopPointOfInterestAnimation();
             if (DeferResidentActivityStart()) { reason = _lastActivityFailure; return false; }
-            EnterMovementState(ResidentState.Wander, destination, RandomDuration(RoleplayNPCPlugin.Settings.WanderMinSeconds.Value, RoleplayNPCPlugin.Settings.WanderMaxSeconds.Value, 5f, 30f));
+            EnterMovementState(ResidentState.Wander, destination, RandomDuration(RoleplayNPCPlugin.Settings.WanderMinSeconds.Value, RoleplayNPCPlugin.Settings.WanderMaxSeconds.Value, DefaultWanderMinSeconds, DefaultWanderMaxSeconds));
             reason = "ready"; _lastActivityFailure = "none"; return true;
         }
         internal bool BeginManualSit(out string reason)
@@ -161,7 +161,7 @@ namespace RoleplayNPCs
             Vector3 target;
             float arrivalRadius;
             bool valid = _npc.Profession == NpcProfession.Harlot ? TryValidateHarlotAreaApproach(out target, out arrivalRadius, out reason) : TryValidateWorkApproach(out target, out arrivalRadius, out reason, false);
-            if (!valid) { _lastActivityFailure = "workplace: " + reason; RecordFailedRoute(reason); if (TryOpenDoorForFailedWorkRoute(reason)) { _lastActivityFailure = "workplace: waiting for a nearby closed door, then rechecking the route"; return false; } if (Time.time >= _nextWorkRouteLog) { _nextWorkRouteLog = Time.time + 30f; RoleplayNPCPlugin.DebugLog("[Workplace] " + _npc.DisplayName + " cannot reach work anchor: " + reason + "; position=" + base.transform.position + "; work=" + _npc.WorkPosition); } _professionRetryAfter = Time.time + (_navigationPreparationPending ? 1f : 10f); if (!_navigationPreparationPending) { RequestWorkRouteFallback(reason); } return false; }
+            if (!valid) { _lastActivityFailure = "workplace: " + reason; RecordFailedRoute(reason); if (TryOpenDoorForFailedWorkRoute(reason)) { _lastActivityFailure = "workplace: waiting for a nearby closed door, then rechecking the route"; return false; } if (Time.time >= _nextWorkRouteLog) { _nextWorkRouteLog = Time.time + 30f; RoleplayNPCPlugin.DebugLog("[Workplace] " + _npc.DisplayName + " cannot reach work anchor: " + reason + "; position=" + base.transform.position + "; work=" + _npc.WorkPosition); } _professionRetryAfter = Time.time + (_navigationPreparationPending ? NavigationPreparationRetrySeconds : 10f); if (!_navigationPreparationPending) { RequestWorkRouteFallback(reason); } return false; }
             if (!BeginPointOfInterest("work", target, _npc.WorkForward, arrivalRadius)) { reason = _lastActivityFailure; return false; }
             return true;
         }
@@ -190,7 +190,7 @@ namespace RoleplayNPCs
             if (TryChooseSeat(out target, out reason, _lastScheduledChair, _npc.WorkPosition, PatronChairRadius, true)) { _lastScheduledChair = target.Chair; if (!BeginSeatReservation(target)) { reason = _lastActivityFailure; return false; } _professionSeatDuty = true; return true; }
             if (IsAtProfessionWork) { EnterIdle(); }
             _lastActivityFailure = "patron workplace chair: " + reason;
-            _professionRetryAfter = Time.time + (_navigationPreparationPending ? 1f : 10f);
+            _professionRetryAfter = Time.time + (_navigationPreparationPending ? NavigationPreparationRetrySeconds : 10f);
             return false;
         }
         internal bool BeginHarlotService(long peer, ZDOID playerId, out string reason)
@@ -220,7 +220,7 @@ namespace RoleplayNPCs
             if (!BeginBedReservation(target, true)) { reason = _lastActivityFailure; return false; }
             reason = "Follow me to my bed."; return _harlotService;
         }
-        private void StartHarlotVisit(long peer, ZDOID playerId) { _harlotService = true; _harlotServiceCompleted = false; _harlotServicePeer = peer; _harlotServicePlayer = playerId; _harlotServiceTimer = 120f; _harlotArrivalDwell = 0f; }
+        private void StartHarlotVisit(long peer, ZDOID playerId) { _harlotService = true; _harlotServiceCompleted = false; _harlotServicePeer = peer; _harlotServicePlayer = playerId; _harlotServiceTimer = HarlotFollowTimeoutSeconds; _harlotArrivalDwell = 0f; }
         internal bool BeginManualSleep(out string reason)
         {
             if (_isSleeping) { reason = "already sleeping"; return true; }
@@ -236,7 +236,7 @@ namespace RoleplayNPCs
         {
             if (_state != ResidentState.ReservingBed && _state != ResidentState.MovingToBed && _state != ResidentState.Sleeping) { reason = "resident is not sleeping or approaching a bed"; return false; }
             _sleepRetryHome.Clear();
-            _bedRetryTimer = 30f;
+            _bedRetryTimer = BedRetrySeconds;
             reason = "awake"; EnterIdle(); return true;
         }
         private bool CanStartManualActivity(out string reason)
@@ -259,7 +259,7 @@ namespace RoleplayNPCs
             StopPointOfInterestAnimation();
             if (DeferResidentActivityStart()) { return; }
             _returnRetryTimer = 0f;
-            float configuredWander = NpcPersistence.FiniteOrDefault(RoleplayNPCPlugin.Settings.WanderMaxSeconds.Value, 30f);
+            float configuredWander = NpcPersistence.FiniteOrDefault(RoleplayNPCPlugin.Settings.WanderMaxSeconds.Value, DefaultWanderMaxSeconds);
             EnterMovementState(ResidentState.ReturningHome, _npc.HomePosition, Mathf.Clamp(Mathf.Max(configuredWander, Vector3.Distance(base.transform.position, _npc.HomePosition) / Mathf.Max(0.5f, m_character.m_walkSpeed) * 2f + 15f), 15f, 600f));
         }
         private void UpdateIdle(float dt)
@@ -288,7 +288,7 @@ namespace RoleplayNPCs
                     }
                     _lastActivityFailure = "bed: " + bedReason;
                     RecordFailedRoute(bedReason);
-                    _bedRetryTimer = _navigationPreparationPending ? 1f : 30f;
+                    _bedRetryTimer = _navigationPreparationPending ? NavigationPreparationRetrySeconds : BedRetrySeconds;
                     AllowHomeActivityAfterSleepFailure(bedReason);
                     RoleplayNPCPlugin.DebugLog("[RoleplayNpcAI] " + _npc.DisplayName + " could not start scheduled sleep: " + bedReason + ".");
                 }

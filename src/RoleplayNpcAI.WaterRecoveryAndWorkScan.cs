@@ -155,7 +155,7 @@ namespace RoleplayNPCs
                 _waterRoute.Clear();
                 EnterIdle(); NpcNavigationCache.Invalidate(this, Time.time);
                 _professionRetryAfter = Time.time + 30f;
-                _bedRetryTimer = 30f;
+                _bedRetryTimer = BedRetrySeconds;
                 RoleplayNPCPlugin.DebugLog("[Water] " + _npc.DisplayName + ": dry floor; resuming "
                     + NpcDutySchedule.Resolve(_npc));
                 return true;

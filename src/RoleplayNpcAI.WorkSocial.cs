@@ -83,8 +83,8 @@ namespace RoleplayNPCs
                     if (Social.Begin(target, targetName, other == null ? null : other.Social, true, Time.time + 65f))
                     {
                         if (_patronNewArrivals.Contains(target)) RoleplayNPCPlugin.DebugLog("[Patron] " + _npc.DisplayName + ": greeting new arrival " + targetName + ".");
-                        _conversationCooldownTimer = 30f;
-                        if (other != null) other._conversationCooldownTimer = 30f;
+                        _conversationCooldownTimer = ConversationCooldownSeconds;
+                        if (other != null) other._conversationCooldownTimer = ConversationCooldownSeconds;
                         if (seatedConversation) BeginConversationSpeech();
                         else EnterMovementState(ResidentState.MovingToConversation, approachOrigin, 45f);
                         return true;
@@ -172,7 +172,7 @@ namespace RoleplayNPCs
                     AbortConversation("short workplace approach timed out");
                     return true;
                 }
-                if (!MoveWalking(dt, _destination, 0.75f))
+                if (!MoveWalking(dt, _destination, ArrivalDistance))
                     return true;
                 if (!Social.Workplace) return true;
                 if (Vector3.Distance(base.transform.position, Social.Target.position) > 3f)

@@ -280,7 +280,7 @@ namespace RoleplayNPCs
             if (TrySavedBathExit(out Vector3 exit))
             {
                 RescueTo(exit, "restored saved bath exit");
-                _nextBathTime = Time.time + 300f;
+                _nextBathTime = Time.time + NpcBathPolicy.CooldownSeconds;
             }
             else
             {

@@ -79,7 +79,7 @@ namespace RoleplayNPCs
                 else
                 {
                     _lastActivityFailure = "social area: " + approachFailure;
-                    _socialRetry = Time.time + (_navigationPreparationPending ? 1f : 30f);
+                    _socialRetry = Time.time + (_navigationPreparationPending ? NavigationPreparationRetrySeconds : 30f);
                     if (!_navigationPreparationPending) { RoleplayNPCPlugin.DebugLog("[Social] " + _npc.DisplayName + ": " + _lastActivityFailure + "; retry in 30s."); }
                     StopWalking();
                 }
@@ -97,7 +97,7 @@ namespace RoleplayNPCs
             else
             {
                 _lastActivityFailure = "social seating: " + failure;
-                if (_navigationPreparationPending) { _socialRetry = Time.time + 1f; }
+                if (_navigationPreparationPending) { _socialRetry = Time.time + NavigationPreparationRetrySeconds; }
                 else { RoleplayNPCPlugin.DebugLog("[Social] " + _npc.DisplayName + ": " + _lastActivityFailure + "; retry in " + (_socialRetry - Time.time).ToString("F0") + "s."); }
                 StopWalking();
             }
@@ -173,8 +173,8 @@ namespace RoleplayNPCs
             _nextSeatedDrink = Time.time + Random.Range(90f, 180f);
             GameObject prefab = ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab("Tankard");
             if (prefab == null) { return; }
-            _seatedDrinkUntil = Time.time + 4.6f;
-            _npc.ShowHandProp("Tankard".GetStableHashCode(), 4.6f);
+            _seatedDrinkUntil = Time.time + NpcSeatedSip.Duration;
+            _npc.ShowHandProp("Tankard".GetStableHashCode(), NpcSeatedSip.Duration);
         }
 
         private void CancelInterruptedSeatedDrink()
@@ -190,14 +190,14 @@ namespace RoleplayNPCs
         private bool MoveSocialApproach(float dt)
         {
             NpcLocalWalkRoute route = _socialWalkRoute;
-            if (route == null) { return MoveWalking(dt, _destination, 0.75f); }
+            if (route == null) { return MoveWalking(dt, _destination, ArrivalDistance); }
             NpcLocalWalkPhysics physics = new NpcLocalWalkPhysics(m_character, NpcSocialSchedule.RouteCenter(_npc),
                 NpcSocialSchedule.RouteRadius(_npc), route.Entry.y);
             if (!MoveCheckedLocalWalk(dt, route, physics, "social detour")) { return false; }
             _socialWalkRoute = null;
             NpcNavigationCache.Invalidate(this, Time.time);
             ResetProgressGuard();
-            return Vector3.Distance(transform.position, _destination) <= 0.75f;
+            return Vector3.Distance(transform.position, _destination) <= ArrivalDistance;
         }
 
         private bool TryRepairSocialWalkingStep(Vector3 rejectedHeading)

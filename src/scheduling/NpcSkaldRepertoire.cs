@@ -28,7 +28,7 @@ namespace RoleplayNPCs
         internal NpcSkaldCue[] Cues { get { return (NpcSkaldCue[])_cues.Clone(); } }
         internal NpcSkaldSong(string id, string en, string ru, NpcSkaldCue[] cues)
         {
-            Id = id; EnTitle = en; RuTitle = ru; Duration = 90f;
+            Id = id; EnTitle = en; RuTitle = ru; Duration = NpcSkaldSession.Duration;
             Instrumental = id == "skald.shared_oar" || id == "skald.crooked_nail";
             _cues = (NpcSkaldCue[])cues.Clone();
         }
@@ -126,7 +126,7 @@ namespace RoleplayNPCs
             foreach (Work performance in doc.performances)
             {
                 int song = performance == null ? -1 : Array.IndexOf(Ids, performance.id);
-                if (song < 0 || !seen.Add(song) || performance.duration != 90f || performance.cues == null || performance.cues.Length != 6)
+                if (song < 0 || !seen.Add(song) || performance.duration != NpcSkaldSession.Duration || performance.cues == null || performance.cues.Length != 6)
                     throw new FormatException("Unknown/duplicate Skald work or invalid fixed 90-second structure");
                 ValidateText(performance.enTitle); ValidateText(performance.ruTitle);
                 NpcSkaldCue[] cues = new NpcSkaldCue[6];

@@ -33,7 +33,7 @@ namespace RoleplayNPCs
                 if (_state != ResidentState.ReturningHome) { BeginReturningHome(); }
             }
 
-            if (Vector3.Distance(transform.position, _npc.HomePosition) > 1.0f)
+            if (Vector3.Distance(transform.position, _npc.HomePosition) > HomeArrivalDistance)
             {
                 if (_returnRetryTimer > 0f)
                 {
@@ -70,7 +70,7 @@ namespace RoleplayNPCs
                 EnterIdle();
                 return;
             }
-            if (MoveWalking(dt, _destination, 0.75f)) { EnterIdle(); }
+            if (MoveWalking(dt, _destination, ArrivalDistance)) { EnterIdle(); }
         }
 
         private bool TryBeginScheduledSeat()
@@ -117,8 +117,8 @@ namespace RoleplayNPCs
             if (partner != null && !partner.CanAdmitResidentActivity(out reason)) { return false; }
             if (!Social.Begin(target, target_name, partner == null ? null : partner.Social, false, 0f))
             { reason = "the listener is no longer available"; return false; }
-            if (partner != null && applyScheduledCooldown) { partner._conversationCooldownTimer = 30.0f; }
-            if (applyScheduledCooldown) { _conversationCooldownTimer = 30.0f; }
+            if (partner != null && applyScheduledCooldown) { partner._conversationCooldownTimer = ConversationCooldownSeconds; }
+            if (applyScheduledCooldown) { _conversationCooldownTimer = ConversationCooldownSeconds; }
             _lastActivityFailure = "none";
             float timeout = NpcPersistence.ClampFinite(path_length / Mathf.Max(0.5f, m_character.m_walkSpeed) * 2f + 10f, CasualSitMinSeconds, 50f, 30f);
             EnterMovementState(ResidentState.MovingToConversation, anchor, timeout);
@@ -129,7 +129,7 @@ namespace RoleplayNPCs
             if (Social.Target == null || !Social.Target.gameObject.activeInHierarchy || Vector3.Distance(transform.position, Social.Target.position) > 5f || Utils.DistanceXZ(Social.Target.position, Social.TargetAnchor) > 2.5f)
             { AbortConversation("the conversation target moved away"); return; }
             _stateTimer -= dt; if (_stateTimer <= 0f) { AbortConversation("movement timeout"); return; }
-            if (MoveWalking(dt, _destination, 0.75f)) {
+            if (MoveWalking(dt, _destination, ArrivalDistance)) {
                 ResidentState previous = _state; _state = ResidentState.Conversing;
                 _hasDestination = false; _stateTimer = 22f; StopWalking(); FaceConversationTarget();
                 BeginConversationSpeech();
@@ -242,7 +242,7 @@ namespace RoleplayNPCs
         {
             _stateTimer -= dt;
             if (_stateTimer <= 0f) { AbortPointOfInterest("movement timeout"); return; }
-            float arrival_distance = _pointOfInterestType == "work" ? TerritoryPathEpsilon : _pointOfInterestType == "kitchen" ? 0.25f : 0.75f;
+            float arrival_distance = _pointOfInterestType == "work" ? TerritoryPathEpsilon : _pointOfInterestType == "kitchen" ? 0.25f : ArrivalDistance;
             if (MoveWalking(dt, _destination, arrival_distance)) {
                 if (_pointOfInterestType == "work" && _npc != null) {
                     if (_npc.Profession == NpcProfession.Harlot || _npc.Profession == NpcProfession.Blacksmith) { EnterIdle(); return; }
@@ -362,7 +362,7 @@ namespace RoleplayNPCs
             _state = ResidentState.ReservingBed;
             _bedTarget = target;
             _bedLeaseToken = 0L;
-            _stateTimer = 5f;
+            _stateTimer = BedRpcTimeoutSeconds;
             _hasDestination = false;
             _lastActivityFailure = "none";
             StopWalking();
@@ -452,10 +452,10 @@ namespace RoleplayNPCs
                     if (NpcProfessionProtocol.IsPeerNear(_harlotServicePeer, _harlotServicePlayer, transform.position, 3f))
                     {
                         _harlotArrivalDwell += dt;
-                        if (_harlotArrivalDwell >= 2f)
+                        if (_harlotArrivalDwell >= HarlotArrivalDwellSeconds)
                         {
                             if (!NpcProfessionProtocol.CompleteHarlotService(_harlotServicePeer, _npc)) { AbortSleep("the visit could not be completed"); return; }
-                            _harlotServiceCompleted = true; _harlotServiceTimer = 5f;
+                            _harlotServiceCompleted = true; _harlotServiceTimer = HarlotCompletionPoseSeconds;
                         }
                     }
                     else
@@ -509,7 +509,7 @@ namespace RoleplayNPCs
         {
             if (retryApproach && TryRetryHarlotApproach(reason)) return;
             _lastActivityFailure = "bed: " + reason;
-            _bedRetryTimer = 30f;
+            _bedRetryTimer = BedRetrySeconds;
             if (_scheduledSleepAttempt) AllowHomeActivityAfterSleepFailure(reason);
             if (_npc != null) { RoleplayNPCPlugin.DebugLog("[RoleplayNpcAI] " + _npc.DisplayName + " stopped sleeping: " + reason + "."); }
             EnterIdle();
