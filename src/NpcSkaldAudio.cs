@@ -19,7 +19,7 @@ internal sealed class NpcSkaldAudioLifetime : MonoBehaviour
     }
 }
 
-// Strict deterministic-format boundary: only the embedded mono22050Hz16bitPCM
+// Strict deterministic-format boundary: only the embedded mono 22050 Hz 16-bit PCM
 // representation of 90 seconds is accepted. There is no resampling or fallback.
 internal sealed class NpcSkaldAudioData
 {
