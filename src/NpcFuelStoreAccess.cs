@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace RoleplayNPCs
 {
-    /// <summary>Serialize non-owner pathology requests through a bounded routed exchange.</summary>
+    /// <summary>Serialize non-owner fuel store requests through a bounded routed exchange.</summary>
     internal static class NpcFuelStoreAccess
     {
         private const string AcquireRpc = "RPNPC_FuelStoreAcquire";
