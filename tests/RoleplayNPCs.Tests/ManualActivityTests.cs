@@ -4,7 +4,7 @@ using Xunit;
 
 namespace RoleplayNPCs.Tests
 {
-    // The admin's manual activity commands (JOBS.md E1-E7): the resident really walks, sits, bathes, talks and sleeps in frames.
+    // The admin's manual activity commands: the resident really walks, sits, bathes, talks and sleeps in frames.
     public class ManualActivityTests
     {
         private static Vector3 Position(Session session, string name) => session.Resident(name).GetPosition();
