@@ -138,7 +138,7 @@ namespace UnityEngine
         {
             m_bools[id] = true;
             if (Definition == null || !Definition.m_triggeredStates.TryGetValue(id, out var entry)) return;
-            AnimationClip clip = Array.Find(m_controller.animationClips, c => c != null && c.name == entry.Clip);
+            AnimationClip clip = m_controller is AnimatorOverrideController overrides ? overrides[entry.Clip] : Array.Find(m_controller.animationClips, c => c != null && c.name == entry.Clip);
             m_currentStates[entry.Layer] = entry.State;
             m_stateEnds[entry.Layer] = Time.time + (clip != null ? clip.length : 1f);
             m_bools[id] = false;
