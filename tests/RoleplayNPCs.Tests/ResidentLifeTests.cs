@@ -148,7 +148,7 @@ namespace RoleplayNPCs.Tests
             session.Run("altuse Candle_resin");
             Assert.Contains("( 3/6 ) off", session.Run("look Candle_resin"));
             session.Run("goto 0 -5"); // within hearing of the chest, the fires and the candle
-            string heard = session.Run("wait 180");
+            string heard = session.Run("wait 300"); // a bath of up to 60 s, then five trips, her upkeep checks 15-30 s apart
             Assert.Contains("( 3/6 ) /", session.Run("look Candle_resin"));
             Assert.Matches(@"\( [4-6]/10 \)", session.Run("look fire_pit"));
             Assert.Matches(@"\( [4-6]/10 \)", session.Run("look piece_bathtub"));
